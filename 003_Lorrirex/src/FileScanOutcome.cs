@@ -1,0 +1,17 @@
+namespace Lorrirex;
+
+/// <summary>
+/// Distinguishes infected, clean and <em>unavailable</em> scan outcomes
+/// (ARCHITECTURE.md §11, §18). Unavailable <em>never</em> fails open: the bytes
+/// are deleted and the client is told the upload is refused, never that the file
+/// is clean.
+/// </summary>
+public enum FileScanOutcome
+{
+    Clean,
+    Infected,
+    /// <summary>
+    /// When outcomes are translated, this must map to a refused upload and never to Clean.
+    /// </summary>
+    Unavailable
+}

@@ -1,0 +1,47 @@
+using System.Linq;
+
+namespace Lorrirex;
+
+/// <summary>
+/// Encoded as its int value in endpoint key 1, and the decoder accepts undefined values, so member
+/// order is part of the wire format.
+/// </summary>
+public enum EndpointKind
+{
+    User,
+    Device,
+    Service,
+    Relay
+}
+
+/// <summary>
+/// Delivery lifecycle of an outbox entry (ARCHITECTURE.md §13.5).
+/// </summary>
+public enum DeliveryStatus
+{
+    Pending,
+
+    /// <summary>
+    /// The entry needs a <c>phys://</c> route and none can be resolved yet. The
+    /// retry sweep leaves it pending rather than counting a failure against the
+    /// transport, so delivery completes once a routing table appears (§30.6).
+    /// </summary>
+    WaitingForTransport,
+    Submitted,
+
+    /// <summary>
+    /// The relay accepted the envelope into its queue (ARCHITECTURE.md §14.6, §15
+    /// item 36). This says nothing about the recipient: a queue accepts envelopes
+    /// its recipient may never fetch before they expire.
+    /// </summary>
+    Received,
+
+    /// <summary>The relay reports that the recipient fetched the envelope (§14.6).</summary>
+    Delivered,
+    Rejected,
+    Expired,
+    Failed,
+
+    /// <summary>The recipient read the message. Advanced from <see cref="Delivered"/>.</summary>
+    Read
+}

@@ -1,0 +1,14 @@
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
+namespace Lorrirex.Serialization;
+
+/// <summary>
+/// Source-generated JSON context.
+/// </summary>
+[JsonSourceGenerationOptions(JsonSerializerDefaults.Web)]
+[JsonSerializable(typeof(LorrirexSocketFrame))]
+[JsonSerializable(typeof(MessageEnvelope))]
+[JsonSerializable(typeof(LorrirexMessageRecord))]
+[JsonSerializable(typeof(LorrirexBootstrapResponse))]
+public sealed partial class LorrirexJsonContext : JsonSerializerContext;
