@@ -349,7 +349,7 @@ public sealed class SqliteUserStore : IUserStore, IUserDeviceDirectory, IUserQue
         var direction = query.Descending ? "DESC" : "ASC";
         // The ORDER BY column is chosen by mapping a closed enum to a literal — the value itself is
         // never interpolated.
-        var order = query.Sort == UserAdminSort.CreatedAt ? $"created_at {direction}, id {direction}" : $"COALESCE(display_name_key, '') {direction}, id {direction}";
+        var order = query.Sort == UserAdminSort.Created ? $"created_at {direction}, id {direction}" : $"COALESCE(display_name_key, '') {direction}, id {direction}";
         // The page size is clamped to 1..200 and pages are 1-based; Page 0 or a negative page
         // reads the first page.
         var pageSize = Math.Clamp(query.PageSize, 1, 200);

@@ -75,3 +75,30 @@ public static class AuditActions
     public const string AdminDenied = "admin-denied";
     public const string UserBlocked = "user-blocked";
 }
+
+/// <summary>One security-relevant event. <see cref="Target"/> is the affected user, session or name.</summary>
+public sealed record AuditEvent(
+    DateTimeOffset At,
+    string Action,
+    string? ActorUserId,
+    string? Target,
+    string? Detail,
+    string? RemoteAddress);
+
+/// <summary>An event with the id the log assigned to it; ids only grow.</summary>
+public sealed record AuditRecord(long Id, AuditEvent Event);
+
+/// <summary>Filters of an audit search; null filters match everything. Pages run below <see cref="BeforeId"/>.</summary>
+public sealed record AuditQuery
+{
+    public int Limit { get; init; } = 100;
+    public long? BeforeId { get; init; }
+    public string? Action { get; init; }
+    public string? ActorUserId { get; init; }
+    public string? Target { get; init; }
+    public DateTimeOffset? From { get; init; }
+    public DateTimeOffset? To { get; init; }
+}
+
+/// <summary>Newest first; <see cref="NextCursor"/> is the BeforeId of the next page, null on the last one.</summary>
+public sealed record AuditPage(IReadOnlyList<AuditRecord> Items, long? NextCursor);

@@ -36,7 +36,11 @@ public enum CallSessionState
     DowngradedToAudio,
     Ended,
     Failed,
-    Rejected
+    Rejected,
+    Draft,
+    Inviting,
+    Active,
+    Ending
 }
 
 public enum CallTopology

@@ -1,12 +1,5 @@
 namespace Lorrirex;
 
-public interface IConversationPolicy
-{
-    ValueTask<bool> CanSendAsync(Conversation conversation, EndpointAddress sender, CancellationToken cancellationToken = default);
-    ValueTask<bool> CanManageParticipantsAsync(Conversation conversation, EndpointAddress actor, CancellationToken cancellationToken = default);
-    ValueTask<bool> CanLeaveAsync(Conversation conversation, EndpointAddress endpoint, CancellationToken cancellationToken = default);
-}
-
 /// <summary>
 /// Stateless policy shared through Instance; every rule only reads the conversation snapshot.
 /// </summary>

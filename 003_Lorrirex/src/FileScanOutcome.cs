@@ -15,3 +15,6 @@ public enum FileScanOutcome
     /// </summary>
     Unavailable
 }
+
+/// <summary>What a scan found; <see cref="Detail"/> names the threat or why the scanner was unavailable.</summary>
+public sealed record FileScanResult(FileScanOutcome Outcome, string? Detail = null);

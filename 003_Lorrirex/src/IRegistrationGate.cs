@@ -12,3 +12,21 @@ public interface IRegistrationGate
     ValueTask<IDisposable> EnterAsync(CancellationToken cancellationToken = default);
     ValueTask<RegistrationStatus> GetStatusAsync(CancellationToken cancellationToken = default);
 }
+
+/// <summary>
+/// Whether self-registration is open right now, with the counts the caps are measured against.
+/// A null cap means no limit.
+/// </summary>
+public sealed record RegistrationStatus(
+    bool AllowSelfRegistration,
+    int Accounts,
+    int? MaxAccounts,
+    int RegisteredToday,
+    int? MaxRegistrationsPerDay)
+{
+    public bool AccountLimitReached => MaxAccounts is { } max && Accounts >= max;
+
+    public bool DailyLimitReached => MaxRegistrationsPerDay is { } max && RegisteredToday >= max;
+
+    public bool IsOpen => AllowSelfRegistration && !AccountLimitReached && !DailyLimitReached;
+}

@@ -7,6 +7,9 @@ public sealed record LorrirexFileInfo(
     long Size,
     DateTimeOffset UploadedAt);
 
+/// <summary>Body of <c>PUT api/v1/me/profile</c>; a null field is left unchanged.</summary>
+public sealed record LorrirexProfileUpdateRequest(string? DisplayName = null);
+
 /// <summary>
 /// One frame type for every socket message: Type names which optional payload is set, and the
 /// factories below set exactly one payload per kind, so readers should branch on Type rather than

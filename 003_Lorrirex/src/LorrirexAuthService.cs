@@ -885,9 +885,9 @@ public sealed partial class LorrirexAuthService : ILorrirexAuthService
         // Reconcile the role with what the identity provider currently reports. The
         // claim is authoritative in both directions: demotion upstream demotes here,
         // and an administrator's manual role change is reverted at the next sign-in.
-        if (request.IsAdmin is { } isAdminClaim && user.Role != (isAdminClaim ? LorrirexRole.Admin : LorrirexRole.User))
+        if (request.IsAdmin is { } isAdminClaim && user.Role != (isAdminClaim ? LorrirexRole.Admin : LorrirexRole.Member))
         {
-            user = user with { Role = isAdminClaim ? LorrirexRole.Admin : LorrirexRole.User, UpdatedAt = DateTimeOffset.UtcNow };
+            user = user with { Role = isAdminClaim ? LorrirexRole.Admin : LorrirexRole.Member, UpdatedAt = DateTimeOffset.UtcNow };
             await _userStore.SaveUserAsync(user, cancellationToken).ConfigureAwait(false);
             await AuditAsync(
                 "role-changed", user.Id, user.Id, "oidc-claim:" + user.Role,

@@ -1,6 +1,5 @@
 using System.Text;
 using System.Text.Json;
-using Lorrirex.Rtc;
 using Microsoft.Extensions.Logging;
 
 namespace Lorrirex;

@@ -1,4 +1,3 @@
-using Lorrirex.Rtc;
 using Microsoft.Extensions.Logging;
 
 namespace Lorrirex;

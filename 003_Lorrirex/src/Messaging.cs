@@ -43,5 +43,11 @@ public enum DeliveryStatus
     Failed,
 
     /// <summary>The recipient read the message. Advanced from <see cref="Delivered"/>.</summary>
-    Read
+    Read,
+
+    /// <summary>Stored locally and waiting for a transport; the retry service resends it.</summary>
+    Queued,
+
+    /// <summary>Handed to a transport that has not confirmed it yet.</summary>
+    Sending
 }

@@ -33,7 +33,7 @@ public static class DeliveryStatusProgress
     }
 
     private static bool IsFailure(DeliveryStatus status) => status is
-        DeliveryStatus.ProtocolRejected or DeliveryStatus.TransportFailed or DeliveryStatus.Expired;
+        DeliveryStatus.Rejected or DeliveryStatus.Failed or DeliveryStatus.Expired;
 
     private static int Rank(DeliveryStatus status) => status switch
     {

@@ -5,11 +5,11 @@ namespace Lorrirex;
 /// </summary>
 public sealed record LorrirexGlobalSettings
 {
-    /// <summary>Gets the channel-creation policy. Defaults to <see cref="CreationPolicy.Users" />.</summary>
-    public CreationPolicy ChannelCreation { get; init; } = CreationPolicy.Users;
+    /// <summary>Gets the channel-creation policy. Defaults to <see cref="CreationPolicy.Everyone" />.</summary>
+    public CreationPolicy ChannelCreation { get; init; } = CreationPolicy.Everyone;
 
-    /// <summary>Gets the group-creation policy. Defaults to <see cref="CreationPolicy.Users" />.</summary>
-    public CreationPolicy GroupCreation { get; init; } = CreationPolicy.Users;
+    /// <summary>Gets the group-creation policy. Defaults to <see cref="CreationPolicy.Everyone" />.</summary>
+    public CreationPolicy GroupCreation { get; init; } = CreationPolicy.Everyone;
 
     /// <summary>Gets a value indicating whether unauthenticated public account registration is enabled. This defaults to enabled.</summary>
     public bool AllowSelfRegistration { get; init; } = true;

@@ -1,4 +1,3 @@
-using Lorrirex.Contracts;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
