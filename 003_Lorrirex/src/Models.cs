@@ -51,6 +51,12 @@ public sealed record LorrirexBootstrapResponse(
     public LorrirexClientCapabilities Capabilities { get; init; } = LorrirexClientCapabilities.Default;
     public LorrirexDiscoveryMode DiscoveryMode { get; init; }
     public IReadOnlyList<LorrirexContactEntry> Contacts { get; init; } = [];
+    /// <summary>
+    /// The server's sequence high-water mark at bootstrap time, keyed by event source
+    /// (<c>LorrirexClient.SubscriptionKey</c> for messages); the socket replays after it.
+    /// </summary>
+    public IReadOnlyDictionary<string, long> SequenceBySourceEvent { get; init; } =
+        new Dictionary<string, long>(StringComparer.Ordinal);
 }
 
 public sealed record LorrirexClientCapabilities(
