@@ -69,7 +69,7 @@ public static class ClientStoreFactory
             database,
             new SqliteConversationStore(database),
             new SqliteClientMessageStore(database),
-            new SqliteUserStore(database, enableSync: true),
+            new SqliteUserStore(database, mirrorsServerDirectory: true),
             path);
     }
 

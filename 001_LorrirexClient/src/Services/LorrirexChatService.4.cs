@@ -289,7 +289,7 @@ public sealed partial class LorrirexChatService : IAsyncDisposable
             // Only the first 1000 stored conversations for this participant are checked per run;
             // any beyond that stay until a later bootstrap.
             stored = await _conversationStore
-                .ListForParticipantAsync(CurrentUser.Address, limit: 1000, cancellationToken)
+                .ListForParticipantAsync(CurrentUser.Address, maxCount: 1000, cancellationToken)
                 .ConfigureAwait(false);
         }
         catch (Exception ex) when (ex is Microsoft.Data.Sqlite.SqliteException or InvalidOperationException)

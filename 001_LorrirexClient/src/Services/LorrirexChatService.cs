@@ -328,7 +328,7 @@ public sealed partial class LorrirexChatService : IAsyncDisposable
       StartupTrace.Note($"stored conversations: {(conversationStore == null ? "persistence off" : (await conversationStore.CountAsync()).ToString())}");
       long? storeLatest = conversationStore == null
         ? null
-        : await conversationStore.GetLatestSequenceAsync();
+        : await _messageStore.GetLatestSequenceAsync();
 
       StartupTrace.Note($"store baseline BEFORE bootstrap: {storeLatest switch { null => "no store", -1 => "store unreadable", _ => storeLatest.ToString() }}");
 
@@ -452,9 +452,9 @@ public sealed partial class LorrirexChatService : IAsyncDisposable
       // cached are skipped unless they were carried over the mesh.
       if (bootstrap.Messages.Count > 0)
       {
-        IReadOnlyDictionary<string, DeliveryOrigin?> origins = _messageStore == null
+        IReadOnlyDictionary<string, DeliveryOrigin?> origins = _sqliteMessageStore == null
           ? new Dictionary<string, DeliveryOrigin?>(StringComparer.Ordinal)
-          : await _messageStore.GetOriginsAsync(bootstrap.Messages.Select(m => m.Envelope.MessageId));
+          : await _sqliteMessageStore.GetOriginsAsync(bootstrap.Messages.Select(m => m.Envelope.MessageId));
         lock (_stateLock)
         {
           foreach (LorrirexMessageRecord record in bootstrap.Messages)
@@ -484,18 +484,17 @@ public sealed partial class LorrirexChatService : IAsyncDisposable
       await Task.WhenAll(
         bootstrap.Contacts.Select(async contact =>
         {
-          LorrirexUser stored = await _userStore.GetAsync(contact.User.Id);
+          LorrirexUser stored = await _userStore.GetUserAsync(contact.User.Id);
           LorrirexContactEntry enriched = contact with { User = stored ?? contact.User };
           lock (_stateLock)
           {
             _contactsById[contact.User.Id] = enriched;
           }
 
-          await _userStore.SetContactAsync(enriched);
+          await _userStore.SaveUserAsync(enriched.User);
         }));
       await Task.WhenAll(
-        bootstrap.Devices.Select(entry => _userStore.AddDeviceAsync(
-          entry.OwnerUserId, entry.Id, entry.DisplayName, entry.Platform, entry.PublicKey, entry.RoutesJson)));
+        bootstrap.Devices.Select(entry => _userStore.SaveDeviceAsync(entry).AsTask()));
 
       if (Volatile.Read(ref _sessionEpoch) != epoch)
       {
@@ -646,7 +645,7 @@ public sealed partial class LorrirexChatService : IAsyncDisposable
   {
     try
     {
-      var stored = await (_messageStore ?? (IMessageStore)NullMessageStore.Instance).GetLatestAsync(conversationId, count);
+      var stored = await (_messageStore ?? (IMessageStore)NullMessageStore.Instance).ListForConversationAsync(conversationId, beforeSequence: long.MaxValue, maxCount: count);
       AddStoredMessages(stored);
       await RefreshVisibleTimelineAsync(conversationId, CancellationToken.None);
 
