@@ -89,6 +89,16 @@ public sealed class BleMeshMessageTransport : MessageTransportBase
     /// <summary>Peers currently reachable over the radio.</summary>
     public IReadOnlyList<string> ConnectedPeers => _radio.ConnectedPeers;
 
+    /// <summary>
+    /// Takes the session's users and devices like the other peer transports. The mesh floods every
+    /// frame to all connected peers and lets receivers filter, so it keeps no address book.
+    /// </summary>
+    public void SetRoute(IReadOnlyList<LorrirexUser> users, IReadOnlyList<LorrirexDevice> devices)
+    {
+        ArgumentNullException.ThrowIfNull(users);
+        ArgumentNullException.ThrowIfNull(devices);
+    }
+
     public override async ValueTask StartAsync(CancellationToken cancellationToken = default)
     {
         // With AutoStart off, the host lifecycle starts the radio only after ActivateAsync has

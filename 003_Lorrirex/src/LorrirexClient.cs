@@ -10,9 +10,16 @@ namespace Lorrirex;
 /// </summary>
 public sealed class LorrirexClient : IAsyncDisposable
 {
+    /// <summary>
+    /// The key of the message event stream in <see cref="LorrirexBootstrapResponse.SequenceBySourceEvent"/>.
+    /// </summary>
+    public const string SubscriptionKey = "messages";
+
     private static readonly JsonSerializerOptions WebJsonOptions = new(JsonSerializerDefaults.Web);
     private readonly IConversationPolicy _conversationPolicy;
     private readonly MessageRetryService? _retryService;
+    private readonly int _retryBatchSize;
+    private volatile bool _started;
 
     public LorrirexClient(LorrirexClientOptions options)
     {
@@ -54,7 +61,7 @@ public sealed class LorrirexClient : IAsyncDisposable
         RtcSignaling = options.RtcSignaling ?? new MessageRtcSignalingClient(
             Messaging,
             LocalEndpoint,
-            loggerFactory: options.LoggerFactory?.CreateLogger<MessageRtcSignalingClient>());
+            logger: options.LoggerFactory?.CreateLogger<MessageRtcSignalingClient>());
         Calls = new LorrirexCallService(
             LocalEndpoint,
             ConversationStore,
@@ -64,6 +71,7 @@ public sealed class LorrirexClient : IAsyncDisposable
             options.CallOptions,
             options.LoggerFactory?.CreateLogger<LorrirexCallService>());
 
+        _retryBatchSize = (options.RetryOptions ?? new MessageRetryOptions()).BatchSize;
         // With the flag off, StartAsync starts no retry loop and DisposeAsync has nothing extra to
         // dispose.
         if (options.EnableRetryService)
@@ -97,6 +105,12 @@ public sealed class LorrirexClient : IAsyncDisposable
     public IRtcSignalingClient RtcSignaling { get; }
 
     public ICallService Calls { get; }
+
+    /// <summary>
+    /// True between StartAsync and StopAsync while a transport that reaches the server is started.
+    /// </summary>
+    public bool IsRunning => _started && Messaging.Transports.Any(transport =>
+        transport.Capabilities.CanReachServer && transport.State == TransportState.Started);
 
     /// <summary>
     /// Handlers are forwarded to the messaging client, so subscribers see that client, not this
@@ -133,6 +147,7 @@ public sealed class LorrirexClient : IAsyncDisposable
         }
 
         await Messaging.StartAsync(cancellationToken).ConfigureAwait(false);
+        _started = true;
         // Retries start only after the transports are running, so no resend is attempted before
         // the messaging client has started.
         _retryService?.Start();
@@ -143,7 +158,32 @@ public sealed class LorrirexClient : IAsyncDisposable
     /// </summary>
     public ValueTask StopAsync(CancellationToken cancellationToken = default)
     {
+        _started = false;
         return Messaging.StopAsync(cancellationToken);
+    }
+
+    /// <summary>
+    /// Resends at once what the server has not confirmed: outgoing messages no receipt from a
+    /// server-capable transport has acknowledged go to such a transport, and the other pending
+    /// messages to any transport the router picks.
+    /// </summary>
+    public async ValueTask RetryUnconfirmedAsync(CancellationToken cancellationToken = default)
+    {
+        var unconfirmed = Messages is ISyncableMessageStore syncable
+            ? await syncable.GetNeedingServerSyncAsync(_retryBatchSize, cancellationToken).ConfigureAwait(false)
+            : [];
+        foreach (var message in unconfirmed)
+        {
+            await Messaging.ResendToServerAsync(message.Envelope.MessageId, cancellationToken).ConfigureAwait(false);
+        }
+
+        foreach (var message in await Messages.GetPendingAsync(_retryBatchSize, cancellationToken).ConfigureAwait(false))
+        {
+            if (!unconfirmed.Any(candidate => candidate.Envelope.MessageId == message.Envelope.MessageId))
+            {
+                await Messaging.ResendAsync(message.Envelope.MessageId, cancellationToken).ConfigureAwait(false);
+            }
+        }
     }
 
     public ValueTask<CallSession> StartAudioCallAsync(
