@@ -188,10 +188,9 @@ public sealed class ServerState
                 CanCreateGroups: isAdmin || settings.GroupCreation == CreationPolicy.Everyone),
             DiscoveryMode = Options.DiscoveryMode,
             Contacts = contacts,
-            // "messages" is the key LorrirexClient.SubscriptionKey names once the messaging stack lands.
             SequenceBySourceEvent = new Dictionary<string, long>(StringComparer.Ordinal)
             {
-                ["messages"] = await Messages.GetLatestSequenceAsync(cancellationToken)
+                [LorrirexClient.SubscriptionKey] = await Messages.GetLatestSequenceAsync(cancellationToken)
             }
         };
     }
