@@ -110,7 +110,8 @@ public enum RtcSignalType
     IceCandidate,
     Renegotiate,
     DataChannelOpen,
-    DataChannelClosed
+    DataChannelClosed,
+    MediaDirection
 }
 
 public enum UserAdminSort

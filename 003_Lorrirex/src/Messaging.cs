@@ -49,5 +49,20 @@ public enum DeliveryStatus
     Queued,
 
     /// <summary>Handed to a transport that has not confirmed it yet.</summary>
-    Sending
+    Sending,
+
+    /// <summary>The client app's "acknowledged" state, ranked above <see cref="Read"/>.</summary>
+    Acknowledged,
+
+    /// <summary>The message was deleted before it was delivered.</summary>
+    Deleted,
+
+    /// <summary>Carried on by a Bluetooth mesh relay.</summary>
+    RelayedByBlueToothMesh,
+
+    /// <summary>Carried on by a peer over the local network.</summary>
+    RelayedByIpMesh,
+
+    /// <summary>Held by a store-and-forward server for the recipient.</summary>
+    RelayedByStoreAndForwardServer
 }

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Lorrirex.Contracts;
 
 namespace Lorrirex.Client.Services;
 

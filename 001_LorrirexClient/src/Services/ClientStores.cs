@@ -121,3 +121,21 @@ public static class ClientStoreFactory
         }
     }
 }
+
+/// <summary>The message store of a client that keeps nothing: every read is empty.</summary>
+public static class NullMessageStore
+{
+    public static IMessageStore Instance { get; } = new InMemoryMessageStore();
+}
+
+/// <summary>Trusts the device keys a bootstrap lists, for verifying their senders' signatures.</summary>
+public static class BootstrapDeviceTrust
+{
+    public static async ValueTask ApplyAsync(IUserStore userStore, LorrirexBootstrapResponse bootstrap, CancellationToken cancellationToken)
+    {
+        foreach (var device in bootstrap.Devices)
+        {
+            await userStore.SaveDeviceAsync(device, cancellationToken).ConfigureAwait(false);
+        }
+    }
+}

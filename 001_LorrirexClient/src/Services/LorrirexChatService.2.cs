@@ -1,6 +1,5 @@
 using System.Text.Json;
 
-using Lorrirex.Payloads;
 using Microsoft.Maui.ApplicationModel;
 
 namespace Lorrirex.Client.Services;
@@ -212,7 +211,7 @@ public sealed partial class LorrirexChatService : IAsyncDisposable
             conversationId,
             "text/plain",
             System.Text.Encoding.UTF8.GetBytes(text.Trim()),
-            PayloadEncoding.Utf8,
+            PayloadEncoding.Utf8Text,
             "text",
             previousMessageId,
             "Send failed.",
@@ -257,7 +256,7 @@ public sealed partial class LorrirexChatService : IAsyncDisposable
                 payloadEncoding,
                 priority: MessagePriority.Normal,
                 previousMessageId: previousMessageId,
-                metadata: new Dictionary<string, string>(StringComparer.Ordinal) { ["lorrirex.client.message-type"] = clientMessageType },
+                additionalHeaders: new Dictionary<string, string>(StringComparer.Ordinal) { ["lorrirex.client.message-type"] = clientMessageType },
                 cancellationToken: cancellationToken).ConfigureAwait(false);
             // The message is shown as Sending before any network work, so it appears in the
             // timeline at once even if the send later ends up queued.
@@ -269,7 +268,7 @@ public sealed partial class LorrirexChatService : IAsyncDisposable
             {
                 await EnsureOfflineSendPathAsync().ConfigureAwait(false);
                 await client.Messaging.SendAsync(envelope, cancellationToken).ConfigureAwait(false);
-                status = DeliveryStatus.Sent;
+                status = DeliveryStatus.Submitted;
             }
             catch (NoTransportAvailableException)
             {
@@ -285,7 +284,7 @@ public sealed partial class LorrirexChatService : IAsyncDisposable
             AdvanceViewModelStatus(envelope.MessageId, status);
             // A successful send clears the shared error slot only for callers that report their
             // own failures; a null prefix means this caller does not own the error slot.
-            if (status == DeliveryStatus.Sent && failurePrefix is not null)
+            if (status == DeliveryStatus.Submitted && failurePrefix is not null)
             {
                 ErrorMessage = null;
             }
@@ -352,11 +351,11 @@ public sealed partial class LorrirexChatService : IAsyncDisposable
             payload,
             previousMessageId: previousMessageId,
             payloadEncoding: payloadEncoding,
-            metadata: metadata);
-        // The envelope is stored as Pending before it is listed for draining, so a drain never
+            headers: metadata);
+        // The envelope is stored as Queued before it is listed for draining, so a drain never
         // looks up a message that has not been saved.
         await _messageStore.SaveAsync(
-            new StoredMessage { Envelope = envelope, Direction = MessageDirection.Outgoing, Status = DeliveryStatus.Pending },
+            new StoredMessage { Envelope = envelope, Direction = MessageDirection.Outgoing, Status = DeliveryStatus.Queued },
             cancellationToken).ConfigureAwait(false);
         lock (_stateLock)
         {
@@ -427,8 +426,8 @@ public sealed partial class LorrirexChatService : IAsyncDisposable
     {
         null => -1,
         DeliveryStatus.Sending => 0,
-        DeliveryStatus.Queued or DeliveryStatus.Failed or DeliveryStatus.RetryScheduled or DeliveryStatus.Pending => 1,
-        DeliveryStatus.Sent => 2,
+        DeliveryStatus.Queued or DeliveryStatus.Failed or DeliveryStatus.Pending => 1,
+        DeliveryStatus.Submitted => 2,
         DeliveryStatus.Delivered or DeliveryStatus.Read => 3,
         DeliveryStatus.Acknowledged => 4,
         _ => 0
@@ -498,7 +497,7 @@ public sealed partial class LorrirexChatService : IAsyncDisposable
             conversationId,
             "application/vnd.lorrirex.file+json",
             JsonSerializer.SerializeToUtf8Bytes(attachment, WebJsonOptions),
-            PayloadEncoding.Json,
+            PayloadEncoding.Utf8Json,
             "file",
             null,
             "File send failed.",
@@ -600,7 +599,7 @@ public sealed partial class LorrirexChatService : IAsyncDisposable
             {
                 members.Remove(key);
             }
-            return members.Values.OrderBy(location => location.UserId, StringComparer.Ordinal).ToArray();
+            return members.Values.OrderByDescending(location => location.ReportedAt).ToArray();
         }
     }
 

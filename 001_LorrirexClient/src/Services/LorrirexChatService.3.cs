@@ -8,13 +8,7 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 
-using Lorrirex.Client.Cryptography;
-using Lorrirex.Client.Platform;
-using Lorrirex.Client.Storage;
 using Microsoft.Data.Sqlite;
-using Lorrirex.Messaging.Client;
-using Lorrirex.Messaging.Contracts;
-using Microsoft.Maui.Media;
 using Microsoft.Maui.Storage;
 
 namespace Lorrirex.Client.Services;
@@ -64,7 +58,7 @@ public sealed partial class LorrirexChatService : IAsyncDisposable
         CurrentUser = null;
         IsCurrentUserAdmin = false;
         Capabilities = LorrirexClientCapabilities.Default;
-        DiscoveryMode = LorrirexDiscoveryMode.Open;
+        DiscoveryMode = LorrirexDiscoveryMode.Directory;
         Contacts = Array.Empty<LorrirexContactEntry>();
         _deviceId = null;
         Users = Array.Empty<LorrirexUser>();
@@ -95,7 +89,7 @@ public sealed partial class LorrirexChatService : IAsyncDisposable
         _databasePath = null;
         // Fresh in-memory stores replace the closed ones, so later calls never see null stores.
         _conversationStore = new InMemoryConversationStore();
-        _messageStore = new InMemoryMessageStore(isAuthoritative: true);
+        _messageStore = new InMemoryMessageStore(serverRevisions: true);
         _userStore = new InMemoryUserStore();
     }
 
@@ -142,7 +136,7 @@ public sealed partial class LorrirexChatService : IAsyncDisposable
         // the server session, and a dying LAN relay must never reset it.
         if (sender is IMessageTransport { Capabilities.CanReachServer: true })
         {
-            if (args.CurrentState == TransportState.Connected)
+            if (args.CurrentState == TransportState.Started)
             {
                 CancelFallbackActivation();
                 // Fallbacks are torn down on recovery; the next
@@ -154,13 +148,12 @@ public sealed partial class LorrirexChatService : IAsyncDisposable
                 // Reaching the server again clears the auth-failure streak.
                 Interlocked.Exchange(ref _socketAuthFailures, 0);
             }
-            else if (args.CurrentState is TransportState.Created or TransportState.Faulted
-                or TransportState.Disconnected)
+            else if (args.CurrentState is TransportState.Stopped or TransportState.Failed)
             {
                 ScheduleFallbackActivation(FallbackActivationDelay);
                 // The recovery timer is only started after initialization, and only for a plain
                 // disconnect.
-                if (args.CurrentState == TransportState.Disconnected && _initialized)
+                if (args.CurrentState == TransportState.Stopped && _initialized)
                     EnsureRecoveryTimer();
             }
         }
@@ -267,7 +260,7 @@ public sealed partial class LorrirexChatService : IAsyncDisposable
 
         // A connection is already established: nothing to do.
         if (client.Messaging.Transports.Any(transport =>
-                transport.Capabilities.CanReachServer && transport.State == TransportState.Connected))
+                transport.Capabilities.CanReachServer && transport.State == TransportState.Started))
         {
             return;
         }
@@ -307,12 +300,12 @@ public sealed partial class LorrirexChatService : IAsyncDisposable
     private async Task DeactivateFallbackTransportsAsync()
     {
         // A transport still in Created state was never activated and is skipped.
-        if (_lanTransport is { State: not TransportState.Created } lanTransport)
+        if (_lanTransport is { State: not TransportState.Stopped } lanTransport)
         {
             await lanTransport.DeactivateAsync().ConfigureAwait(false);
         }
 
-        if (_meshTransport is { State: not TransportState.Created } meshTransport)
+        if (_meshTransport is { State: not TransportState.Stopped } meshTransport)
         {
             await meshTransport.DeactivateAsync().ConfigureAwait(false);
         }
@@ -333,8 +326,8 @@ public sealed partial class LorrirexChatService : IAsyncDisposable
         }
 
         // A missing transport does not count as idle. With neither present, nothing is activated.
-        var lanIdle = _lanTransport is { } lanIdleCheck && lanIdleCheck.State != TransportState.Connected;
-        var meshIdle = _meshTransport is { } meshIdleCheck && meshIdleCheck.State != TransportState.Connected;
+        var lanIdle = _lanTransport is { } lanIdleCheck && lanIdleCheck.State != TransportState.Started;
+        var meshIdle = _meshTransport is { } meshIdleCheck && meshIdleCheck.State != TransportState.Started;
 
         if (!lanIdle && !meshIdle)
         {
@@ -404,7 +397,7 @@ public sealed partial class LorrirexChatService : IAsyncDisposable
                     or DeliveryStatus.Deleted
                     or DeliveryStatus.Failed))
             {
-                message.Status = DeliveryStatus.Sent;
+                message.Status = DeliveryStatus.Submitted;
                 changed = true;
             }
         }
@@ -420,7 +413,7 @@ public sealed partial class LorrirexChatService : IAsyncDisposable
     private ValueTask OnCallChangedAsync(ICallService sender, CallChangedEventArgs args, CancellationToken cancellationToken = default)
     {
         var session = args.Session;
-        if (session.State == CallSessionState.Connected)
+        if (session.State == CallSessionState.Active)
         {
             lock (_stateLock)
             {
@@ -432,14 +425,14 @@ public sealed partial class LorrirexChatService : IAsyncDisposable
 
         switch (args.ChangeType)
         {
-            case CallChangeType.Created:
-            case CallChangeType.Ringing:
+            case CallChangeType.Started:
+            case CallChangeType.Incoming:
                 if (session.IsActive)
                 {
                     ActiveCall = session;
                 }
 
-                if (args.ChangeType == CallChangeType.Ringing)
+                if (args.ChangeType == CallChangeType.Incoming)
                 {
                     var incoming = IncomingCall;
                     if (incoming is not null)
@@ -460,7 +453,6 @@ public sealed partial class LorrirexChatService : IAsyncDisposable
                 break;
             case CallChangeType.Rejected:
             case CallChangeType.Ended:
-            case CallChangeType.TimedOut:
                 if (string.Equals(ActiveCall?.Id, session.Id, StringComparison.Ordinal))
                 {
                     ActiveCall = null;
@@ -526,15 +518,18 @@ public sealed partial class LorrirexChatService : IAsyncDisposable
             conversationId,
             "application/vnd.lorrirex.call-event+json",
             JsonSerializer.SerializeToUtf8Bytes(notice, WebJsonOptions),
-            PayloadEncoding.Json,
-            "call-event").ConfigureAwait(false);
+            PayloadEncoding.Utf8Json,
+            "call-event",
+            null,
+            null,
+            CancellationToken.None).ConfigureAwait(false);
     }
 
     private ValueTask OnRtcSignalReceivedAsync(ICallService sender, RtcSignalReceivedEventArgs args, CancellationToken cancellationToken = default)
     {
         // Only these signal types are forwarded to the UI.
         if (args.Signal.Type is RtcSignalType.Offer or RtcSignalType.Answer or RtcSignalType.IceCandidate
-            or RtcSignalType.MediaDirection or RtcSignalType.Accept)
+            or RtcSignalType.MediaDirection or RtcSignalType.CallAccepted)
         {
             RtcSignalForUi?.Invoke(args.Signal);
         }
@@ -754,7 +749,7 @@ public sealed partial class LorrirexChatService : IAsyncDisposable
         var ticket = NextBootstrapTicket();
         var bootstrap = await WithAuthRetryAsync(() => _apiClient.GetBootstrapAsync()).ConfigureAwait(false);
         // The conversation the user has open wins over the one the server suggests.
-        await ApplyBootstrapAsync(bootstrap, ticket, _activeConversationId ?? bootstrap.ActiveConversationId)
+        await ApplyBootstrapAsync(bootstrap, ticket, _activeConversationId ?? bootstrap.ActiveConversationId, CancellationToken.None)
             .ConfigureAwait(false);
     }
 
@@ -799,7 +794,7 @@ public sealed partial class LorrirexChatService : IAsyncDisposable
             {
                 await FetchHistoryPageAsync(conversationId, 0, oldest, cancellationToken).ConfigureAwait(false);
                 return true;
-            }, failureMessage: "Could not load older messages.", refreshConversationAfterSuccess: false, suppressExceptionHandling: true)
+            }, failureMessage: "Could not load older messages.", fallback: false, surfaceErrors: true)
                 .ConfigureAwait(false);
         }
         finally
@@ -837,7 +832,7 @@ public sealed partial class LorrirexChatService : IAsyncDisposable
             {
                 // Only active principal participants other than the current user take part.
                 if (participant.Status != ConversationParticipantStatus.Active
-                    || participant.Endpoint.Kind != EndpointKind.Principal
+                    || participant.Endpoint.Kind != EndpointKind.User
                     || (savedSelf is not null && participant.Endpoint.IsSameEndpoint(savedSelf.Address)))
                 {
                     continue;
@@ -870,7 +865,7 @@ public sealed partial class LorrirexChatService : IAsyncDisposable
         {
             return status switch
             {
-                DeliveryStatus.Sent or DeliveryStatus.Delivered or DeliveryStatus.Received
+                DeliveryStatus.Submitted or DeliveryStatus.Delivered or DeliveryStatus.Received
                     when message.Sequence is { } sequence
                          && readWatermark is { } watermark && sequence <= watermark =>
                     DeliveryStatus.Read,
@@ -957,8 +952,8 @@ public sealed partial class LorrirexChatService : IAsyncDisposable
             // A message counts as outbound when its sender is the current user. Before sign-in,
             // every message is stored as inbound.
             var direction = CurrentUser is not null && record.Envelope.Sender.IsSameEndpoint(CurrentUser.Address)
-                ? MessageDirection.Outbound
-                : MessageDirection.Inbound;
+                ? MessageDirection.Outgoing
+                : MessageDirection.Incoming;
 
             await _messageStore.SaveAsync(
                 new StoredMessage

@@ -6,16 +6,6 @@ using System.Net.Sockets;
 using System.Text.Json;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Storage;
-using Lorrirex.ApiModels;
-using Lorrirex.Crypto;
-using Lorrirex.Common;
-using Lorrirex.Discovery;
-using Lorrirex.Media;
-using Lorrirex.Messaging;
-using Lorrirex.Transport;
-using Lorrirex.Transport.Http;
-using Lorrirex.Transport.Peer;
-using Lorrirex.Transport.Websocket;
 
 namespace Lorrirex.Client.Services;
 
@@ -645,8 +635,8 @@ public sealed partial class LorrirexChatService : IAsyncDisposable
             // A connected transport that can reach the server is preferred; otherwise any
             // connected one is used, and with none the route is classified as websocket.
             var connectedInternetRoute = transports.FirstOrDefault(transport => transport.Capabilities.CanReachServer
-                && transport.State == TransportState.Connected)
-                ?? transports.FirstOrDefault(transport => transport.State == TransportState.Connected);
+                && transport.State == TransportState.Started)
+                ?? transports.FirstOrDefault(transport => transport.State == TransportState.Started);
             return ClassifyRoute(connectedInternetRoute?.Name ?? "websocket");
         }
     }

@@ -1,14 +1,6 @@
 using System.Net.Sockets;
 using System.Text.Json;
 using System.Threading.Channels;
-using Lorrirex.Ble;
-using Lorrirex.Crypto;
-using Lorrirex.Data;
-using Lorrirex.Http;
-using Lorrirex.Model;
-using Lorrirex.Net;
-using Lorrirex.Native;
-using Lorrirex.Store;
 using Lorrirex.Storage.Sqlite;
 
 namespace Lorrirex.Client.Services;

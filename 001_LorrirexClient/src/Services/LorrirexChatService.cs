@@ -4,14 +4,6 @@ using System.Net.Sockets;
 using System.Text.Json;
 using System.Threading;
 using Lorrirex.Storage.Sqlite;
-using Lorrirex.Desktop;
-using Lorrirex.Protocol;
-using Lorrirex.Transport.Abstractions;
-using Lorrirex.Transport.Ble;
-using Lorrirex.Transport.Lan;
-using Lorrirex.Transport.WebSocket;
-using Lorrirex.UI.Maui.Services;
-using Lorrirex.UI.Blazor;
 using Microsoft.Extensions.Logging;
 using Microsoft.Maui.Devices;
 using Microsoft.Maui.Storage;
@@ -28,7 +20,7 @@ public sealed partial class LorrirexChatService : IAsyncDisposable
   {
     WebSocketLorrirexMessageTransport webSocket = new WebSocketLorrirexMessageTransport(new WebSocketTransportOptions
     {
-      UriFactory = new Func<long, Uri>(sequence => _apiClient.GetWebSocketUri(sequence)),
+      UriFactory = new Func<long, Uri>(sequence => _apiClient.CreateWebSocketUri(sequence)),
       BeforeConnectAsync = EnsureFreshSocketTokenAsync,
       StopOnAuthenticationFailure = false,
       SyncAsync = SyncWithServerAsync,
@@ -52,6 +44,8 @@ public sealed partial class LorrirexChatService : IAsyncDisposable
     var lan = new LanMessageTransport(new LanTransportOptions
     {
       AutoStart = false,
+      ListenAddress = "127.0.0.1",
+      EnableDiscovery = false,
       DeviceId = device.Id,
       UserId = user.Id,
       ParticipantResolver = (envelope, _) => new ValueTask<IReadOnlyCollection<string>>(
@@ -126,7 +120,7 @@ public sealed partial class LorrirexChatService : IAsyncDisposable
         return;
       }
       // Socket still delivering -> nothing to do.
-      if (!_bootstrapCompleted || running.IsRunning)
+      if (_bootstrapCompleted && running.IsRunning)
       {
         return;
       }
@@ -196,7 +190,7 @@ public sealed partial class LorrirexChatService : IAsyncDisposable
     new(
       signingKey,
       deviceId,
-      publicKeyResolver: new UserStorePublicKeyResolver(_userStore),
+      keyResolver: new UserStorePublicKeyResolver(_userStore),
       options: new SigningMessageProtectorOptions
       {
         AllowUnsigned = true,
@@ -307,7 +301,13 @@ public sealed partial class LorrirexChatService : IAsyncDisposable
     await _initializationGate.WaitAsync(cancellationToken);
     try
     {
-      StoredTransferSession storedSession = await _sessionStorage.LoadAsync().ConfigureAwait(false);
+      // Home runs this on every visit: a running session is kept.
+      if (_initialized)
+      {
+        return;
+      }
+
+      LorrirexSessionData storedSession = await _sessionStorage.LoadAsync().ConfigureAwait(false);
       StartupTrace.Note($"stored session: {(storedSession == null ? "none" : storedSession.AccessToken == null ? "REVOCATION MARKER" : "tokens")}");
       if (storedSession?.AccessToken == null)
       {
@@ -324,7 +324,7 @@ public sealed partial class LorrirexChatService : IAsyncDisposable
 
       // The cached conversations give the replay baseline and let a signed-in
       // app show its chats while the server is unreachable.
-      var conversationStore = _conversationStore;
+      var conversationStore = _conversationStore as SqliteConversationStore;
       StartupTrace.Note($"stored conversations: {(conversationStore == null ? "persistence off" : (await conversationStore.CountAsync()).ToString())}");
       long? storeLatest = conversationStore == null
         ? null
@@ -340,14 +340,15 @@ public sealed partial class LorrirexChatService : IAsyncDisposable
       if (_deviceId == null)
       {
         _deviceId = Guid.NewGuid().ToString("N");
-        await _sessionStorage.SaveAsync(storedSession.WithDeviceId(_deviceId), cancellationToken);
+        await _sessionStorage.SaveAsync(storedSession.WithDeviceId(_deviceId));
       }
 
+      long ticket = NextBootstrapTicket();
       Task<LorrirexBootstrapResponse> bootstrapTask = Task.Run(async () =>
       {
         try
         {
-          return await _apiClient.BootstrapAsync(cancellationToken);
+          return await WithAuthRetryAsync(() => _apiClient.GetBootstrapAsync(cancellationToken));
         }
         catch (Exception exception) when (
             exception is HttpRequestException or TaskCanceledException or System.Net.WebSockets.WebSocketException)
@@ -421,80 +422,16 @@ public sealed partial class LorrirexChatService : IAsyncDisposable
       IReadOnlyDictionary<string, long> cachedNewest = SnapshotNewestSequences();
       RecordHistoryGaps(bootstrap, cachedNewest);
 
-      foreach (LorrirexUser user in bootstrap.Users)
-      {
-        await SaveUserThroughAsync(user, cancellationToken);
-      }
-
-      lock (_stateLock)
-      {
-        Users = _usersById.Values
-          .OrderBy(user => user.DisplayName, StringComparer.OrdinalIgnoreCase)
-          .ToArray();
-        Conversations = bootstrap.Conversations;
-
-        _unreadCounts.Clear();
-        foreach (KeyValuePair<string, int> unread in bootstrap.UnreadCounts)
-        {
-          _unreadCounts[unread.Key] = unread.Value;
-        }
-      }
+      // Users, conversations, messages, read states, contacts and devices go
+      // through the one bootstrap path, stored before the transports start.
+      await ApplyBootstrapAsync(bootstrap, ticket, _activeConversationId ?? bootstrap.ActiveConversationId, cancellationToken);
 
       // The socket replays every event after the sequence the bootstrap is
       // pinned to, so nothing arriving between bootstrap and connection is lost.
       session.Websocket.UpdateLatestSequence(serverSequence);
 
-      await PersistConversationsAsync(bootstrap.Conversations, cancellationToken);
       session.Mesh?.SetRoute(bootstrap.Users, bootstrap.Devices);
       session.Lan.SetRoute(bootstrap.Users, bootstrap.Devices);
-
-      // Timeline rows and read watermarks from the bootstrap. Rows already
-      // cached are skipped unless they were carried over the mesh.
-      if (bootstrap.Messages.Count > 0)
-      {
-        IReadOnlyDictionary<string, DeliveryOrigin?> origins = _sqliteMessageStore == null
-          ? new Dictionary<string, DeliveryOrigin?>(StringComparer.Ordinal)
-          : await _sqliteMessageStore.GetOriginsAsync(bootstrap.Messages.Select(m => m.Envelope.MessageId));
-        lock (_stateLock)
-        {
-          foreach (LorrirexMessageRecord record in bootstrap.Messages)
-          {
-            if (_timeline.Contains(record.Envelope.MessageId) && origins.GetValueOrDefault(record.Envelope.MessageId) != DeliveryOrigin.Mesh)
-            {
-              continue;
-            }
-
-            _timeline.Add(record.Envelope, record.Sequence, record.SourceTransport, record.Status);
-          }
-
-          foreach (ConversationReadState state in bootstrap.ReadStates)
-          {
-            _lastReadSequences[state.ConversationId] = Math.Max(
-              _lastReadSequences.GetValueOrDefault(state.ConversationId), state.LastReadSequence);
-          }
-        }
-      }
-
-      // Messages, contacts and devices are stored before the transports start.
-      foreach (LorrirexMessageRecord record in bootstrap.Messages)
-      {
-        await PersistMessageAsync(record);
-      }
-
-      await Task.WhenAll(
-        bootstrap.Contacts.Select(async contact =>
-        {
-          LorrirexUser stored = await _userStore.GetUserAsync(contact.User.Id);
-          LorrirexContactEntry enriched = contact with { User = stored ?? contact.User };
-          lock (_stateLock)
-          {
-            _contactsById[contact.User.Id] = enriched;
-          }
-
-          await _userStore.SaveUserAsync(enriched.User);
-        }));
-      await Task.WhenAll(
-        bootstrap.Devices.Select(entry => _userStore.SaveDeviceAsync(entry).AsTask()));
 
       if (Volatile.Read(ref _sessionEpoch) != epoch)
       {
@@ -518,8 +455,8 @@ public sealed partial class LorrirexChatService : IAsyncDisposable
       ScheduleDeferredActivation();
       EnsureRecoveryTimer();
 
-      _ = WarnIfUnprotectedContentAsync();
       ErrorMessage = null;
+      _ = WarnIfUnprotectedContentAsync();
     }
     catch (Exception exception) when (exception is HttpRequestException or TaskCanceledException or InvalidOperationException)
     {
@@ -696,7 +633,7 @@ public sealed partial class LorrirexChatService : IAsyncDisposable
         conversationId,
         afterSequence: afterSequence,
         beforeSequence: beforeSequence,
-        take: HistoryPageSize,
+        maxCount: HistoryPageSize,
         cancellationToken: cancellationToken)).ConfigureAwait(false);
 
     if (page.Count == 0 && afterSequence == 0)
@@ -953,7 +890,7 @@ public sealed partial class LorrirexChatService : IAsyncDisposable
     }
 
     IReadOnlyList<LorrirexMessageRecord> records = await RunApiAsync(
-      () => _apiClient.SearchMessagesAsync(trimmed, conversationId, take: DirectoryPageSize, cancellationToken: cancellationToken),
+      () => _apiClient.SearchMessagesAsync(trimmed, conversationId, maxCount: DirectoryPageSize, cancellationToken: cancellationToken),
       "Search failed.", [], surfaceErrors: false).ConfigureAwait(false);
     var hits = new List<MessageSearchHit>(records.Count);
     foreach (LorrirexMessageRecord record in records)
@@ -1028,7 +965,7 @@ public sealed partial class LorrirexChatService : IAsyncDisposable
             break;
           }
 
-          await Task.Delay(HistoryPageSize, cancellationToken).ConfigureAwait(false);
+          await Task.Delay(TimeSpan.FromMilliseconds(100), cancellationToken).ConfigureAwait(false);
           pages--;
           continue;
         }

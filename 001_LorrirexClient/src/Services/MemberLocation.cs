@@ -12,4 +12,8 @@ public sealed record MemberLocation(
     double AccuracyMeters,
     DateTimeOffset ReportedAt,
     DateTimeOffset ReceivedAt,
-    DateTimeOffset SharingUntil);
+    DateTimeOffset SharingUntil)
+{
+    /// <summary>The member's share has ended by <paramref name="now"/>.</summary>
+    public bool Expired(DateTimeOffset now) => SharingUntil <= now;
+}

@@ -54,11 +54,11 @@ public sealed class ServerVersionProbe
             if (!LorrirexVersion.IsClientSupported(clientVersion, version.MinimumClientVersion))
             {
                 return new UpdateStatus(
-                    updateAvailable: true,
-                    clientVersion: clientVersion,
-                    latestVersion: version.LatestClientVersion ?? version.MinimumClientVersion,
-                    blocked: true,
-                    message: $"This server requires Lorrirex {version.MinimumClientVersion} or newer. " +
+                    UpdateAvailable: true,
+                    CurrentVersion: clientVersion,
+                    AvailableVersion: version.LatestClientVersion ?? version.MinimumClientVersion,
+                    Blocked: true,
+                    Message: $"This server requires Lorrirex {version.MinimumClientVersion} or newer. " +
                              $"You are running {clientVersion}.");
             }
 

@@ -5,20 +5,6 @@ public static class ClientUpdateFeed
     public const string Url = "https://updates.example/win";
 }
 
-public interface INotificationService
-{
-    bool IsSupported { get; }
-    Task<bool> EnsurePermissionAsync();
-    Task ShowAsync(string conversationId, string title, string body, string tag);
-    Task ClearAsync(string conversationId);
-    void SetUnreadBadge(int unread);
-    void ActivateApp();
-    /// <summary>
-    /// Raised with a conversation id when the user activates the app from a notification.
-    /// </summary>
-    event Action<string> Activated;
-}
-
 public interface ISessionStorage
 {
     SessionStorageMode StorageMode { get; }
@@ -60,16 +46,6 @@ public interface IWindowChrome
     void ToggleMaximize();
     void Close();
     void BeginDrag();
-}
-
-public enum MessageRoute
-{
-    Unknown = 0,
-    Wan = 1,
-    Lan = 2,
-    PeerToPeer = 3,
-    Mesh = 4,
-    StoreAndForward = 5,
 }
 
 public enum SessionStorageMode

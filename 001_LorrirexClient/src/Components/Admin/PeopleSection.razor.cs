@@ -408,12 +408,12 @@ public class PeopleSection : ComponentBase
                 builder.CloseElement();
                 builder.CloseElement();
             }, "name"),
-            new DataColumn<LorrirexAdminUser>("Status", account => StatusTag(account.User.Status), width: "120px"),
+            new DataColumn<LorrirexAdminUser>("Status", account => StatusTag(account.User.Status), Width: "120px"),
             new DataColumn<LorrirexAdminUser>("Role", account => account.IsConfiguredAdmin
                 ? builder => builder.AddMarkupContent(227, "<span class=\"lorrirex-tag\">Configured admin</span>\r\n")
                 : account.User.Role == LorrirexRole.Admin
                 ? builder => builder.AddMarkupContent(228, "<span class=\"lorrirex-tag\">Admin</span> ")
-                : builder => builder.AddMarkupContent(229, "<span>Member</span>"), width: "150px"),
+                : builder => builder.AddMarkupContent(229, "<span>Member</span>"), Width: "150px"),
             new DataColumn<LorrirexAdminUser>("Joined", account => builder =>
             {
                 builder.OpenElement(230, "span");
@@ -427,7 +427,7 @@ public class PeopleSection : ComponentBase
                     builder.OpenElement(233, "span");
                     builder.AddContent(234, account.User.LastSeenAt is { } seen ? Date(seen) : "—");
                     builder.CloseElement();
-                }, width: "140px"),
+                }, Width: "140px"),
         ];
         return LoadAsync();
     }

@@ -1,5 +1,4 @@
 using System.Globalization;
-using Lorrirex.Contracts;
 
 namespace Lorrirex.Client.Components.Shared;
 
@@ -41,7 +40,7 @@ public static class AvatarHelper
     public static string Glyph(ConversationKind kind) => kind switch
     {
         ConversationKind.Channel => "#",
-        ConversationKind.DirectMessage => "@",
+        ConversationKind.Direct => "@",
         ConversationKind.Group => "@",
         ConversationKind.Broadcast => "!",
         _ => "@",

@@ -1,5 +1,3 @@
-using Lorrirex.Contracts;
-
 namespace Lorrirex.Client.Components.Shared;
 
 /// <summary>

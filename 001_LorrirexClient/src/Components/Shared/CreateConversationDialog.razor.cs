@@ -40,13 +40,13 @@ public class CreateConversationDialog : ComponentBase
 
     /// In invite-only mode you message people you already added — there's no
     /// directory to browse, only the contact list and the username field.
-    private bool IsInviteOnly => Chat.DiscoveryMode == LorrirexDiscoveryMode.InviteOnly;
+    private bool IsInviteOnly => Chat.DiscoveryMode == LorrirexDiscoveryMode.Invite;
 
     /// Contact requests you've sent that haven't been answered yet. Withdrawing
     /// one is the same call as removing a contact, so this lives here, where the
     /// pending requests are.
     private IReadOnlyList<LorrirexContactEntry> PendingRequests
-        => [.. Chat.Contacts.Where(contact => contact.State == LorrirexContactState.Pending)];
+        => [.. Chat.Contacts.Where(contact => contact.State == LorrirexContactState.Outgoing)];
 
     /// Who to show in the list: everyone (searched server-side) when the server
     /// lists everyone, otherwise only contacts sorted by name, minus yourself either way.

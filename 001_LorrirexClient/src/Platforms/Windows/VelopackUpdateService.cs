@@ -71,7 +71,7 @@ public sealed class VelopackUpdateService : IUpdateService
             }
 
             var version = _pending.TargetFullRelease.Version.ToString();
-            return new UpdateStatus(true, CurrentVersion, version, blocked: false,
+            return new UpdateStatus(true, CurrentVersion, version, Blocked: false,
                 $"Lorrirex {version} is available.");
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
