@@ -37,13 +37,14 @@ public static class AuthEndpoints
             LorrirexIceServers.Build(state.Options, http.Principal().User.Id, DateTimeOffset.UtcNow));
     }
 
-    private static async Task<LorrirexServerConfigResponse> GetConfigAsync(ServerState state, CancellationToken cancellationToken)
+    private static async Task<LorrirexServerConfigResponse> GetConfigAsync(ServerState state, IConfiguration configuration, CancellationToken cancellationToken)
     {
         var status = await state.Registration.GetStatusAsync(cancellationToken);
         // LorrirexAuthService falls back to 8 for a minimum that is not positive.
         var minPasswordLength = state.Options.MinPasswordLength > 0 ? state.Options.MinPasswordLength : 8;
+        var ssoProvider = OidcEndpoints.Provider(configuration);
         return new LorrirexServerConfigResponse(
-            status.AllowSelfRegistration, SsoEnabled: false, SsoProvider: null, minPasswordLength,
+            status.AllowSelfRegistration, SsoEnabled: ssoProvider is not null, ssoProvider, minPasswordLength,
             RegistrationFull: status.AccountLimitReached || status.DailyLimitReached);
     }
 

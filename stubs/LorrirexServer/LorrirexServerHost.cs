@@ -48,6 +48,7 @@ public static class LorrirexServerHost
             LorrirexVersion.Product, LorrirexVersion.Build, LorrirexVersion.Protocol,
             MinimumClientVersion: string.Empty, LatestClientVersion: LorrirexVersion.Product, LorrirexVersion.SyncProtocol));
         AuthEndpoints.MapAnonymous(api);
+        OidcEndpoints.Map(api, app.Configuration);
 
         var signedIn = api.MapGroup(string.Empty).AddEndpointFilter(RequireBearerAsync);
         AuthEndpoints.Map(signedIn);
