@@ -19,6 +19,15 @@ public sealed class ClientHub
         }
     }
 
+    /// <summary>Open sockets, and the users they belong to.</summary>
+    public (int Sockets, int Users) Counts()
+    {
+        lock (_socketsByUser)
+        {
+            return (_socketsByUser.Values.Sum(), _socketsByUser.Count);
+        }
+    }
+
     /// <summary>Counts a new socket of the user; true when it brings the user online.</summary>
     public bool Connected(string userId)
     {

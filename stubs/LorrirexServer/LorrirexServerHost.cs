@@ -54,6 +54,7 @@ public static class LorrirexServerHost
         ConversationEndpoints.Map(signedIn);
         MessageFileEndpoints.Map(signedIn);
         PeopleEndpoints.Map(signedIn);
+        AdminEndpoints.Map(signedIn);
         return app;
     }
 
@@ -69,7 +70,8 @@ public static class LorrirexServerHost
     }
 
     /// <summary>The error body LorrirexApiClient reads: <c>{"error": ..., "method": ...}</c>.</summary>
-    public static IResult Error(int statusCode, string error) => Results.Json(new ErrorBody(error), statusCode: statusCode);
+    public static IResult Error(int statusCode, string error, string? method = null) =>
+        Results.Json(new ErrorBody(error, method), statusCode: statusCode);
 
     private static async ValueTask<object?> RequireBearerAsync(EndpointFilterInvocationContext context, EndpointFilterDelegate next)
     {
