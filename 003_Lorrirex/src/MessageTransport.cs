@@ -78,14 +78,19 @@ public abstract class MessageTransportBase : IMessageTransport
     protected ValueTask PublishReceivedAsync(MessageEnvelope envelope, CancellationToken cancellationToken = default)
         => PublishReceivedAsync(envelope, 0, 0, cancellationToken);
 
-    protected async ValueTask PublishReceivedAsync(MessageEnvelope envelope, long sequence, long revision, CancellationToken cancellationToken = default)
+    protected ValueTask PublishReceivedAsync(MessageEnvelope envelope, long sequence, long revision, CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(envelope);
+        return PublishReceivedAsync(new MessageReceivedEventArgs(envelope, Name) { Sequence = sequence, Revision = revision }, cancellationToken);
+    }
+
+    /// <summary>Publishes delivery arguments the transport filled itself, such as <see cref="MessageReceivedEventArgs.IsUpdate"/>.</summary>
+    protected async ValueTask PublishReceivedAsync(MessageReceivedEventArgs args, CancellationToken cancellationToken = default)
+    {
         // Handlers are copied first so that subscribing or unsubscribing during dispatch does not
         // change this delivery.
         var handlers = MessageReceived;
         if (handlers is null) return;
-        var args = new MessageReceivedEventArgs(envelope, Name) { Sequence = sequence, Revision = revision };
         // Handlers run one after another, each awaited before the next. An exception stops the
         // loop and propagates to the caller, so later subscribers miss the message.
         foreach (AsyncEventHandler<IMessageTransport, MessageReceivedEventArgs> handler in handlers.GetInvocationList())
