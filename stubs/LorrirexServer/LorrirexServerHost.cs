@@ -42,6 +42,7 @@ public static class LorrirexServerHost
         var app = builder.Build();
         await app.Services.GetRequiredService<ServerState>().Auth.EnsureAdminAccountsAsync(cancellationToken);
         app.Use(MapErrorsAsync);
+        app.UseWebSockets();
 
         var api = app.MapGroup("api/v1");
         api.MapGet("version", () => new LorrirexVersionResponse(
@@ -54,6 +55,7 @@ public static class LorrirexServerHost
         ConversationEndpoints.Map(signedIn);
         MessageFileEndpoints.Map(signedIn);
         PeopleEndpoints.Map(signedIn);
+        SocketEndpoints.Map(api, signedIn);
         return app;
     }
 
