@@ -42,6 +42,7 @@ public static class LorrirexServerHost
         var app = builder.Build();
         await app.Services.GetRequiredService<ServerState>().Auth.EnsureAdminAccountsAsync(cancellationToken);
         app.Use(MapErrorsAsync);
+        app.UseWebSockets();
 
         var api = app.MapGroup("api/v1");
         api.MapGet("version", () => new LorrirexVersionResponse(
@@ -56,6 +57,7 @@ public static class LorrirexServerHost
         MessageFileEndpoints.Map(signedIn);
         PeopleEndpoints.Map(signedIn);
         AdminEndpoints.Map(signedIn);
+        SocketEndpoints.Map(api, signedIn);
         return app;
     }
 
