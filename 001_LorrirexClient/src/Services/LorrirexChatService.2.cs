@@ -418,7 +418,7 @@ public sealed partial class LorrirexChatService : IAsyncDisposable
     }
 
     /// <summary>
-    /// Rank used by AdvanceViewModelStatus. Queued, Failed, RetryScheduled and Pending share rank
+    /// Rank used by AdvanceViewModelStatus. Queued (a scheduled retry too), Failed and Pending share rank
     /// 1, so moving among them is not an advance; Delivered and Read share rank 3. Unlisted values
     /// rank 0 like Sending, and null ranks below everything.
     /// </summary>

@@ -1108,6 +1108,8 @@ public sealed partial class LorrirexChatService : IAsyncDisposable
                 return;
             case LorrirexPayloadTypes.Typing:
                 ApplyTyping(envelope);
+                // Redrawn once the notice has expired, so the typing line goes away on its own.
+                _ = Task.Delay(TypingExpiry).ContinueWith(_ => NotifyStateChanged(), TaskScheduler.Default);
                 return;
             case LorrirexPayloadTypes.Read when TryGetJsonPayload<ReadNotice>(envelope) is { } read:
                 ApplyReadNotice(read);

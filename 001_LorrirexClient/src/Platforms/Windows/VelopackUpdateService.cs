@@ -21,7 +21,7 @@ public sealed class VelopackUpdateService : IUpdateService
         _probe = probe ?? throw new ArgumentNullException(nameof(probe));
         _logger = logger;
 
-        var feedUrl = "https://updates.example/win";
+        var feedUrl = ClientUpdateFeed.Url;
         if (string.IsNullOrWhiteSpace(feedUrl))
         {
             _logger?.LogDebug("No update feed configured; self-update disabled.");
