@@ -794,7 +794,7 @@ public sealed partial class LorrirexChatService : IAsyncDisposable
             {
                 await FetchHistoryPageAsync(conversationId, 0, oldest, cancellationToken).ConfigureAwait(false);
                 return true;
-            }, failureMessage: "Could not load older messages.", fallback: false, surfaceErrors: true)
+            }, failureMessage: "Could not load older messages.", fallback: false, surfaceErrors: false)
                 .ConfigureAwait(false);
         }
         finally
