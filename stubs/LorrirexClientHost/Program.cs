@@ -38,6 +38,8 @@ builder.Services.AddSingleton<ServerVersionProbe>();
 builder.Services.AddSingleton<IUpdateService, NoOpUpdateService>();
 
 var app = builder.Build();
+// An address no page answers shows the client's not-found page, as its router does inside the window.
+app.UseStatusCodePagesWithReExecute("/not-found", createScopeForStatusCodePages: true);
 app.UseAntiforgery();
 app.MapStaticAssets();
 app.MapRazorComponents<HostDocument>()

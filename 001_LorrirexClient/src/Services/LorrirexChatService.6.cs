@@ -623,7 +623,7 @@ public sealed partial class LorrirexChatService : IAsyncDisposable
 
         // The new conversation opens; a direct message that already existed opens instead.
         var created = Conversations.FirstOrDefault(conversation => !known.Contains(conversation.Id))
-            ?? Conversations.FirstOrDefault(conversation => kind == ConversationKind.Direct
+            ?? Conversations.FirstOrDefault(conversation => kind == ConversationKind.Direct && conversation.Kind == ConversationKind.Direct
                 && participantUserIds.Contains(DirectPeer(conversation)?.Endpoint.Id));
         if (created is not null)
         {

@@ -35,8 +35,8 @@ public class InviteDialog : ComponentBase, IDisposable
     private string _search = "";
     private string _newContactName = "";
     /// <summary>
-    /// Ordinal set of user ids already invited during this component's lifetime. It is not cleared
-    /// when the dialog reopens, so those users keep showing "Added".
+    /// Ordinal set of user ids already invited since the dialog opened. It is cleared when the dialog
+    /// reopens, since it may then be for another conversation.
     /// </summary>
     private readonly HashSet<string> _addedUserIds = new(StringComparer.Ordinal);
 
@@ -247,6 +247,7 @@ public class InviteDialog : ComponentBase, IDisposable
         if (IsOpen && !_wasOpen)
         {
             _search = "";
+            _addedUserIds.Clear();
             _people.Reset();
         }
 
