@@ -6,7 +6,7 @@ namespace Lorrirex.Client.Components.Shared;
 
 /// <summary>Circle avatar: the user's uploaded image when there is one, otherwise a letter
 /// on a color derived from the user key.</summary>
-public class UserAvatar : ComponentBase
+public class UserAvatar : ComponentBase, IDisposable
 {
     [Inject] private LorrirexChatService Chat { get; set; } = null!;
     [Parameter] public string? UserId { get; set; }
@@ -29,6 +29,16 @@ public class UserAvatar : ComponentBase
     /// 42% of Size, at least 10: Size 34 gives 14, 30 gives 13, and 20 gives 10.
     /// </summary>
     private int FontSize => Math.Max(10, (int)Math.Round(Size * 0.42));
+
+    /// <summary>
+    /// An image fetched after this avatar rendered (GetUserAvatar starts the fetch) shows when the
+    /// service reports the change: the parent's parameters alone do not change.
+    /// </summary>
+    protected override void OnInitialized() => Chat.StateChanged += OnChatStateChanged;
+
+    private void OnChatStateChanged() => _ = InvokeAsync(StateHasChanged);
+
+    public void Dispose() => Chat.StateChanged -= OnChatStateChanged;
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
