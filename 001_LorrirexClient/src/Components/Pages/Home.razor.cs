@@ -171,6 +171,10 @@ public class Home : ComponentBase, IDisposable
             builder.CloseComponent();
         }
 
+        // The call panel, beside the chat while a call rings or runs.
+        builder.OpenComponent<CallPanel>(96);
+        builder.CloseComponent();
+
         builder.CloseElement();
 
         // The dialogs are rendered after the app shell closes, outside the shell element. They are

@@ -1,0 +1,104 @@
+using Lorrirex.Client.Services;
+using Lorrirex.Tests.Server;
+
+namespace Lorrirex.Tests.ClientCalls;
+
+/// <summary>
+/// Calls between two LorrirexChatService instances, built as the client host builds them, over the
+/// server stand-in: the ring, the answer, the end on both sides and the call-event line in the chat.
+/// </summary>
+[Collection("LORRIREX_DATA_DIR")]
+public sealed class CallTests : IAsyncLifetime
+{
+    private readonly string _dataDirectory = Path.Combine(Path.GetTempPath(), "lorrirex-call-tests-" + Guid.NewGuid().ToString("N"));
+    private StandInServer _server = null!;
+    private LorrirexChatService _alice = null!;
+    private LorrirexChatService _bob = null!;
+
+    public async Task InitializeAsync()
+    {
+        Environment.SetEnvironmentVariable("LORRIREX_DATA_DIR", _dataDirectory);
+        _server = await StandInServer.StartAsync();
+        var serverUrl = _server.NewClient().BaseAddress!.AbsoluteUri;
+        _bob = NewChatService();
+        await _bob.LoginAsync(serverUrl, "bob", StandInServer.Password, register: true, "Bob");
+        _alice = NewChatService();
+        await _alice.LoginAsync(serverUrl, "alice", StandInServer.Password, register: true, "Alice");
+        await _alice.CreateConversationAsync(ConversationKind.Direct, null, null, ["bob"], []);
+        var conversationId = _alice.ActiveConversationId!;
+        await WaitUntilAsync(() => _alice.IsConnected && _bob.IsConnected && _bob.Conversations.Any(conversation => conversation.Id == conversationId));
+        _bob.SelectConversation(conversationId);
+    }
+
+    public async Task DisposeAsync()
+    {
+        await _alice.DisposeAsync();
+        await _bob.DisposeAsync();
+        await _server.DisposeAsync();
+        Environment.SetEnvironmentVariable("LORRIREX_DATA_DIR", null);
+        if (Directory.Exists(_dataDirectory))
+        {
+            Directory.Delete(_dataDirectory, recursive: true);
+        }
+    }
+
+    private static LorrirexChatService NewChatService() =>
+        new(
+            new LorrirexApiClient(new HttpClient(new RequestTimeoutHandler(new HttpClientHandler())) { Timeout = Timeout.InfiniteTimeSpan }),
+            new SecureSessionStorage(),
+            new NullBleMeshRadio(),
+            new LoopbackSsoBrowserAuthenticator());
+
+    [Fact]
+    public async Task AnAnsweredCallRingsIsAcceptedAndEndsOnBothWithACallLine()
+    {
+        CallNotice? ring = null;
+        _bob.IncomingCall += notice => ring = notice;
+
+        await _alice.StartCallAsync(video: true);
+        await WaitUntilAsync(() => _bob.ActiveCall is { State: CallSessionState.Ringing });
+        Assert.Equal(new CallNotice(_alice.ActiveConversationId!, "Alice", true), ring);
+
+        await _bob.Calls!.AcceptCallAsync(_bob.ActiveCall!.Id);
+        await WaitUntilAsync(() => _alice.ActiveCall is { State: CallSessionState.Active });
+        await _alice.Calls!.EndCallAsync(_alice.ActiveCall!.Id);
+
+        await WaitUntilAsync(() => _bob.ActiveCall is null && HasCallLine(_bob, "Call ended · ") && HasCallLine(_alice, "Call ended · "));
+        Assert.Null(_alice.ActiveCall);
+    }
+
+    [Fact]
+    public async Task ACallHungUpBeforeTheAnswerIsMissedOnBoth()
+    {
+        await _alice.StartCallAsync(video: false);
+        await WaitUntilAsync(() => _bob.ActiveCall is { State: CallSessionState.Ringing });
+
+        await _alice.Calls!.EndCallAsync(_alice.ActiveCall!.Id);
+
+        await WaitUntilAsync(() => _bob.ActiveCall is null && HasCallLine(_bob, "Missed call") && HasCallLine(_alice, "Missed call"));
+    }
+
+    [Fact]
+    public async Task ARejectedCallIsDeclinedOnBoth()
+    {
+        await _alice.StartCallAsync(video: false);
+        await WaitUntilAsync(() => _bob.ActiveCall is { State: CallSessionState.Ringing });
+
+        await _bob.Calls!.RejectCallAsync(_bob.ActiveCall!.Id);
+
+        await WaitUntilAsync(() => _alice.ActiveCall is null && HasCallLine(_alice, "Declined call") && HasCallLine(_bob, "Declined call"));
+        Assert.Null(_bob.ActiveCall);
+    }
+
+    private static bool HasCallLine(LorrirexChatService chat, string text) =>
+        chat.ActiveMessages.Any(message => message.CallEvent is not null && message.Content.StartsWith(text, StringComparison.Ordinal));
+
+    private static async Task WaitUntilAsync(Func<bool> condition)
+    {
+        for (var waited = 0; !condition(); waited += 50)
+        {
+            Assert.True(waited < 10_000, "The condition did not hold within 10 seconds.");
+            await Task.Delay(50);
+        }
+    }
+}
