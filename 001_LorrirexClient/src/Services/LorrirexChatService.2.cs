@@ -673,6 +673,13 @@ public sealed partial class LorrirexChatService : IAsyncDisposable
     /// <summary>Stops live sharing.</summary>
     public void StopLocationSharing()
     {
+        // Receivers keep a location until its SharingUntil, so the last fix goes out once more,
+        // sharing until now. Best effort, like the ticks.
+        if (_client is { } client && _locationShareConversationId is { } conversationId && CurrentUser is { } me && _lastSentFix is { } fix)
+        {
+            var now = DateTimeOffset.UtcNow;
+            _ = client.SendLocationAsync(new LocationNotice(conversationId, me.Id, fix.Latitude, fix.Longitude, fix.Accuracy ?? 0, now, now)).AsTask();
+        }
         StopLocationSharingCore();
         NotifyStateChanged();
     }

@@ -651,6 +651,12 @@ public sealed partial class LorrirexChatService : IAsyncDisposable
             return MessageRoute.Mesh;
         }
 
+        // The LAN transport ("lan-p2p") is a LAN route.
+        if (transport.Contains("lan") || transport.Contains("local"))
+        {
+            return MessageRoute.Lan;
+        }
+
         if (transport.Contains("p2p") || transport.Contains("peer") || transport.Contains("wifi-direct"))
         {
             return MessageRoute.PeerToPeer;
@@ -659,11 +665,6 @@ public sealed partial class LorrirexChatService : IAsyncDisposable
         if (transport.Contains("store") || transport.Contains("relay"))
         {
             return MessageRoute.StoreAndForward;
-        }
-
-        if (transport.Contains("lan") || transport.Contains("local"))
-        {
-            return MessageRoute.Lan;
         }
 
         if (transport.Contains("socket") || transport.Contains("http") || transport.Contains("server"))

@@ -73,6 +73,12 @@ public sealed partial class LorrirexChatService : IAsyncDisposable
     private readonly Dictionary<string, (long, LorrirexContactEntry?)> _liveContactChanges = new(StringComparer.Ordinal);
     private readonly Dictionary<string, (long, Conversation?)> _liveConversationChanges = new(StringComparer.Ordinal);
     private readonly Dictionary<string, string> _avatarFetches = new(StringComparer.Ordinal);
+    // The LAN transport's listen port (LORRIREX_LAN_PORT) and static peers (LORRIREX_LAN_PEERS,
+    // "127.0.0.1:port,..."), read once: on this machine peers are found by these, not by broadcast.
+    private readonly int _lanListenPort = int.TryParse(Environment.GetEnvironmentVariable("LORRIREX_LAN_PORT"), out var lanPort) ? lanPort : 0;
+    private readonly LanStaticPeer[] _lanStaticPeers = (Environment.GetEnvironmentVariable("LORRIREX_LAN_PEERS") ?? string.Empty)
+        .Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+        .Select(System.Net.IPEndPoint.Parse).Select(peer => new LanStaticPeer(peer.Address.ToString(), peer.Port)).ToArray();
 
     private IConversationStore _conversationStore = null!;
     private IMessageStore _messageStore = null!;

@@ -45,6 +45,8 @@ public sealed partial class LorrirexChatService : IAsyncDisposable
     {
       AutoStart = false,
       ListenAddress = "127.0.0.1",
+      ListenPort = _lanListenPort,
+      StaticPeers = _lanStaticPeers,
       EnableDiscovery = false,
       DeviceId = device.Id,
       UserId = user.Id,
