@@ -1,6 +1,7 @@
 using Lorrirex.Client.Services;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
+using Microsoft.AspNetCore.Components.Web;
 
 namespace Lorrirex.Client.Components.Admin;
 
@@ -37,6 +38,81 @@ public class OverviewSection : ComponentBase
         finally
         {
             _loading = false;
+        }
+    }
+
+    /// <inheritdoc />
+    protected override void BuildRenderTree(RenderTreeBuilder __builder)
+    {
+        __builder.OpenElement(29, "div");
+        __builder.AddAttribute(30, "class", "lorrirex-admin-head");
+        __builder.AddMarkupContent(31, "<div><h1>Overview</h1>\r\n        <p>Accounts, sign-ups and connections on this server.</p></div>\r\n    ");
+        __builder.OpenElement(32, "button");
+        __builder.AddAttribute(33, "class", "lorrirex-btn lorrirex-btn-outline");
+        __builder.AddAttribute(34, "disabled", _loading);
+        __builder.AddAttribute(35, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, LoadAsync));
+        __builder.AddContent(36, "Refresh");
+        __builder.CloseElement();
+        __builder.CloseElement();
+
+        if (_error is not null)
+        {
+            __builder.OpenElement(37, "p");
+            __builder.AddAttribute(38, "class", "lorrirex-admin-error");
+            __builder.AddContent(39, _error);
+            __builder.CloseElement();
+        }
+
+        // Until a load succeeds there are no figures; a failed first load shows only the error.
+        if (_overview is not { } overview)
+        {
+            if (_loading)
+            {
+                __builder.AddMarkupContent(40, "<p class=\"lorrirex-admin-note\">Loading…</p>");
+            }
+            return;
+        }
+
+        var registration = overview.Registration;
+        __builder.OpenElement(41, "div");
+        __builder.AddAttribute(42, "style", "display:grid;grid-template-columns:repeat(auto-fill,minmax(150px,1fr));gap:12px;margin-bottom:20px");
+        __builder.AddContent(43, Stat(overview.ActiveUsers, "Active accounts"));
+        __builder.AddContent(44, Stat(overview.OnlineUsers, "Online now"));
+        __builder.AddContent(45, Stat(overview.Sockets, "Open connections"));
+        __builder.AddContent(46, Stat(overview.Admins, "Admins"));
+        __builder.AddContent(47, Stat(overview.SignUpsToday, "Sign-ups today"));
+        __builder.AddContent(48, Stat(overview.SignUpsLast7Days, "Sign-ups, last 7 days"));
+        __builder.AddContent(49, Stat(overview.SuspendedUsers, "Suspended"));
+        __builder.AddContent(50, Stat(overview.DisabledUsers, "Disabled"));
+        __builder.AddContent(51, Stat(overview.DeletedUsers, "Deleted"));
+        __builder.CloseElement();
+
+        __builder.AddMarkupContent(52, "<h2>Capacity</h2>\r\n        ");
+        __builder.AddContent(53, Cap("Accounts", registration.Status.Accounts, registration.Status.MaxAccounts, registration.PinnedMaxAccounts is not null));
+        __builder.AddContent(54, Cap("Sign-ups today", registration.Status.RegisteredToday, registration.Status.MaxRegistrationsPerDay, registration.PinnedMaxPerDay is not null));
+
+        __builder.AddMarkupContent(55, "<h2>Server</h2>\r\n        ");
+        foreach (var (label, value) in new[]
+        {
+            ("Registration", !registration.Open ? "Closed" : registration.Status.IsOpen ? "Open" : "Open, but a limit is reached"),
+            ("New channels", overview.Settings.ChannelCreation == CreationPolicy.Everyone ? "Anyone" : "Admins only"),
+            ("New groups", overview.Settings.GroupCreation == CreationPolicy.Everyone ? "Anyone" : "Admins only"),
+            ("Discovery", overview.DiscoveryMode.ToString()),
+            ("Message ordering", overview.Ordering.ToString()),
+            ("Admin confirmation lasts", $"{overview.ReauthMinutes} min"),
+            ("Version", overview.ServerVersion),
+        })
+        {
+            __builder.OpenElement(56, "div");
+            __builder.AddAttribute(57, "class", "lorrirex-admin-row");
+            __builder.OpenElement(58, "span");
+            __builder.AddAttribute(59, "class", "lorrirex-admin-row-label");
+            __builder.AddContent(60, label);
+            __builder.CloseElement();
+            __builder.OpenElement(61, "span");
+            __builder.AddContent(62, value);
+            __builder.CloseElement();
+            __builder.CloseElement();
         }
     }
 

@@ -1,5 +1,6 @@
 using Lorrirex.Client.Services;
 using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 
 namespace Lorrirex.Client.Components.Admin;
@@ -34,6 +35,105 @@ public class SettingsSection : ComponentBase
     private bool HasChanges => _overview is not null && BuildPatch() is not null;
 
     protected override Task OnInitializedAsync() => LoadAsync();
+
+    protected override void BuildRenderTree(RenderTreeBuilder builder)
+    {
+        builder.AddMarkupContent(0, "<div class=\"lorrirex-admin-head\"><div><h1>Settings</h1>\r\n        <p>Who may create conversations, and who may sign up.</p></div></div>\r\n\r\n");
+        if (_error is not null)
+        {
+            builder.OpenElement(1, "p");
+            builder.AddAttribute(2, "class", "lorrirex-admin-error");
+            builder.AddContent(3, _error);
+            builder.CloseElement();
+        }
+        // Nothing can be edited before the first successful load.
+        if (_overview is null)
+        {
+            if (_error is null)
+            {
+                builder.AddMarkupContent(4, "<p class=\"lorrirex-admin-note\">Loading…</p>");
+            }
+            return;
+        }
+
+        var registration = _overview.Registration;
+        builder.AddMarkupContent(5, "<h2>Creating conversations</h2>\r\n        ");
+        foreach (var (label, hint, policy, set) in new (string, string, CreationPolicy, Action<CreationPolicy>)[]
+        {
+            ("Channels", "Who may start a channel.", _channels, value => _channels = value),
+            ("Groups", "Who may start a group.", _groups, value => _groups = value),
+        })
+        {
+            builder.OpenElement(6, "label");
+            builder.AddAttribute(7, "class", "lorrirex-admin-row");
+            builder.OpenElement(8, "span");
+            builder.AddAttribute(9, "class", "lorrirex-admin-row-label");
+            builder.AddContent(10, label);
+            builder.AddMarkupContent(11, " ");
+            builder.OpenElement(12, "small");
+            builder.AddContent(13, hint);
+            builder.CloseElement();
+            builder.CloseElement();
+            builder.OpenElement(14, "select");
+            builder.AddAttribute(15, "class", "lorrirex-input");
+            builder.AddAttribute(16, "style", "width:160px");
+            builder.AddAttribute(17, "value", policy.ToString());
+            // Like the cap fields, a choice only changes the form; SaveAsync sends it.
+            builder.AddAttribute(18, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(
+                this, args => set(Enum.Parse<CreationPolicy>(args.Value?.ToString() ?? nameof(CreationPolicy.Everyone)))));
+            builder.OpenElement(19, "option");
+            builder.AddAttribute(20, "value", nameof(CreationPolicy.Everyone));
+            builder.AddContent(21, "Everyone");
+            builder.CloseElement();
+            builder.OpenElement(22, "option");
+            builder.AddAttribute(23, "value", nameof(CreationPolicy.AdminsOnly));
+            builder.AddContent(24, "Admins only");
+            builder.CloseElement();
+            builder.CloseElement();
+            builder.CloseElement();
+        }
+
+        builder.AddMarkupContent(25, "<h2>Registration</h2>\r\n        ");
+        builder.OpenElement(26, "label");
+        builder.AddAttribute(27, "class", "lorrirex-admin-row");
+        builder.OpenElement(28, "span");
+        builder.AddAttribute(29, "class", "lorrirex-admin-row-label");
+        builder.AddContent(30, "Open registration");
+        builder.AddMarkupContent(31, " ");
+        builder.OpenElement(32, "small");
+        builder.AddContent(33, "Anyone who can reach the server may create an account.");
+        builder.AddContent(34, registration.OpenPinned is null ? "" : " Pinned by the server operator.");
+        builder.CloseElement();
+        builder.CloseElement();
+        builder.OpenElement(35, "input");
+        builder.AddAttribute(36, "type", "checkbox");
+        builder.AddAttribute(37, "checked", _openRegistration);
+        builder.AddAttribute(38, "disabled", registration.OpenPinned is not null);
+        builder.AddAttribute(39, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, args => _openRegistration = args.Value is true));
+        builder.CloseElement();
+        builder.CloseElement();
+        builder.AddContent(40, CapRow("Most accounts", "Sign-ups stop at this many accounts.", registration.Status.Accounts,
+            registration.PinnedMaxAccounts, () => _maxAccounts, value => _maxAccounts = value));
+        builder.AddContent(41, CapRow("Sign-ups per day", "Counted per UTC day.", registration.Status.RegisteredToday,
+            registration.PinnedMaxPerDay, () => _maxPerDay, value => _maxPerDay = value));
+
+        builder.OpenElement(42, "div");
+        builder.AddAttribute(43, "style", "display:flex;align-items:center;gap:12px;margin-top:16px");
+        builder.OpenElement(44, "button");
+        builder.AddAttribute(45, "class", "lorrirex-btn lorrirex-btn-accent");
+        builder.AddAttribute(46, "disabled", _saving || !HasChanges);
+        builder.AddAttribute(47, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, SaveAsync));
+        builder.AddContent(48, _saving ? "Saving…" : "Save changes");
+        builder.CloseElement();
+        if (_status is not null)
+        {
+            builder.OpenElement(49, "span");
+            builder.AddAttribute(50, "style", "font-size:13px;color:" + (_statusIsError ? "var(--danger)" : "var(--text-3)"));
+            builder.AddContent(51, _status);
+            builder.CloseElement();
+        }
+        builder.CloseElement();
+    }
 
     /// <summary>
     /// Copies the saved settings into the editable fields. A missing limit becomes empty text,
