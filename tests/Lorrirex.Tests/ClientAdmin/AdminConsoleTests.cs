@@ -67,15 +67,16 @@ public sealed class AdminConsoleTests : IAsyncLifetime
 
         var shell = _context.Render<AdminShell>(parameters => parameters.Add(component => component.Section, "settings"));
         shell.WaitForAssertion(() => Assert.NotEmpty(shell.FindAll(".lorrirex-admin-main select")), TimeSpan.FromSeconds(10));
-        shell.FindAll(".lorrirex-admin-main select")[0].Change(nameof(CreationPolicy.AdminsOnly));
-        shell.Find(".lorrirex-admin-main input[placeholder='No limit']").Input(string.Empty);
-        shell.Find(".lorrirex-admin-main .lorrirex-btn-accent").Click();
+        // Find and act in one renderer call: the chat service may re-render the shell in between.
+        await shell.InvokeAsync(() => shell.FindAll(".lorrirex-admin-main select")[0].Change(nameof(CreationPolicy.AdminsOnly)));
+        await shell.InvokeAsync(() => shell.Find(".lorrirex-admin-main input[placeholder='No limit']").Input(string.Empty));
+        await shell.InvokeAsync(() => shell.Find(".lorrirex-admin-main .lorrirex-btn-accent").Click());
 
         shell.WaitForAssertion(() => shell.Find(".lorrirex-modal input[type=password]").Input("not-the-password"), TimeSpan.FromSeconds(10));
-        shell.Find(".lorrirex-modal .lorrirex-btn-accent").Click();
+        await shell.InvokeAsync(() => shell.Find(".lorrirex-modal .lorrirex-btn-accent").Click());
         shell.WaitForAssertion(() => Assert.Equal("Invalid user name or password.", shell.Find(".lorrirex-admin-error").TextContent), TimeSpan.FromSeconds(10));
-        shell.Find(".lorrirex-modal input[type=password]").Input(StandInServer.Password);
-        shell.Find(".lorrirex-modal .lorrirex-btn-accent").Click();
+        await shell.InvokeAsync(() => shell.Find(".lorrirex-modal input[type=password]").Input(StandInServer.Password));
+        await shell.InvokeAsync(() => shell.Find(".lorrirex-modal .lorrirex-btn-accent").Click());
 
         shell.WaitForAssertion(() => Assert.Contains("Saved.", shell.Markup), TimeSpan.FromSeconds(10));
         Assert.Empty(shell.FindAll(".lorrirex-modal"));
