@@ -1254,7 +1254,7 @@ public sealed partial class LorrirexChatService : IAsyncDisposable
         if (unknownMember)
         {
             // The bootstrap brings the new members' records.
-            _ = RefreshMetadataAsync(throttle: true).ContinueWith(task => _ = task.Exception, TaskScheduler.Default);
+            _ = RefreshMetadataAsync(throttle: false).ContinueWith(task => _ = task.Exception, TaskScheduler.Default);
         }
     }
 
