@@ -7,6 +7,7 @@ namespace Lorrirex.Tests.Client;
 /// The sign-in jobs through LorrirexChatService, built as the client host builds it (secure session
 /// storage and local stores under LORRIREX_DATA_DIR), against the server stand-in.
 /// </summary>
+[Collection("LORRIREX_DATA_DIR")]
 public sealed class ChatServiceSessionTests : IAsyncLifetime
 {
     private readonly string _dataDirectory = Path.Combine(Path.GetTempPath(), "lorrirex-client-tests-" + Guid.NewGuid().ToString("N"));
