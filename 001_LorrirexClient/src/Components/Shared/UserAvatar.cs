@@ -30,10 +30,13 @@ public class UserAvatar : ComponentBase, IDisposable
     /// </summary>
     private int FontSize => Math.Max(10, (int)Math.Round(Size * 0.42));
 
-    /// <summary>A fetched avatar arrives after the first render, with no parameter change: redraw on the service's changes.</summary>
+    /// <summary>
+    /// An image fetched after this avatar rendered (GetUserAvatar starts the fetch) shows when the
+    /// service reports the change: the parent's parameters alone do not change.
+    /// </summary>
     protected override void OnInitialized() => Chat.StateChanged += OnChatStateChanged;
 
-    private void OnChatStateChanged() => InvokeAsync(StateHasChanged);
+    private void OnChatStateChanged() => _ = InvokeAsync(StateHasChanged);
 
     public void Dispose() => Chat.StateChanged -= OnChatStateChanged;
 
