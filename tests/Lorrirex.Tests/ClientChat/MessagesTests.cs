@@ -91,6 +91,7 @@ public sealed class MessagesTests : IAsyncLifetime
         var context = new BunitContext();
         context.JSInterop.Mode = JSRuntimeMode.Loose;
         context.Services.AddSingleton(chat);
+        context.Services.AddSingleton(new CallInterop(context.JSInterop.JSRuntime));
         return context;
     }
 

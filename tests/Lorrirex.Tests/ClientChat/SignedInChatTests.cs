@@ -34,6 +34,7 @@ public abstract class SignedInChatTests : IAsyncLifetime
         Components.Services.AddSingleton<NotificationCoordinator>();
         Components.Services.AddSingleton<ServerVersionProbe>();
         Components.Services.AddSingleton<IUpdateService, NoOpUpdateService>();
+        Components.Services.AddScoped<CallInterop>();
         return Task.CompletedTask;
     }
 
