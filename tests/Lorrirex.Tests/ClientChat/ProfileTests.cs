@@ -40,9 +40,9 @@ public sealed class ProfileTests : SignedInChatTests
         profile.WaitForAssertion(() => Assert.Contains("big.png is too large (6 MB). The limit is 5 MB.", profile.Markup));
         Assert.Null(Chat.CurrentUser!.AvatarVersion);
 
-        Chat.ClearError();
         profile.FindComponent<InputFile>().UploadFiles(InputFileContent.CreateFromBinary([1, 2, 3], "me.png", contentType: "image/png"));
         profile.WaitForAssertion(() => Assert.Equal("data:image/jpeg;base64,AQID", profile.Find(".lorrirex-profile-avatar img").GetAttribute("src")), TimeSpan.FromSeconds(15));
+        Assert.DoesNotContain("too large", profile.Markup);
 
         await profile.InvokeAsync(() => Button(profile, "Remove photo").Click());
         profile.WaitForAssertion(() => Assert.Empty(profile.FindAll(".lorrirex-profile-avatar img")));

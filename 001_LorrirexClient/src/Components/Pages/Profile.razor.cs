@@ -157,6 +157,7 @@ public partial class Profile : IDisposable
         _busy = true;
         _isUploading = true;
         _saved = false;
+        Chat.ClearError();
         try
         {
             // Size is at most MaxAvatarBytes here, so the cast to int cannot overflow. The file is
@@ -196,6 +197,7 @@ public partial class Profile : IDisposable
     {
         _busy = true;
         _saved = false;
+        Chat.ClearError();
         try
         {
             await Chat.RemoveAvatarAsync();
@@ -210,6 +212,7 @@ public partial class Profile : IDisposable
     {
         _busy = true;
         _saved = false;
+        Chat.ClearError();
         try
         {
             _saved = await Chat.UpdateProfileAsync(_displayName.Trim());
