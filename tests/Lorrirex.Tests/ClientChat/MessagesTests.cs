@@ -91,6 +91,7 @@ public sealed class MessagesTests : IAsyncLifetime
         var context = new BunitContext();
         context.JSInterop.Mode = JSRuntimeMode.Loose;
         context.Services.AddSingleton(chat);
+        context.Services.AddScoped<CallInterop>();
         return context;
     }
 
@@ -183,7 +184,7 @@ public sealed class MessagesTests : IAsyncLifetime
         await _alice.InviteParticipantAsync(_team, "carol", null);
         _bob.SelectConversation(_team);
         await Until(() => _bob.Users.Count(user => user.Id is "anna" or "carol") == 2);
-        using var context = RenderContext(_bob);
+        await using var context = RenderContext(_bob);
         var home = context.Render<Home>();
 
         home.Find(".lorrirex-composer textarea").Input("hi @");
@@ -310,7 +311,7 @@ public sealed class MessagesTests : IAsyncLifetime
     {
         _bob.SelectConversation(_team);
         await SendAsync(_alice, _bob, "first");
-        using var context = RenderContext(_bob);
+        await using var context = RenderContext(_bob);
         var stickToBottom = context.JSInterop.Setup<bool>("lorrirexUi.stickToBottom", call => call.Arguments[1] is false);
         stickToBottom.SetResult(false);
         context.JSInterop.Setup<bool>("lorrirexUi.stickToBottom", call => call.Arguments[1] is true).SetResult(true);
@@ -333,7 +334,7 @@ public sealed class MessagesTests : IAsyncLifetime
     public async Task AnErrorShowsInTheBannerUntilDismissed()
     {
         _bob.SelectConversation(_team);
-        using var context = RenderContext(_bob);
+        await using var context = RenderContext(_bob);
         var home = context.Render<Home>();
 
         Assert.False(await _bob.SetPinnedAsync(_team, "no-such-message", true));
@@ -348,7 +349,7 @@ public sealed class MessagesTests : IAsyncLifetime
     public async Task AnEmptyMessageIsNotSent()
     {
         _alice.SelectConversation(_team);
-        using var context = RenderContext(_alice);
+        await using var context = RenderContext(_alice);
         var home = context.Render<Home>();
 
         home.Find(".lorrirex-composer textarea").Input("   ");
