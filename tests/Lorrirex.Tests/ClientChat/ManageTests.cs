@@ -37,19 +37,17 @@ public sealed class ManageTests : SignedInChatTests
         await SignInAsync();
         await Server.RegisterAsync("bob");
         await Server.RegisterAsync("carol");
-        ConversationCreateViewModel? created = null;
-        var dialog = Components.Render<CreateConversationDialog>(parameters => parameters
-            .Add(dialog => dialog.IsOpen, true)
-            .Add(dialog => dialog.CurrentUser, Chat.CurrentUser)
-            .Add(dialog => dialog.OnCreateConversation, request => created = request));
+        var home = Components.Render<Home>();
+        var people = () => home.FindAll(".lorrirex-modal .lorrirex-invite-name").Select(name => name.TextContent);
 
-        dialog.WaitForAssertion(() => Assert.Equal(["BOB", "CAROL"], dialog.FindAll(".lorrirex-invite-name").Select(name => name.TextContent)));
-        await dialog.InvokeAsync(() => dialog.Find(".lorrirex-field input").Input("car"));
-        dialog.WaitForAssertion(() => Assert.Equal("CAROL", dialog.Find(".lorrirex-invite-name").TextContent));
-        await dialog.InvokeAsync(() => dialog.Find(".lorrirex-add-btn").Click());
+        await home.InvokeAsync(() => home.Find("[title='New direct messages']").Click());
+        home.WaitForAssertion(() => Assert.Equal(["BOB", "CAROL"], people()));
+        await home.InvokeAsync(() => home.Find(".lorrirex-modal .lorrirex-field input").Input("car"));
+        home.WaitForAssertion(() => Assert.Equal(["CAROL"], people()));
+        await home.InvokeAsync(() => home.Find(".lorrirex-modal .lorrirex-add-btn").Click());
 
-        Assert.True(created is not null, dialog.Markup);
-        Assert.Equal(["carol"], created!.ParticipantUserIds);
+        await UntilAsync(() => Chat.ActiveConversation is { Kind: ConversationKind.Direct } direct && Chat.DirectPeer(direct)?.Endpoint.Id == "carol");
+        Assert.Empty(home.FindAll(".lorrirex-modal"));
     }
 
     [Fact]
@@ -78,20 +76,19 @@ public sealed class ManageTests : SignedInChatTests
         await alice.RequestContactAsync("bob");
         await bob.AcceptContactAsync("alice");
         await SignInAsync(register: false);
-        var dialog = Components.Render<CreateConversationDialog>(parameters => parameters
-            .Add(dialog => dialog.IsOpen, true)
-            .Add(dialog => dialog.CurrentUser, Chat.CurrentUser));
+        var home = Components.Render<Home>();
+        var people = () => home.FindAll(".lorrirex-modal .lorrirex-invite-name").Select(name => name.TextContent);
 
-        Assert.Equal("BOB", dialog.Find(".lorrirex-invite-name").TextContent);
-        await dialog.InvokeAsync(() => dialog.Find(".lorrirex-modal-foot input").Input("@carol"));
-        await dialog.InvokeAsync(() => dialog.Find(".lorrirex-modal-foot button").Click());
-        try { dialog.WaitForAssertion(() => Assert.Contains("Request sent to CAROL.", dialog.Markup)); } catch { Assert.Fail(dialog.Markup); }
-
-        Assert.Equal(["BOB", "CAROL"], dialog.FindAll(".lorrirex-invite-name").Select(name => name.TextContent));
+        await home.InvokeAsync(() => home.Find("[title='New direct messages']").Click());
+        Assert.Equal(["BOB"], people());
+        await home.InvokeAsync(() => home.Find(".lorrirex-modal-foot input").Input("@carol"));
+        await home.InvokeAsync(() => home.Find(".lorrirex-modal-foot button").Click());
+        home.WaitForAssertion(() => Assert.Contains("Request sent to CAROL.", home.Markup));
+        Assert.Equal(["BOB", "CAROL"], people());
 
         // Withdrawing the request.
-        await dialog.InvokeAsync(() => dialog.Find("[title='Withdraw the request']").Click());
-        dialog.WaitForAssertion(() => Assert.DoesNotContain("Waiting for an answer", dialog.Markup));
+        await home.InvokeAsync(() => home.Find("[title='Withdraw the request']").Click());
+        home.WaitForAssertion(() => Assert.DoesNotContain("Waiting for an answer", home.Markup));
         Assert.Empty(await carol.ListContactsAsync());
     }
 
@@ -238,7 +235,7 @@ public sealed class ManageTests : SignedInChatTests
 
         var avatar = Components.Render<UserAvatar>(parameters => parameters.Add(avatar => avatar.UserId, "bob").Add(avatar => avatar.Name, "BOB"));
 
-        avatar.WaitForAssertion(() => Assert.Equal("data:image/jpeg;base64,AQIDBA==", avatar.Find("img").GetAttribute("src")), TimeSpan.FromSeconds(15));
+        avatar.WaitForAssertion(() => Assert.Equal("data:image/jpeg;base64,AQIDBA==", avatar.Find("img").GetAttribute("src")));
     }
 
     /// <summary>Alice's home page, with a direct conversation with bob open.</summary>

@@ -41,7 +41,7 @@ public sealed class ProfileTests : SignedInChatTests
         Assert.Null(Chat.CurrentUser!.AvatarVersion);
 
         profile.FindComponent<InputFile>().UploadFiles(InputFileContent.CreateFromBinary([1, 2, 3], "me.png", contentType: "image/png"));
-        profile.WaitForAssertion(() => Assert.Equal("data:image/jpeg;base64,AQID", profile.Find(".lorrirex-profile-avatar img").GetAttribute("src")), TimeSpan.FromSeconds(15));
+        profile.WaitForAssertion(() => Assert.Equal("data:image/jpeg;base64,AQID", profile.Find(".lorrirex-profile-avatar img").GetAttribute("src")));
         Assert.DoesNotContain("too large", profile.Markup);
 
         await profile.InvokeAsync(() => Button(profile, "Remove photo").Click());
