@@ -9,7 +9,7 @@ namespace Lorrirex.Tests.ClientChat;
 [Collection("LORRIREX_DATA_DIR")]
 public sealed class ManageTests : SignedInChatTests
 {
-    private const string InviteMode = "--Lorrirex:DiscoveryMode";
+    private const string DiscoveryModeSetting = "--Lorrirex:DiscoveryMode";
 
     [Fact]
     public async Task DirectGroupAndChannelAreCreatedAndOpened()
@@ -69,7 +69,7 @@ public sealed class ManageTests : SignedInChatTests
     [Fact]
     public async Task InInviteModeThePickerListsContactsAndSendsRequests()
     {
-        await StartServerAsync(InviteMode, "Invite");
+        await StartServerAsync(DiscoveryModeSetting, "Invite");
         var (alice, _) = await Server.RegisterAsync("alice");
         var (bob, _) = await Server.RegisterAsync("bob");
         var (carol, _) = await Server.RegisterAsync("carol");
@@ -95,7 +95,7 @@ public sealed class ManageTests : SignedInChatTests
     [Fact]
     public async Task ContactRequestsAreAcceptedOrBlocked()
     {
-        await StartServerAsync(InviteMode, "Invite");
+        await StartServerAsync(DiscoveryModeSetting, "Invite");
         await Server.RegisterAsync("alice");
         var (bob, _) = await Server.RegisterAsync("bob");
         var (carol, _) = await Server.RegisterAsync("carol");
