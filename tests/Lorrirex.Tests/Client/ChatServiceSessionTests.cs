@@ -10,38 +10,27 @@ namespace Lorrirex.Tests.Client;
 [Collection("LORRIREX_DATA_DIR")]
 public sealed class ChatServiceSessionTests : IAsyncLifetime
 {
-    private readonly string _dataDirectory = Path.Combine(Path.GetTempPath(), "lorrirex-client-tests-" + Guid.NewGuid().ToString("N"));
+    private readonly ClientDataDirectory _dataDirectory = new();
     private StandInServer _server = null!;
 
     public async Task InitializeAsync()
     {
-        Environment.SetEnvironmentVariable("LORRIREX_DATA_DIR", _dataDirectory);
         _server = await StandInServer.StartAsync();
     }
 
     public async Task DisposeAsync()
     {
         await _server.DisposeAsync();
-        Environment.SetEnvironmentVariable("LORRIREX_DATA_DIR", null);
-        if (Directory.Exists(_dataDirectory))
-        {
-            Directory.Delete(_dataDirectory, recursive: true);
-        }
+        _dataDirectory.Dispose();
     }
 
-    private LorrirexChatService NewChatService() =>
-        new(
-            new LorrirexApiClient(new HttpClient(new RequestTimeoutHandler(new HttpClientHandler())) { Timeout = Timeout.InfiniteTimeSpan }),
-            new SecureSessionStorage(),
-            new NullBleMeshRadio(),
-            new LoopbackSsoBrowserAuthenticator());
 
     private string ServerUrl => _server.NewClient().BaseAddress!.AbsoluteUri;
 
     [Fact]
     public async Task RegisterSignsTheNewUserIn()
     {
-        await using var chat = NewChatService();
+        await using var chat = ClientDataDirectory.NewChatService();
 
         Assert.True(await chat.LoginAsync(ServerUrl, "alice", StandInServer.Password, register: true, "Alice"));
 
@@ -53,14 +42,14 @@ public sealed class ChatServiceSessionTests : IAsyncLifetime
     [Fact]
     public async Task SignOutForgetsTheSession()
     {
-        await using var chat = NewChatService();
+        await using var chat = ClientDataDirectory.NewChatService();
         await chat.LoginAsync(ServerUrl, "alice", StandInServer.Password, register: true, "Alice");
 
         await chat.LogoutAsync();
 
         Assert.False(chat.IsAuthenticated);
         Assert.Null(chat.CurrentUser);
-        await using var restarted = NewChatService();
+        await using var restarted = ClientDataDirectory.NewChatService();
         await restarted.InitializeAsync();
         Assert.False(restarted.IsAuthenticated);
     }
@@ -69,7 +58,7 @@ public sealed class ChatServiceSessionTests : IAsyncLifetime
     public async Task SignInWithTheRightPassword()
     {
         await _server.RegisterAsync("alice");
-        await using var chat = NewChatService();
+        await using var chat = ClientDataDirectory.NewChatService();
 
         Assert.True(await chat.LoginAsync(ServerUrl, "alice", StandInServer.Password, register: false, null));
 
@@ -80,13 +69,13 @@ public sealed class ChatServiceSessionTests : IAsyncLifetime
     [Fact]
     public async Task ANewServiceRestoresTheSavedSession()
     {
-        await using (var first = NewChatService())
+        await using (var first = ClientDataDirectory.NewChatService())
         {
             await first.LoginAsync(ServerUrl, "alice", StandInServer.Password, register: true, "Alice");
             await first.CreateConversationAsync(ConversationKind.Channel, "general", null, [], []);
         }
 
-        await using var restarted = NewChatService();
+        await using var restarted = ClientDataDirectory.NewChatService();
         await restarted.InitializeAsync();
 
         Assert.True(restarted.IsAuthenticated);
@@ -99,7 +88,7 @@ public sealed class ChatServiceSessionTests : IAsyncLifetime
     public async Task AWrongPasswordShowsTheServersError()
     {
         await _server.RegisterAsync("alice");
-        await using var chat = NewChatService();
+        await using var chat = ClientDataDirectory.NewChatService();
 
         Assert.False(await chat.LoginAsync(ServerUrl, "alice", "not-the-password", register: false, null));
 

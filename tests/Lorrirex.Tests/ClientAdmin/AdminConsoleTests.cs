@@ -2,6 +2,7 @@ using Bunit;
 using Lorrirex.Client.Components.Admin;
 using Lorrirex.Client.Components.Pages.Admin;
 using Lorrirex.Client.Services;
+using Lorrirex.Tests.Client;
 using Lorrirex.Tests.Server;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -14,18 +15,17 @@ namespace Lorrirex.Tests.ClientAdmin;
 [Collection("LORRIREX_DATA_DIR")]
 public sealed class AdminConsoleTests : IAsyncLifetime
 {
-    private readonly string _dataDirectory = Path.Combine(Path.GetTempPath(), "lorrirex-client-tests-" + Guid.NewGuid().ToString("N"));
+    private readonly ClientDataDirectory _dataDirectory = new();
     private readonly BunitContext _context = new();
     private StandInServer _server = null!;
     private LorrirexChatService _chat = null!;
 
     public async Task InitializeAsync()
     {
-        Environment.SetEnvironmentVariable("LORRIREX_DATA_DIR", _dataDirectory);
         _server = await StandInServer.StartAsync("--admin", "alice");
         await _server.State.Settings.SaveAsync(LorrirexGlobalSettings.Default with { MaxAccounts = 5 });
         await _server.RegisterAsync("bob");
-        _chat = new LorrirexChatService(new LorrirexApiClient(new HttpClient()), new SecureSessionStorage(), new NullBleMeshRadio(), new LoopbackSsoBrowserAuthenticator());
+        _chat = ClientDataDirectory.NewChatService();
         await _chat.LoginAsync(_server.NewClient().BaseAddress!.AbsoluteUri, "alice", StandInServer.Password, register: true, "Alice");
         _context.Services.AddSingleton(_chat);
         _context.Services.AddSingleton(new AdminApi(_chat));
@@ -36,11 +36,7 @@ public sealed class AdminConsoleTests : IAsyncLifetime
         await _context.DisposeAsync();
         await _chat.DisposeAsync();
         await _server.DisposeAsync();
-        Environment.SetEnvironmentVariable("LORRIREX_DATA_DIR", null);
-        if (Directory.Exists(_dataDirectory))
-        {
-            Directory.Delete(_dataDirectory, recursive: true);
-        }
+        _dataDirectory.Dispose();
     }
 
     [Fact]

@@ -1,4 +1,5 @@
 using Lorrirex.Client.Services;
+using Lorrirex.Tests.Client;
 using Lorrirex.Tests.Server;
 
 namespace Lorrirex.Tests.ClientCalls;
@@ -10,19 +11,18 @@ namespace Lorrirex.Tests.ClientCalls;
 [Collection("LORRIREX_DATA_DIR")]
 public sealed class CallTests : IAsyncLifetime
 {
-    private readonly string _dataDirectory = Path.Combine(Path.GetTempPath(), "lorrirex-call-tests-" + Guid.NewGuid().ToString("N"));
+    private readonly ClientDataDirectory _dataDirectory = new();
     private StandInServer _server = null!;
     private LorrirexChatService _alice = null!;
     private LorrirexChatService _bob = null!;
 
     public async Task InitializeAsync()
     {
-        Environment.SetEnvironmentVariable("LORRIREX_DATA_DIR", _dataDirectory);
         _server = await StandInServer.StartAsync();
         var serverUrl = _server.NewClient().BaseAddress!.AbsoluteUri;
-        _bob = NewChatService();
+        _bob = ClientDataDirectory.NewChatService();
         await _bob.LoginAsync(serverUrl, "bob", StandInServer.Password, register: true, "Bob");
-        _alice = NewChatService();
+        _alice = ClientDataDirectory.NewChatService();
         await _alice.LoginAsync(serverUrl, "alice", StandInServer.Password, register: true, "Alice");
         await _alice.CreateConversationAsync(ConversationKind.Direct, null, null, ["bob"], []);
         var conversationId = _alice.ActiveConversationId!;
@@ -35,19 +35,9 @@ public sealed class CallTests : IAsyncLifetime
         await _alice.DisposeAsync();
         await _bob.DisposeAsync();
         await _server.DisposeAsync();
-        Environment.SetEnvironmentVariable("LORRIREX_DATA_DIR", null);
-        if (Directory.Exists(_dataDirectory))
-        {
-            Directory.Delete(_dataDirectory, recursive: true);
-        }
+        _dataDirectory.Dispose();
     }
 
-    private static LorrirexChatService NewChatService() =>
-        new(
-            new LorrirexApiClient(new HttpClient(new RequestTimeoutHandler(new HttpClientHandler())) { Timeout = Timeout.InfiniteTimeSpan }),
-            new SecureSessionStorage(),
-            new NullBleMeshRadio(),
-            new LoopbackSsoBrowserAuthenticator());
 
     [Fact]
     public async Task AnAnsweredCallRingsIsAcceptedAndEndsOnBothWithACallLine()

@@ -4,6 +4,7 @@ using Bunit;
 using Lorrirex.Client.Components.Pages;
 using Lorrirex.Client.Components.Shared;
 using Lorrirex.Client.Services;
+using Lorrirex.Tests.Client;
 using Lorrirex.Tests.Server;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -17,7 +18,7 @@ namespace Lorrirex.Tests.ClientChat;
 [Collection("LORRIREX_DATA_DIR")]
 public sealed class MessagesTests : IAsyncLifetime
 {
-    private readonly string _dataDirectory = Path.Combine(Path.GetTempPath(), "lorrirex-client-tests-" + Guid.NewGuid().ToString("N"));
+    private readonly ClientDataDirectory _dataDirectory = new();
     private StandInServer _server = null!;
     private ServerLink _aliceLink = null!;
     private LorrirexChatService _alice = null!;
@@ -26,12 +27,11 @@ public sealed class MessagesTests : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        Environment.SetEnvironmentVariable("LORRIREX_DATA_DIR", _dataDirectory);
         _server = await StandInServer.StartAsync();
         var serverUri = _server.NewClient().BaseAddress!;
         _aliceLink = new ServerLink(serverUri.Port);
-        _alice = NewChatService();
-        _bob = NewChatService();
+        _alice = ClientDataDirectory.NewChatService();
+        _bob = ClientDataDirectory.NewChatService();
         Assert.True(await _alice.LoginAsync($"http://127.0.0.1:{_aliceLink.Port}/", "alice", StandInServer.Password, register: true, "Alice"));
         Assert.True(await _bob.LoginAsync(serverUri.AbsoluteUri, "bob", StandInServer.Password, register: true, "Bob"));
         await _alice.CreateConversationAsync(ConversationKind.Group, "Team", null, ["bob"], []);
@@ -45,19 +45,9 @@ public sealed class MessagesTests : IAsyncLifetime
         await _bob.DisposeAsync();
         _aliceLink.Dispose();
         await _server.DisposeAsync();
-        Environment.SetEnvironmentVariable("LORRIREX_DATA_DIR", null);
-        if (Directory.Exists(_dataDirectory))
-        {
-            Directory.Delete(_dataDirectory, recursive: true);
-        }
+        _dataDirectory.Dispose();
     }
 
-    private static LorrirexChatService NewChatService() =>
-        new(
-            new LorrirexApiClient(new HttpClient(new RequestTimeoutHandler(new HttpClientHandler())) { Timeout = Timeout.InfiniteTimeSpan }),
-            new SecureSessionStorage(),
-            new NullBleMeshRadio(),
-            new LoopbackSsoBrowserAuthenticator());
 
     /// <summary>Waits for what the socket delivers: polls the condition until it holds or 15 s pass.</summary>
     private static async Task Until(Func<bool> condition)
@@ -119,7 +109,7 @@ public sealed class MessagesTests : IAsyncLifetime
         }
 
         await Until(() => Message(_alice, "m60").Sequence is not null);
-        await using var bob = NewChatService();
+        await using var bob = ClientDataDirectory.NewChatService();
         await bob.LoginAsync(_server.NewClient().BaseAddress!.AbsoluteUri, "bob", StandInServer.Password, register: false, null);
 
         bob.SelectConversation(_team);

@@ -1,5 +1,6 @@
 using Bunit;
 using Lorrirex.Client.Services;
+using Lorrirex.Tests.Client;
 using Lorrirex.Tests.Server;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -13,7 +14,7 @@ namespace Lorrirex.Tests.ClientChat;
 /// </summary>
 public abstract class SignedInChatTests : IAsyncLifetime
 {
-    private readonly string _dataDirectory = Path.Combine(Path.GetTempPath(), "lorrirex-client-tests-" + Guid.NewGuid().ToString("N"));
+    private readonly ClientDataDirectory _dataDirectory = new();
 
     private protected StandInServer Server { get; private set; } = null!;
 
@@ -25,7 +26,6 @@ public abstract class SignedInChatTests : IAsyncLifetime
 
     public Task InitializeAsync()
     {
-        Environment.SetEnvironmentVariable("LORRIREX_DATA_DIR", _dataDirectory);
         Components.JSInterop.Mode = JSRuntimeMode.Loose;
         // A child's render (a dialog's search, a fetched image) may come late on a busy machine.
         BunitContext.DefaultWaitTimeout = TimeSpan.FromSeconds(15);
@@ -53,11 +53,7 @@ public abstract class SignedInChatTests : IAsyncLifetime
             await Server.DisposeAsync();
         }
 
-        Environment.SetEnvironmentVariable("LORRIREX_DATA_DIR", null);
-        if (Directory.Exists(_dataDirectory))
-        {
-            Directory.Delete(_dataDirectory, recursive: true);
-        }
+        _dataDirectory.Dispose();
     }
 
     /// <summary>Starts the stand-in, with settings such as "--Lorrirex:DiscoveryMode", "Invite".</summary>
@@ -71,11 +67,7 @@ public abstract class SignedInChatTests : IAsyncLifetime
             await StartServerAsync();
         }
 
-        Chat = new LorrirexChatService(
-            new LorrirexApiClient(new HttpClient(new RequestTimeoutHandler(new HttpClientHandler())) { Timeout = Timeout.InfiniteTimeSpan }),
-            new SecureSessionStorage(),
-            new NullBleMeshRadio(),
-            new LoopbackSsoBrowserAuthenticator());
+        Chat = ClientDataDirectory.NewChatService();
         Assert.True(await Chat.LoginAsync(ServerUrl, "alice", StandInServer.Password, register, "Alice"));
         Components.Services.AddSingleton(Chat);
     }

@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Sockets;
 using Lorrirex.Client.Services;
+using Lorrirex.Tests.Client;
 using Lorrirex.Tests.Server;
 
 namespace Lorrirex.Tests.ClientLocation;
@@ -13,13 +14,12 @@ namespace Lorrirex.Tests.ClientLocation;
 [Collection("LORRIREX_DATA_DIR")]
 public sealed class LocationAndFallbackTests : IAsyncLifetime
 {
-    private readonly string _dataDirectory = Path.Combine(Path.GetTempPath(), "lorrirex-client-tests-" + Guid.NewGuid().ToString("N"));
+    private readonly ClientDataDirectory _dataDirectory = new();
     private StandInServer? _server;
     private string _serverUrl = null!;
 
     public async Task InitializeAsync()
     {
-        Environment.SetEnvironmentVariable("LORRIREX_DATA_DIR", _dataDirectory);
         Environment.SetEnvironmentVariable("LORRIREX_LOCATION", "48.8738,2.2950");
         _server = await StandInServer.StartAsync();
         _serverUrl = _server.NewClient().BaseAddress!.AbsoluteUri;
@@ -32,26 +32,19 @@ public sealed class LocationAndFallbackTests : IAsyncLifetime
             await _server.DisposeAsync();
         }
 
-        foreach (var name in new[] { "LORRIREX_DATA_DIR", "LORRIREX_LOCATION", "LORRIREX_LAN_PORT", "LORRIREX_LAN_PEERS" })
+        foreach (var name in new[] { "LORRIREX_LOCATION", "LORRIREX_LAN_PORT", "LORRIREX_LAN_PEERS" })
         {
             Environment.SetEnvironmentVariable(name, null);
         }
 
-        if (Directory.Exists(_dataDirectory))
-        {
-            Directory.Delete(_dataDirectory, recursive: true);
-        }
+        _dataDirectory.Dispose();
     }
 
     private static LorrirexChatService NewChatService(int lanPort = 0, int peerPort = 0)
     {
         Environment.SetEnvironmentVariable("LORRIREX_LAN_PORT", lanPort.ToString());
         Environment.SetEnvironmentVariable("LORRIREX_LAN_PEERS", peerPort == 0 ? null : $"127.0.0.1:{peerPort}");
-        return new(
-            new LorrirexApiClient(new HttpClient(new RequestTimeoutHandler(new HttpClientHandler())) { Timeout = Timeout.InfiniteTimeSpan }),
-            new SecureSessionStorage(),
-            new NullBleMeshRadio(),
-            new LoopbackSsoBrowserAuthenticator());
+        return ClientDataDirectory.NewChatService();
     }
 
     /// <summary>Signs alice and bob in, one after the other, and opens a direct chat both of them hold.</summary>

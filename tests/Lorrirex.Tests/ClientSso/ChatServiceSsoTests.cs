@@ -1,5 +1,6 @@
 using System.Web;
 using Lorrirex.Client.Services;
+using Lorrirex.Tests.Client;
 using Lorrirex.Tests.Server;
 
 namespace Lorrirex.Tests.ClientSso;
@@ -8,36 +9,31 @@ namespace Lorrirex.Tests.ClientSso;
 [Collection("LORRIREX_DATA_DIR")]
 public sealed class ChatServiceSsoTests : IAsyncLifetime
 {
-    private readonly string _dataDirectory = Path.Combine(Path.GetTempPath(), "lorrirex-client-tests-" + Guid.NewGuid().ToString("N"));
+    private readonly ClientDataDirectory _dataDirectory = new();
     private StandInServer _server = null!;
 
     public async Task InitializeAsync()
     {
-        Environment.SetEnvironmentVariable("LORRIREX_DATA_DIR", _dataDirectory);
         _server = await StandInServer.StartAsync("--Lorrirex:SsoProvider", "Stand-in SSO");
     }
 
     public async Task DisposeAsync()
     {
         await _server.DisposeAsync();
-        Environment.SetEnvironmentVariable("LORRIREX_DATA_DIR", null);
-        if (Directory.Exists(_dataDirectory))
-        {
-            Directory.Delete(_dataDirectory, recursive: true);
-        }
+        _dataDirectory.Dispose();
     }
 
     [Fact]
     public async Task SsoSignsInAsTheNameEnteredInTheBrowser()
     {
         var serverUrl = _server.NewClient().BaseAddress!.AbsoluteUri;
-        await using (var cancelled = new LorrirexChatService(new LorrirexApiClient(new HttpClient()), new SecureSessionStorage(), new NullBleMeshRadio(), new FormFillingBrowser(null)))
+        await using (var cancelled = ClientDataDirectory.NewChatService(new FormFillingBrowser(null)))
         {
             Assert.False(await cancelled.LoginWithSsoAsync(serverUrl));
             Assert.Equal("Sign-in was cancelled.", cancelled.ErrorMessage);
         }
 
-        await using var chat = new LorrirexChatService(new LorrirexApiClient(new HttpClient()), new SecureSessionStorage(), new NullBleMeshRadio(), new FormFillingBrowser("carol"));
+        await using var chat = ClientDataDirectory.NewChatService(new FormFillingBrowser("carol"));
 
         Assert.True(await chat.LoginWithSsoAsync(serverUrl));
 
