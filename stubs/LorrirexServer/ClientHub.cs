@@ -83,15 +83,19 @@ public sealed class ClientHub
         }
     }
 
-    /// <summary>Sends the frame to every open socket of the given users.</summary>
-    public ValueTask SendAsync(IReadOnlyCollection<string> userIds, LorrirexSocketFrame frame, CancellationToken cancellationToken = default)
+    /// <summary>
+    /// Sends the frame to every open socket of the given users but those of the device that made the
+    /// change, which has it from its own HTTP answer (a notice queued before that answer could
+    /// otherwise arrive after it and put back the older state).
+    /// </summary>
+    public ValueTask SendAsync(IReadOnlyCollection<string> userIds, LorrirexSocketFrame frame, string? actingDeviceId, CancellationToken cancellationToken = default)
     {
-        Send(userIds, frame);
+        Send(userIds, frame, exceptDeviceId: actingDeviceId);
         return ValueTask.CompletedTask;
     }
 
-    /// <summary>Queues the frame on every open socket of the given users but <paramref name="except"/>.</summary>
-    public void Send(IEnumerable<string> userIds, LorrirexSocketFrame frame, ClientSocket? except = null)
+    /// <summary>Queues the frame on every open socket of the given users but <paramref name="except"/> and <paramref name="exceptDeviceId"/>'s.</summary>
+    public void Send(IEnumerable<string> userIds, LorrirexSocketFrame frame, ClientSocket? except = null, string? exceptDeviceId = null)
     {
         var json = JsonSerializer.SerializeToUtf8Bytes(frame, LorrirexJson.Web);
         ClientSocket[] targets;
@@ -99,7 +103,7 @@ public sealed class ClientHub
         {
             targets = userIds.Distinct(StringComparer.Ordinal)
                 .SelectMany(userId => _socketsByUser.GetValueOrDefault(userId) ?? [])
-                .Where(socket => socket != except)
+                .Where(socket => socket != except && socket.DeviceId != exceptDeviceId)
                 .ToArray();
         }
 

@@ -93,7 +93,7 @@ public static class ConversationEndpoints
                 .ToArray()
         };
         await state.Conversations.SaveAsync(conversation, cancellationToken);
-        await state.AnnounceConversationAsync("created", conversation, me.Id, cancellationToken);
+        await state.AnnounceConversationAsync("created", conversation, me.Id, http.Principal().Device.Id, cancellationToken);
         return await state.BootstrapAsync(http.Principal(), cancellationToken);
     }
 
@@ -126,7 +126,7 @@ public static class ConversationEndpoints
 
         await state.Conversations.DeleteAsync(conversationId, cancellationToken);
         await state.Messages.DeleteForConversationAsync(conversationId, cancellationToken);
-        await state.AnnounceConversationAsync("deleted", conversation, me.Id, cancellationToken);
+        await state.AnnounceConversationAsync("deleted", conversation, me.Id, http.Principal().Device.Id, cancellationToken);
         return await state.BootstrapAsync(http.Principal(), cancellationToken);
     }
 
@@ -239,7 +239,7 @@ public static class ConversationEndpoints
         if (await state.Conversations.UpdateReadWatermarkAsync(conversationId, me.Address, message.Envelope.MessageId, message.Sequence, cancellationToken))
         {
             var notice = new ReadNotice(conversationId, me.Id, message.Sequence, DateTimeOffset.UtcNow);
-            await state.Hub.SendAsync(ServerState.ActiveUserIds(conversation).ToArray(), LorrirexSocketFrame.ForRead(notice), cancellationToken);
+            await state.Hub.SendAsync(ServerState.ActiveUserIds(conversation).ToArray(), LorrirexSocketFrame.ForRead(notice), null, cancellationToken);
         }
 
         return Results.NoContent();
@@ -274,7 +274,7 @@ public static class ConversationEndpoints
         string changeType, Conversation conversation, string affectedUserId, HttpContext http, ServerState state)
     {
         await state.Conversations.SaveAsync(conversation, http.RequestAborted);
-        await state.AnnounceConversationAsync(changeType, conversation, affectedUserId, http.RequestAborted);
+        await state.AnnounceConversationAsync(changeType, conversation, affectedUserId, http.Principal().Device.Id, http.RequestAborted);
         return await state.BootstrapAsync(http.Principal(), http.RequestAborted);
     }
 

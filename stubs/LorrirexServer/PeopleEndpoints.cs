@@ -149,7 +149,7 @@ public static class PeopleEndpoints
                 DateTimeOffset.UtcNow, cancellationToken);
         }
 
-        return await state.AnnounceContactAsync(me.Id, target.Id, cancellationToken);
+        return await state.AnnounceContactAsync(me.Id, target.Id, http.Principal().Device.Id, cancellationToken);
     }
 
     private static async Task<LorrirexContactEntry?> AcceptContactAsync(string userId, HttpContext http, ServerState state)
@@ -165,7 +165,7 @@ public static class PeopleEndpoints
             throw LorrirexConversationException.NotFound("There is no contact request from this user.");
         }
 
-        return await state.AnnounceContactAsync(me.Id, userId, http.RequestAborted);
+        return await state.AnnounceContactAsync(me.Id, userId, http.Principal().Device.Id, http.RequestAborted);
     }
 
     /// <summary>
@@ -184,6 +184,6 @@ public static class PeopleEndpoints
         var theirs = (await server.Contacts.GetAsync(other.Id, me.Id, http.RequestAborted))?.State;
         await server.Contacts.SetPairAsync(
             me.Id, other.Id, state, theirs == LorrirexContactState.Blocked ? theirs : null, DateTimeOffset.UtcNow, http.RequestAborted);
-        return await server.AnnounceContactAsync(me.Id, other.Id, http.RequestAborted);
+        return await server.AnnounceContactAsync(me.Id, other.Id, http.Principal().Device.Id, http.RequestAborted);
     }
 }

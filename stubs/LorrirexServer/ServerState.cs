@@ -106,30 +106,32 @@ public sealed class ServerState
     }
 
     /// <summary>
-    /// Tells both users of a changed contact pair how it now stands for them; a removed side hears
-    /// nothing. Returns the first user's entry, or null once it is removed.
+    /// Tells both users of a changed contact pair how it now stands for them (the first user's
+    /// <paramref name="actingDeviceId"/> excepted); a removed side hears nothing. Returns the first
+    /// user's entry, or null once it is removed.
     /// </summary>
-    public async ValueTask<LorrirexContactEntry?> AnnounceContactAsync(string userId, string otherUserId, CancellationToken cancellationToken)
+    public async ValueTask<LorrirexContactEntry?> AnnounceContactAsync(string userId, string otherUserId, string actingDeviceId, CancellationToken cancellationToken)
     {
         if (await ContactEntryAsync(otherUserId, userId, cancellationToken) is { } theirs)
         {
-            await Hub.SendAsync([otherUserId], LorrirexSocketFrame.ForContact(new ContactChangeNotice(userId, theirs, DateTimeOffset.UtcNow)), cancellationToken);
+            await Hub.SendAsync([otherUserId], LorrirexSocketFrame.ForContact(new ContactChangeNotice(userId, theirs, DateTimeOffset.UtcNow)), null, cancellationToken);
         }
 
         var mine = await ContactEntryAsync(userId, otherUserId, cancellationToken);
         if (mine is not null)
         {
-            await Hub.SendAsync([userId], LorrirexSocketFrame.ForContact(new ContactChangeNotice(otherUserId, mine, DateTimeOffset.UtcNow)), cancellationToken);
+            await Hub.SendAsync([userId], LorrirexSocketFrame.ForContact(new ContactChangeNotice(otherUserId, mine, DateTimeOffset.UtcNow)), actingDeviceId, cancellationToken);
         }
 
         return mine;
     }
 
-    /// <summary>Tells the conversation's active members, and the user it concerns, what changed.</summary>
-    public ValueTask AnnounceConversationAsync(string changeType, Conversation conversation, string affectedUserId, CancellationToken cancellationToken) =>
+    /// <summary>Tells the conversation's active members, and the user it concerns, what changed (the acting device excepted).</summary>
+    public ValueTask AnnounceConversationAsync(string changeType, Conversation conversation, string affectedUserId, string actingDeviceId, CancellationToken cancellationToken) =>
         Hub.SendAsync(
             ActiveUserIds(conversation).Append(affectedUserId).Distinct(StringComparer.Ordinal).ToArray(),
             LorrirexSocketFrame.ForConversation(new ConversationChangeNotice(changeType, conversation, affectedUserId, DateTimeOffset.UtcNow)),
+            actingDeviceId,
             cancellationToken);
 
     public static IEnumerable<string> ActiveUserIds(Conversation conversation) =>
