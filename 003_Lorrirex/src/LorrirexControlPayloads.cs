@@ -8,7 +8,7 @@ namespace Lorrirex;
 /// </summary>
 public static class LorrirexControlPayloads
 {
-    public static bool IsEphemeral(string payloadType) => payloadType is "application/vnd.lorrirex.rtc.signal+json" or "application/vnd.lorrirex.receipt+json" or "application/vnd.lorrirex.presence+json" or "application/vnd.lorrirex.location+json" or "application/vnd.lorrirex.typing+json" or "application/vnd.lorrirex.read+json" or "application/vnd.lorrirex.send-failure+json" or "application/vnd.lorrirex.conversation+json";
+    public static bool IsEphemeral(string payloadType) => payloadType is "application/vnd.lorrirex.rtc.signal+json" or "application/vnd.lorrirex.receipt+json" or "application/vnd.lorrirex.presence+json" or "application/vnd.lorrirex.location+json" or "application/vnd.lorrirex.typing+json" or "application/vnd.lorrirex.read+json" or "application/vnd.lorrirex.send-failure+json" or "application/vnd.lorrirex.conversation+json" or "application/vnd.lorrirex.contact+json";
     /// <summary>
     /// Every server-authority type is also ephemeral, but rtc.signal, location and typing are not
     /// server-authority.
