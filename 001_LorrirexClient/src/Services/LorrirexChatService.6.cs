@@ -1259,8 +1259,16 @@ public sealed partial class LorrirexChatService : IAsyncDisposable
 
         if (unknownMember)
         {
-            // The bootstrap brings the new members' records.
-            _ = RefreshMetadataAsync(throttle: false).ContinueWith(task => _ = task.Exception, TaskScheduler.Default);
+            // The bootstrap brings the new members' records. A refresh already running may have been
+            // fetched before this change, so a new one follows it.
+            Task running;
+            lock (_metadataRefreshLock)
+            {
+                running = _metadataRefreshInFlight ?? Task.CompletedTask;
+            }
+
+            _ = running.ContinueWith(_ => RefreshMetadataAsync(throttle: false), TaskScheduler.Default).Unwrap()
+                .ContinueWith(task => _ = task.Exception, TaskScheduler.Default);
         }
     }
 

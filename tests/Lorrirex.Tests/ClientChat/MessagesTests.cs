@@ -310,14 +310,15 @@ public sealed class MessagesTests : IAsyncLifetime
 
         await SendAsync(_alice, _bob, "below the view");
         home.WaitForAssertion(() => home.Find(".lorrirex-new-pill"), TimeSpan.FromSeconds(15));
-        home.Find(".lorrirex-new-pill").Click();
+        await home.InvokeAsync(() => home.Find(".lorrirex-new-pill").Click());
 
-        Assert.Empty(home.FindAll(".lorrirex-new-pill"));
+        // Receipts arriving over the socket re-render the list too, so the pill is awaited, not read once.
+        home.WaitForAssertion(() => Assert.Empty(home.FindAll(".lorrirex-new-pill")));
         await SendAsync(_alice, _bob, "once more");
         home.WaitForAssertion(() => home.Find(".lorrirex-new-pill"), TimeSpan.FromSeconds(15));
         var list = home.FindComponent<ChatMessageList>();
         await list.InvokeAsync(list.Instance.OnReachedBottom);
-        Assert.Empty(home.FindAll(".lorrirex-new-pill"));
+        home.WaitForAssertion(() => Assert.Empty(home.FindAll(".lorrirex-new-pill")));
     }
 
     [Fact]
