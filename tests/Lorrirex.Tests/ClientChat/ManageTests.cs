@@ -208,7 +208,8 @@ public sealed class ManageTests : SignedInChatTests
         home.WaitForAssertion(() => Assert.Equal("data:image/png;base64," + Convert.ToBase64String(image), home.Find("img.lorrirex-msg-image").GetAttribute("src")));
         await home.InvokeAsync(() => home.Find(".lorrirex-details-file").Click());
         var opened = Path.Combine(Microsoft.Maui.Storage.FileSystem.CacheDirectory, "attachments", Chat.ActiveMessages[0].Attachment!.FileId, "notes.txt");
-        await UntilAsync(() => File.Exists(opened));
+        // The file is there before its bytes are all written.
+        await UntilAsync(() => File.Exists(opened) && new FileInfo(opened).Length == "meeting notes".Length);
         Assert.Equal("meeting notes", File.ReadAllText(opened));
     }
 

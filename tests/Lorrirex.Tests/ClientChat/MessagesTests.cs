@@ -177,15 +177,17 @@ public sealed class MessagesTests : IAsyncLifetime
         await using var context = RenderContext(_bob);
         var home = context.Render<Home>();
 
-        home.Find(".lorrirex-composer textarea").Input("hi @");
-        Assert.Equal(["ALICE", "ANNA", "CAROL"], home.FindAll(".lorrirex-mention-name").Select(option => option.TextContent.ToUpperInvariant()));
-        home.Find(".lorrirex-composer textarea").Input("hi @a");
-        Assert.Equal(2, home.FindAll(".lorrirex-mention-option").Count);
+        // Socket notices re-render Home too, so each step finds and acts in one renderer call and
+        // waits for what it looks for.
+        await home.InvokeAsync(() => home.Find(".lorrirex-composer textarea").Input("hi @"));
+        home.WaitForAssertion(() => Assert.Equal(["ALICE", "ANNA", "CAROL"], home.FindAll(".lorrirex-mention-name").Select(option => option.TextContent.ToUpperInvariant())));
+        await home.InvokeAsync(() => home.Find(".lorrirex-composer textarea").Input("hi @a"));
+        home.WaitForAssertion(() => Assert.Equal(2, home.FindAll(".lorrirex-mention-option").Count));
         var input = home.FindComponent<MessageInput>();
         await input.InvokeAsync(() => input.Instance.OnMentionKey("ArrowDown"));
         await input.InvokeAsync(() => input.Instance.OnMentionKey("Enter"));
 
-        Assert.Equal("hi @anna ", home.Find(".lorrirex-composer textarea").GetAttribute("value"));
+        home.WaitForAssertion(() => Assert.Equal("hi @anna ", home.Find(".lorrirex-composer textarea").GetAttribute("value")));
         Assert.Empty(home.FindAll(".lorrirex-mention-option"));
     }
 

@@ -27,8 +27,6 @@ public abstract class SignedInChatTests : IAsyncLifetime
     public Task InitializeAsync()
     {
         Components.JSInterop.Mode = JSRuntimeMode.Loose;
-        // A child's render (a dialog's search, a fetched image) may come late on a busy machine.
-        BunitContext.DefaultWaitTimeout = TimeSpan.FromSeconds(15);
         Components.Services.AddSingleton<IWindowChrome, NullWindowChrome>();
         Components.Services.AddSingleton<ISessionStorage, SecureSessionStorage>();
         Components.Services.AddSingleton<NotificationSettings>();
