@@ -160,6 +160,16 @@ public sealed partial class LorrirexChatService : IAsyncDisposable
       return true; // logged out in the meantime
     }
 
+    // The stored users and conversations stand in for the bootstrap until the server answers.
+    IReadOnlyList<LorrirexUser> cachedUsers = await _userStore.ListUsersAsync(int.MaxValue, cancellationToken).ConfigureAwait(false);
+    lock (_stateLock)
+    {
+      cachedUsers.ToList().ForEach(cached => _usersById[cached.Id] = WithKnownAvatar(cached));
+    }
+
+    Users = cachedUsers;
+    Conversations = await _conversationStore.ListForParticipantAsync(user.Address, BootstrapConversationCap, cancellationToken).ConfigureAwait(false);
+
     var device = LorrirexDevice.Create(user.Id, DeviceInfo.Current.Name, deviceId);
     ClientSession session = BuildSession(user, device, signingKey, protector, initialSequence: storeLatest);
     PublishSession(session);

@@ -115,6 +115,30 @@ public sealed class LocationAndFallbackTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task SignedInWhileTheServerIsStoppedTheCachedConversationsAndHistoryShow()
+    {
+        await using var alice = NewChatService();
+        string conversationId;
+        await using (var bob = NewChatService())
+        {
+            conversationId = await DirectChatAsync(alice, bob);
+            await alice.SendMessageAsync("sent before the outage");
+            bob.SelectConversation(conversationId);
+            await EventuallyAsync(() => bob.ActiveMessages.Any(message => message.Content == "sent before the outage"));
+        }
+
+        await _server!.DisposeAsync();
+        _server = null;
+        // Bob signed in last, so the data folder's session is his.
+        await using var restartedBob = NewChatService();
+        await restartedBob.InitializeAsync();
+
+        Assert.Equal("Alice", restartedBob.DisplayTitle(Assert.Single(restartedBob.Conversations)));
+        restartedBob.SelectConversation(conversationId);
+        await EventuallyAsync(() => restartedBob.ActiveMessages.Any(message => message.Content == "sent before the outage"));
+    }
+
+    [Fact]
     public async Task WithTheServerStoppedATextArrivesOverLan()
     {
         var (alicePort, bobPort) = TwoFreeLoopbackPorts();
