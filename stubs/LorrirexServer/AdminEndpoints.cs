@@ -29,11 +29,11 @@ public static class AdminEndpoints
 
         var elevated = admin.MapGroup(string.Empty).AddEndpointFilter(RequireElevationAsync);
         elevated.MapPost("users/{userId}/role", SetRoleAsync);
-        elevated.MapPost("users/{userId}/status", SetStatusAsync);
-        elevated.MapPost("users/{userId}/password", ResetPasswordAsync);
+        elevated.MapPost("users/{userId}/status", SetStatusAsync).ClosingRevokedSockets();
+        elevated.MapPost("users/{userId}/password", ResetPasswordAsync).ClosingRevokedSockets();
         elevated.MapPost("users/{userId}/unlock", UnlockAsync);
-        elevated.MapPost("users/{userId}/sessions/{sessionId}/revoke", RevokeSessionAsync);
-        elevated.MapPost("users/{userId}/sessions/revoke-all", RevokeAllSessionsAsync);
+        elevated.MapPost("users/{userId}/sessions/{sessionId}/revoke", RevokeSessionAsync).ClosingRevokedSockets();
+        elevated.MapPost("users/{userId}/sessions/revoke-all", RevokeAllSessionsAsync).ClosingRevokedSockets();
         elevated.MapPatch("settings", PatchSettingsAsync);
         elevated.MapPut("settings", (LorrirexGlobalSettings settings, HttpContext http, ServerState state) =>
             SaveSettingsAsync(settings, http, state));

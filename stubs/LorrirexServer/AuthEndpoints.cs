@@ -22,16 +22,16 @@ public static class AuthEndpoints
     {
         api.MapPost("auth/password", async (PasswordChange request, HttpContext http, ServerState state) =>
             new LorrirexRevokedSessionsResponse(await state.Auth.ChangePasswordAsync(
-                http.Principal().User.Id, request.CurrentPassword, request.NewPassword, http.Principal().SessionId, http.RequestAborted)));
+                http.Principal().User.Id, request.CurrentPassword, request.NewPassword, http.Principal().SessionId, http.RequestAborted))).ClosingRevokedSockets();
         api.MapGet("auth/sessions", ListSessionsAsync);
         api.MapDelete("auth/sessions/{sessionId}", async (string sessionId, HttpContext http, ServerState state) =>
             await state.Auth.RevokeSessionAsync(sessionId, http.Principal().User.Id, http.RequestAborted) is null
                 ? LorrirexServerHost.Error(StatusCodes.Status404NotFound, "Session not found.")
-                : Results.NoContent());
+                : Results.NoContent()).ClosingRevokedSockets();
         // Signs out every other session; the calling one stays.
         api.MapPost("auth/revoke-all", async (HttpContext http, ServerState state) =>
             new LorrirexRevokedSessionsResponse(await state.Auth.RevokeAllSessionsAsync(
-                http.Principal().User.Id, http.Principal().SessionId, http.RequestAborted)));
+                http.Principal().User.Id, http.Principal().SessionId, http.RequestAborted))).ClosingRevokedSockets();
         api.MapGet("bootstrap", (HttpContext http, ServerState state) => state.BootstrapAsync(http.Principal(), http.RequestAborted));
         api.MapGet("rtc/ice-servers", (HttpContext http, ServerState state) =>
             LorrirexIceServers.Build(state.Options, http.Principal().User.Id, DateTimeOffset.UtcNow));

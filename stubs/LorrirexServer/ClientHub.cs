@@ -69,6 +69,25 @@ public sealed class ClientHub
         return first;
     }
 
+    /// <summary>
+    /// Closes the open sockets whose session is no longer active (revoked, or its user suspended), so
+    /// the device learns it at once: its reconnect with the dead token is refused.
+    /// </summary>
+    public async ValueTask CloseInactiveSessionsAsync(ILorrirexAuthService auth)
+    {
+        ClientSocket[] sockets;
+        lock (_socketsByUser)
+        {
+            sockets = _socketsByUser.Values.SelectMany(userSockets => userSockets).ToArray();
+        }
+
+        var inactive = await auth.FindInactiveSessionsAsync(sockets.Select(socket => socket.Session).ToArray());
+        foreach (var socket in sockets.Where(socket => inactive.Contains(socket.Session)))
+        {
+            socket.Close(WebSocketCloseStatus.PolicyViolation, "session ended");
+        }
+    }
+
     /// <summary>Counts a closed socket of the user; true when it was their last one.</summary>
     public bool Disconnected(ClientSocket socket)
     {
@@ -119,7 +138,7 @@ public sealed class ClientHub
 /// <see cref="WriteAsync"/> one at a time, so senders never wait on the network; completing the queue
 /// ends with the closing handshake.
 /// </summary>
-public sealed class ClientSocket(string userId, string deviceId)
+public sealed class ClientSocket(string userId, string deviceId, string? sessionId)
 {
     private readonly Channel<byte[]> _frames = Channel.CreateUnbounded<byte[]>(new UnboundedChannelOptions { SingleReader = true });
     private (WebSocketCloseStatus Status, string Description)? _close;
@@ -127,6 +146,8 @@ public sealed class ClientSocket(string userId, string deviceId)
     public string UserId => userId;
 
     public string DeviceId => deviceId;
+
+    public SocketSessionKey Session => new(userId, sessionId!);
 
     public void Enqueue(byte[] json) => _frames.Writer.TryWrite(json);
 

@@ -61,6 +61,16 @@ public static class LorrirexServerHost
         return app;
     }
 
+    /// <summary>After the endpoint revoked sessions, their open sockets are closed.</summary>
+    public static RouteHandlerBuilder ClosingRevokedSockets(this RouteHandlerBuilder endpoint) =>
+        endpoint.AddEndpointFilter(async (context, next) =>
+        {
+            var result = await next(context);
+            var state = context.HttpContext.RequestServices.GetRequiredService<ServerState>();
+            await state.Hub.CloseInactiveSessionsAsync(state.Auth);
+            return result;
+        });
+
     /// <summary>The caller behind the bearer token of a signed-in endpoint.</summary>
     public static AuthenticatedPrincipal Principal(this HttpContext http) => (AuthenticatedPrincipal)http.Items[PrincipalKey]!;
 

@@ -36,7 +36,7 @@ public static class SocketEndpoints
 
         // Registered and replayed in one step before the handshake completes: live frames queue
         // behind the replay, and none sent after the client sees the socket open is missed.
-        var client = new ClientSocket(principal.User.Id, principal.Device.Id);
+        var client = new ClientSocket(principal.User.Id, principal.Device.Id, principal.SessionId);
         bool first;
         await state.Hub.Ordering.WaitAsync();
         try

@@ -180,6 +180,25 @@ public sealed class SocketMessagingTests
     }
 
     [Fact]
+    public async Task Signing_out_the_other_devices_closes_their_sockets_at_once_and_their_reconnect_is_refused()
+    {
+        await using var server = await StandInServer.StartAsync();
+        await using var alice = await RegisterAsync(server, "alice");
+        await using var bob = await RegisterAsync(server, "bob");
+        await alice.ConnectAsync();
+        await bob.ConnectAsync();
+        var bobElsewhere = server.NewClient();
+        bobElsewhere.AccessToken = (await bobElsewhere.LoginAsync(new LorrirexLoginRequest("bob", StandInServer.Password))).AccessToken;
+
+        await bobElsewhere.RevokeAllSessionsAsync();
+
+        await WaitUntilAsync(() => !bob.AuthenticationFailures.IsEmpty);
+        Assert.NotEmpty(bob.Closures);
+        Assert.Empty(alice.Closures);
+        Assert.Equal(TransportState.Started, alice.Socket.State);
+    }
+
+    [Fact]
     public async Task A_second_connection_of_the_same_device_replaces_the_first()
     {
         await using var server = await StandInServer.StartAsync();
