@@ -14,6 +14,7 @@ public sealed class PeopleSearch : IDisposable
     private CancellationTokenSource _pending = new();
     private string _query = string.Empty;
     private string? _cursor;
+    private IReadOnlyList<LorrirexUser> _directoryResults = [];
 
     public PeopleSearch(LorrirexChatService chat, Func<Task> changed)
     {
@@ -21,7 +22,10 @@ public sealed class PeopleSearch : IDisposable
         _changed = changed ?? throw new ArgumentNullException(nameof(changed));
     }
 
-    public IReadOnlyList<LorrirexUser> Results { get; private set; } = [];
+    /// <summary>The directory's matches, or the matching accepted contacts as they are at each redraw.</summary>
+    public IReadOnlyList<LorrirexUser> Results => _chat.ListsEveryone
+        ? _directoryResults
+        : [.. _chat.Contacts.Where(contact => contact.State == LorrirexContactState.Accepted && Matches(contact.User, _query)).Select(contact => contact.User)];
 
     /// <summary>The directory has another page for the query.</summary>
     public bool HasMore => _cursor is not null;
@@ -50,14 +54,11 @@ public sealed class PeopleSearch : IDisposable
         IsLoading = false;
         if (!_chat.ListsEveryone)
         {
-            Results = [.. _chat.Contacts
-                .Where(contact => contact.State == LorrirexContactState.Accepted && Matches(contact.User, _query))
-                .Select(contact => contact.User)];
             _ = _changed();
             return;
         }
 
-        Results = [];
+        _directoryResults = [];
         _ = SearchAsync(_query, debounce, cancellation.Token);
     }
 
@@ -91,7 +92,7 @@ public sealed class PeopleSearch : IDisposable
         IsLoading = false;
         if (page is not null)
         {
-            Results = [.. Results, .. page.Users.Where(user => Results.All(known => known.Id != user.Id))];
+            _directoryResults = [.. _directoryResults, .. page.Users.Where(user => _directoryResults.All(known => known.Id != user.Id))];
             _cursor = page.NextCursor;
         }
 

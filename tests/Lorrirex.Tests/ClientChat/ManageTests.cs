@@ -93,6 +93,24 @@ public sealed class ManageTests : SignedInChatTests
     }
 
     [Fact]
+    public async Task AnAcceptedRequestJoinsTheContactsOfTheOpenPicker()
+    {
+        await StartServerAsync(DiscoveryModeSetting, "Invite");
+        var (bob, _) = await Server.RegisterAsync("bob");
+        await SignInAsync();
+        var home = Components.Render<Home>();
+        await home.InvokeAsync(() => home.Find("[title='New direct messages']").Click());
+        await home.InvokeAsync(() => home.Find(".lorrirex-modal-foot input").Input("@bob"));
+        await home.InvokeAsync(() => home.Find(".lorrirex-modal-foot button").Click());
+        home.WaitForAssertion(() => Assert.Contains("Waiting for an answer", home.Markup));
+
+        await bob.AcceptContactAsync("alice");
+
+        home.WaitForAssertion(() => Assert.DoesNotContain("Waiting for an answer", home.Markup));
+        Assert.Equal(["BOB"], home.FindAll(".lorrirex-modal .lorrirex-invite-name").Select(name => name.TextContent));
+    }
+
+    [Fact]
     public async Task ContactRequestsAreAcceptedOrBlocked()
     {
         await StartServerAsync(DiscoveryModeSetting, "Invite");
