@@ -169,6 +169,11 @@ public sealed partial class LorrirexChatService : IAsyncDisposable
 
     Users = cachedUsers;
     Conversations = await _conversationStore.ListForParticipantAsync(user.Address, BootstrapConversationCap, cancellationToken).ConfigureAwait(false);
+    if (ActiveConversation is { } shown)
+    {
+      _activeConversationId = shown.Id;
+      _ = EnsureConversationLoadedAsync(shown.Id);
+    }
 
     var device = LorrirexDevice.Create(user.Id, DeviceInfo.Current.Name, deviceId);
     ClientSession session = BuildSession(user, device, signingKey, protector, initialSequence: storeLatest);

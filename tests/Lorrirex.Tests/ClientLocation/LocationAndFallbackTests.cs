@@ -134,7 +134,7 @@ public sealed class LocationAndFallbackTests : IAsyncLifetime
         await restartedBob.InitializeAsync();
 
         Assert.Equal("Alice", restartedBob.DisplayTitle(Assert.Single(restartedBob.Conversations)));
-        restartedBob.SelectConversation(conversationId);
+        Assert.Equal(conversationId, restartedBob.ActiveConversationId);
         await EventuallyAsync(() => restartedBob.ActiveMessages.Any(message => message.Content == "sent before the outage"));
     }
 
