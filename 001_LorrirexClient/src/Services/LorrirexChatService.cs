@@ -161,13 +161,16 @@ public sealed partial class LorrirexChatService : IAsyncDisposable
     }
 
     // The stored users and conversations stand in for the bootstrap until the server answers.
-    IReadOnlyList<LorrirexUser> cachedUsers = await _userStore.ListUsersAsync(int.MaxValue, cancellationToken).ConfigureAwait(false);
+    IReadOnlyList<LorrirexUser> storedUsers = await _userStore.ListUsersAsync(int.MaxValue, cancellationToken).ConfigureAwait(false);
     lock (_stateLock)
     {
-      cachedUsers.ToList().ForEach(cached => _usersById[cached.Id] = WithKnownAvatar(cached));
+      Users = storedUsers.Select(WithKnownAvatar).ToArray();
+      foreach (LorrirexUser cached in Users)
+      {
+        _usersById[cached.Id] = cached;
+      }
     }
 
-    Users = cachedUsers;
     Conversations = await _conversationStore.ListForParticipantAsync(user.Address, BootstrapConversationCap, cancellationToken).ConfigureAwait(false);
     if (ActiveConversation is { } shown)
     {
