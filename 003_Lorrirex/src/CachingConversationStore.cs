@@ -103,6 +103,13 @@ public sealed class CachingConversationStore : IConversationStore, IPresencePeer
     public async ValueTask<bool> UpdateReadWatermarkAsync(string conversationId, EndpointAddress endpoint, string lastReadMessageId, long lastReadSequence, CancellationToken cancellationToken = default)
     {
         var updated = await _inner.UpdateReadWatermarkAsync(conversationId, endpoint, lastReadMessageId, lastReadSequence, cancellationToken).ConfigureAwait(false);
+        if (updated)
+        {
+            // A read in flight may hold the copy from before the update; the new epoch stops it
+            // from being cached.
+            Interlocked.Increment(ref _epoch);
+        }
+
         // Only an entry already cached is refreshed; a miss just leaves the next read to load from
         // the inner store.
         if (updated && _cache.TryGetValue(conversationId, out var cached))

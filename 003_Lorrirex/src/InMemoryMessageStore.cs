@@ -31,20 +31,23 @@ public sealed class InMemoryMessageStore : ISyncableMessageStore, IMessageStore,
         ValidateMessageId(messageId);
         cancellationToken.ThrowIfCancellationRequested();
 
-        // The flag can only be set for a message that is stored now. This check runs outside the
-        // write lock.
-        if (!_messages.ContainsKey(messageId))
+        // The flag can only be set for a message that is stored now. The check and the flag share
+        // the write lock, so a prune or delete cannot remove the message in between.
+        lock (_writeLock)
         {
-            throw new InvalidOperationException($"Message '{messageId}' is not stored.");
-        }
+            if (!_messages.ContainsKey(messageId))
+            {
+                throw new InvalidOperationException($"Message '{messageId}' is not stored.");
+            }
 
-        if (needsServerSync)
-        {
-            _needsServerSync[messageId] = 1;
-        }
-        else
-        {
-            _needsServerSync.TryRemove(messageId, out _);
+            if (needsServerSync)
+            {
+                _needsServerSync[messageId] = 1;
+            }
+            else
+            {
+                _needsServerSync.TryRemove(messageId, out _);
+            }
         }
 
         return ValueTask.CompletedTask;

@@ -23,13 +23,19 @@ public sealed class InMemoryUserStore : IUserStore, IUserQueryStore, IUserAdminQ
         // DisplayName is required as well as Id, because ListUsersAsync orders by it.
         ValidateId(user.DisplayName, nameof(user.DisplayName));
         cancellationToken.ThrowIfCancellationRequested();
+        // A user name replaced by a save loses its mapping to this id.
+        if (_users.TryGetValue(user.Id, out var previous) && !string.IsNullOrWhiteSpace(previous.UserName)
+            && !string.Equals(previous.UserName, user.UserName, StringComparison.OrdinalIgnoreCase))
+        {
+            _userNames.TryRemove(new KeyValuePair<string, string>(previous.UserName, user.Id));
+        }
+
         // The stored copy gets a fresh UpdatedAt, so the caller's instance differs from what
         // GetUserAsync returns.
         _users[user.Id] = user with { UpdatedAt = DateTimeOffset.UtcNow };
         if (!string.IsNullOrWhiteSpace(user.UserName))
         {
-            // A user name replaced by a save keeps its old mapping to this id; only a blank name
-            // skips the mapping.
+            // Only a blank name skips the mapping.
             _userNames[user.UserName] = user.Id;
         }
 

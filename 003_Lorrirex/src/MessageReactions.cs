@@ -168,9 +168,13 @@ public static class MessageReactions
             }
 
             // Blank user IDs and ordinal duplicates are dropped, so one user counts once per
-            // emoji.
-            result[emoji] = users.Where(user => !string.IsNullOrWhiteSpace(user))
+            // emoji; an emoji left with no reactor is skipped too.
+            var reactors = users.Where(user => !string.IsNullOrWhiteSpace(user))
                 .Distinct(StringComparer.Ordinal).ToList();
+            if (reactors.Count > 0)
+            {
+                result[emoji] = reactors;
+            }
         }
 
         return result;

@@ -65,7 +65,9 @@ public sealed class PrometheusMetricsExporter : IDisposable
                 return;
             }
             // Counters and gauges accumulate deltas: an up-down counter fed +3 then -1 renders 2.
-            series.Value += value;
+            // An observable instrument reports its whole current value at each poll, which
+            // replaces the last one.
+            series.Value = instrument.IsObservable ? value : series.Value + value;
         }
     }
 

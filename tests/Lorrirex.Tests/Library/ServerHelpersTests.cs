@@ -50,6 +50,7 @@ public sealed class ServerHelpersTests
         var requests = meter.CreateCounter<long>("http.requests");
         var connections = meter.CreateUpDownCounter<int>("open_sockets");
         var latency = meter.CreateHistogram<double>("latency_ms");
+        meter.CreateObservableCounter("uploads_total", () => 7L);
 
         requests.Add(2, new("route", "/a"), new("method", "GET"));
         requests.Add(1, new("method", "GET"), new("route", "/a"));
@@ -58,6 +59,7 @@ public sealed class ServerHelpersTests
         latency.Record(10);
         latency.Record(5.5);
 
+        exporter.Render();
         var lines = exporter.Render().Split('\n');
 
         Assert.Contains("# TYPE http_requests counter", lines);
@@ -67,6 +69,8 @@ public sealed class ServerHelpersTests
         Assert.Contains("# TYPE latency_ms summary", lines);
         Assert.Contains("latency_ms_count 2", lines);
         Assert.Contains("latency_ms_sum 15.5", lines);
+        // An observable counter reports its total, so a second scrape shows it once.
+        Assert.Contains("uploads_total 7", lines);
     }
 
     [Fact]
