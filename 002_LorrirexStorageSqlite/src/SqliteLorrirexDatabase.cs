@@ -286,8 +286,9 @@ public sealed class SqliteLorrirexDatabase : ILorrirexDatabaseInitializer, IExcl
 
             return (attachment.FileId, attachment.FileName, attachment.ContentType, attachment.Size);
         }
-        catch (Exception ex) when (ex is JsonException or FormatException)
+        catch (Exception ex) when (ex is JsonException or FormatException or InvalidOperationException)
         {
+            // InvalidOperationException: a sender, or its id, of another JSON kind than expected.
             return null;
         }
     }
