@@ -70,22 +70,27 @@ public sealed class CallInterop : IAsyncDisposable
             remoteVideo,
             iceServers ?? []).ConfigureAwait(false);
         (RtcSignalEnvelope Signal, bool Video)[] deferred;
-        // Setting the ready flag and draining the queue under one lock means a concurrent
-        // HandleSignalAsync either lands in the drained batch or forwards directly, never stranded
-        // in the list.
-        lock (_pendingLock)
+        do
         {
-            _clientReady = true;
-            deferred = _pendingSignals.ToArray();
-            _pendingSignals.Clear();
-        }
+            // Setting the ready flag and draining the queue under one lock means a concurrent
+            // HandleSignalAsync either lands in a drained batch or forwards directly, never stranded
+            // in the list. The flag is set only once the queue is empty, so a signal arriving while
+            // older ones replay queues behind them instead of overtaking them.
+            lock (_pendingLock)
+            {
+                deferred = _pendingSignals.ToArray();
+                _pendingSignals.Clear();
+                _clientReady = deferred.Length == 0;
+            }
 
-        // Deferred signals are replayed in arrival order after createClient, since the browser
-        // client must exist before it can handle them.
-        foreach (var (signal, video) in deferred)
-        {
-            await ForwardSignalAsync(signal, video, cancellationToken).ConfigureAwait(false);
+            // Deferred signals are replayed in arrival order after createClient, since the browser
+            // client must exist before it can handle them.
+            foreach (var (signal, video) in deferred)
+            {
+                await ForwardSignalAsync(signal, video, cancellationToken).ConfigureAwait(false);
+            }
         }
+        while (deferred.Length > 0);
     }
 
     /// <summary>

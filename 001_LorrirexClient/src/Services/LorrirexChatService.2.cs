@@ -612,7 +612,8 @@ public sealed partial class LorrirexChatService : IAsyncDisposable
             {
                 // Checks first, so the permission prompt appears only when the permission is not
                 // already granted. Any exception counts as not granted.
-                PermissionStatus status = await Permissions.CheckStatusAsync<Permissions.LocationWhenInUse>().ConfigureAwait(false);
+                // The request must stay on the main thread, so this await resumes there.
+                PermissionStatus status = await Permissions.CheckStatusAsync<Permissions.LocationWhenInUse>();
                 if (status == PermissionStatus.Granted)
                 {
                     return status;

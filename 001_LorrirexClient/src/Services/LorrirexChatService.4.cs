@@ -597,7 +597,14 @@ public sealed partial class LorrirexChatService : IAsyncDisposable
 
         try
         {
-            var directory = Path.Combine(FileSystem.CacheDirectory, AttachmentCacheFolder, attachment.FileId);
+            var cache = Path.GetFullPath(Path.Combine(FileSystem.CacheDirectory, AttachmentCacheFolder));
+            var directory = Path.GetFullPath(Path.Combine(cache, attachment.FileId));
+            // The sender names the file id, so its folder must stay inside the attachment cache.
+            if (!directory.StartsWith(cache + Path.DirectorySeparatorChar, StringComparison.Ordinal))
+            {
+                throw new InvalidDataException("The file id is not a plain name.");
+            }
+
             Directory.CreateDirectory(directory);
             // Path.GetFileName removes any directory parts from the server's file name, so the
             // file is written inside the attachment's own cache folder.

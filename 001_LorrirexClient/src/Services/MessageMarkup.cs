@@ -146,7 +146,7 @@ public static partial class MessageMarkup
                 string? displayName = resolveMention(name);
                 return displayName is null
                     ? match.Value
-                    : $"<span class=\"lorrirex-mention\" title=\"@{Escape(name)}\">@{Escape(displayName)}</span>";
+                    : Lift($"<span class=\"lorrirex-mention\" title=\"@{Escape(name)}\">@{Escape(displayName)}</span>");
             });
         }
 

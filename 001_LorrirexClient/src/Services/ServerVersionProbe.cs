@@ -75,8 +75,9 @@ public sealed class ServerVersionProbe
 
             return UpdateStatus.UpToDate(clientVersion);
         }
-        catch (Exception ex) when (ex is not OperationCanceledException)
+        catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
         {
+            // The 10 second timeout also ends in a cancellation, but not the caller's.
             _logger?.LogDebug(ex, "Server version check failed; continuing without it.");
             return UpdateStatus.UpToDate(clientVersion);
         }

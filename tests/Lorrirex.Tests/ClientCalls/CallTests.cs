@@ -1,3 +1,4 @@
+using Bunit;
 using Lorrirex.Client.Services;
 using Lorrirex.Tests.Client;
 using Lorrirex.Tests.Server;
@@ -78,6 +79,28 @@ public sealed class CallTests : IAsyncLifetime
 
         await WaitUntilAsync(() => _alice.ActiveCall is null && HasCallLine(_alice, "Declined call") && HasCallLine(_bob, "Declined call"));
         Assert.Null(_bob.ActiveCall);
+    }
+
+    [Fact]
+    public async Task SignalsQueuedBeforeTheCallModuleIsReadyReachItInArrivalOrder()
+    {
+        await using var browser = new BunitContext();
+        var module = browser.JSInterop.SetupModule("/js/lorrirex-interop.js");
+        module.SetupVoid("createClient", _ => true).SetVoidResult();
+        var handled = module.SetupVoid("handleSignal", _ => true);
+        var interop = new CallInterop(browser.JSInterop.JSRuntime);
+        RtcSignalEnvelope Signal(string id) => RtcSignalEnvelope.Create("s1", "c1", RtcSignalType.Offer, new EndpointAddress("bob")) with { SignalId = id };
+        await interop.HandleSignalAsync(Signal("first"), video: false);
+        await interop.HandleSignalAsync(Signal("second"), video: false);
+
+        var initializing = interop.InitializeAsync(_alice, new EndpointAddress("alice"), default, default).AsTask();
+        // Arrives while the queued signals are still being handed over.
+        var third = interop.HandleSignalAsync(Signal("third"), video: false).AsTask();
+        handled.SetVoidResult();
+        await Task.WhenAll(initializing, third);
+
+        Assert.Equal(["first", "second", "third"], module.Invocations["handleSignal"]
+            .Select(call => System.Text.Json.JsonDocument.Parse((string)call.Arguments[0]!).RootElement.GetProperty("signalId").GetString()));
     }
 
     private static bool HasCallLine(LorrirexChatService chat, string text) =>

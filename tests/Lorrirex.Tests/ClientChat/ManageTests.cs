@@ -67,6 +67,29 @@ public sealed class ManageTests : SignedInChatTests
     }
 
     [Fact]
+    public async Task ClearEmptiesTheGroupFormAndItsMemberFilterAndStaysOnTheGroup()
+    {
+        await SignInAsync();
+        await Server.RegisterAsync("bob");
+        await Server.RegisterAsync("carol");
+        var dialog = Components.Render<CreateConversationDialog>(parameters => parameters
+            .Add(dialog => dialog.IsOpen, true)
+            .Add(dialog => dialog.InitialKind, ConversationKind.Group)
+            .Add(dialog => dialog.CurrentUser, Chat.CurrentUser));
+        var people = () => dialog.FindAll(".lorrirex-member-option-name").Select(name => name.TextContent);
+        dialog.WaitForAssertion(() => Assert.Equal(["BOB", "CAROL"], people()));
+        await dialog.InvokeAsync(() => dialog.Find("input.lorrirex-input").Input("Design team"));
+        await dialog.InvokeAsync(() => dialog.Find(".lorrirex-field input").Input("car"));
+        dialog.WaitForAssertion(() => Assert.Equal(["CAROL"], people()));
+
+        await dialog.InvokeAsync(() => dialog.Find(".lorrirex-modal-foot .lorrirex-btn-ghost").Click());
+
+        dialog.WaitForAssertion(() => Assert.Equal(["BOB", "CAROL"], people()));
+        Assert.Contains("Group name", dialog.Markup);
+        Assert.Equal("", dialog.Find("input.lorrirex-input").GetAttribute("value"));
+    }
+
+    [Fact]
     public async Task InInviteModeThePickerListsContactsAndSendsRequests()
     {
         await StartServerAsync(DiscoveryModeSetting, "Invite");

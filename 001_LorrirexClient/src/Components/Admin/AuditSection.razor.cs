@@ -274,11 +274,14 @@ public class AuditSection : ComponentBase
             _cursor = page.NextCursor;
             _error = null;
         }
-        catch (HttpRequestException ex) when (generation == _generation)
+        catch (HttpRequestException ex)
         {
             // Only the current load reports its failure; an error from a superseded request would
-            // otherwise cover a newer, possibly successful result.
-            _error = ex.Message;
+            // otherwise cover a newer, possibly successful result, so it is dropped.
+            if (generation == _generation)
+            {
+                _error = ex.Message;
+            }
         }
         finally
         {

@@ -454,9 +454,13 @@ public class PeopleSection : ComponentBase
             _page = page;
             _error = null;
         }
-        catch (HttpRequestException ex) when (generation == _generation)
+        catch (HttpRequestException ex)
         {
-            _error = ex.Message;
+            // A superseded load's failure is dropped, as its result would be.
+            if (generation == _generation)
+            {
+                _error = ex.Message;
+            }
         }
         finally
         {

@@ -5,7 +5,7 @@ using Microsoft.AspNetCore.Components.Web;
 
 namespace Lorrirex.Client.Components.Shared;
 
-public class CreateConversationDialog : ComponentBase
+public class CreateConversationDialog : ComponentBase, IDisposable
 {
     private string _title = "";
     private string _topic = "";
@@ -436,7 +436,8 @@ public class CreateConversationDialog : ComponentBase
         builder.AddAttribute(196, "style", "justify-content:flex-end");
         builder.OpenElement(197, "button");
         builder.AddAttribute(198, "class", "lorrirex-btn lorrirex-btn-ghost");
-        builder.AddAttribute(199, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, Reset));
+        // Clear empties the room form and the member filter and keeps the kind.
+        builder.AddAttribute(199, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => SetKind(_kind)));
         builder.AddContent(200, "Clear");
         builder.CloseElement();
         builder.OpenElement(202, "button");

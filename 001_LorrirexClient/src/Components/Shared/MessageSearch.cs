@@ -225,10 +225,11 @@ public class MessageSearch : ComponentBase, IDisposable
         _isSearching = true;
         try
         {
-            // An answer for a query that has changed in the meantime is dropped.
+            // An answer for a query or scope that has changed in the meantime is dropped.
             var query = _query;
-            var hits = await Chat.SearchMessagesAsync(query, _everywhere ? null : Conversation?.Id);
-            if (query == _query)
+            var everywhere = _everywhere;
+            var hits = await Chat.SearchMessagesAsync(query, everywhere ? null : Conversation?.Id);
+            if (query == _query && everywhere == _everywhere)
             {
                 _results = hits;
                 _searched = true;
