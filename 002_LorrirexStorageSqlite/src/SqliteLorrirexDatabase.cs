@@ -8,7 +8,7 @@ namespace Lorrirex.Storage.Sqlite;
 
 public sealed class SqliteLorrirexDatabase : ILorrirexDatabaseInitializer, IExclusiveDatabase
 {
-    internal static readonly JsonSerializerOptions JsonOptions = Lorrirex.Serialization.LorrirexJson.Web;
+    internal static readonly JsonSerializerOptions JsonOptions = LorrirexJson.Web;
     private const string Schema = """
         CREATE TABLE IF NOT EXISTS messages (
             sequence INTEGER PRIMARY KEY AUTOINCREMENT,
@@ -213,7 +213,7 @@ public sealed class SqliteLorrirexDatabase : ILorrirexDatabaseInitializer, IExcl
                 """;
             // Only messages whose payloadType matches this exact string are considered. Messages
             // are taken oldest first, and rowid breaks ties on created_at.
-            select.Parameters.AddWithValue("$fileType", "application/vnd.lorrirex.file+json");
+            select.Parameters.AddWithValue("$fileType", LorrirexPayloadTypes.File);
 
             await using SqliteDataReader reader = await select.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false);
             while (await reader.ReadAsync(cancellationToken).ConfigureAwait(false))
@@ -418,7 +418,7 @@ public sealed class SqliteLorrirexDatabase : ILorrirexDatabaseInitializer, IExcl
     internal static string? SortKey(string? name) => LorrirexNameKeys.Sort(name);
 
     /// <remarks>
-    /// SQLite has no 'ADD COLUMN IF NOT EXISTS', and an episode that failed or
+    /// SQLite has no 'ADD COLUMN IF NOT EXISTS', and a migration step that failed or
     /// was repeated can leave the table already updated -- so every ALTER
     /// checks the schema instead of trusting the version marker
     /// </remarks>

@@ -315,7 +315,7 @@ public sealed class SqliteUserStore : IUserStore, IUserDeviceDirectory, IUserQue
         command.Parameters.AddWithValue("$afterId", after?.UserId ?? (object)DBNull.Value);
         command.Parameters.AddWithValue("$limit", pageSize + 1);
 
-        var rows = new List<(LorrirexUser, string)>(pageSize + 1);
+        var rows = new List<(LorrirexUser User, string SortKey)>(pageSize + 1);
         await using var reader = await command.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false);
         while (await reader.ReadAsync(cancellationToken).ConfigureAwait(false))
         {
@@ -329,8 +329,8 @@ public sealed class SqliteUserStore : IUserStore, IUserDeviceDirectory, IUserQue
         // The cursor repeats the ORDER BY pair, the coalesced display key plus the id, so the next
         // call resumes strictly after this row. Ids break ties between equal display keys, so no
         // row is skipped or repeated. A null cursor means this page is the last.
-        var nextCursor = rows.Count > pageSize ? new UserDirectoryCursor(page[^1].Item2, page[^1].Item1.Id) : null;
-        return new UserDirectoryPage(page.Select(row => row.Item1).ToArray(), nextCursor);
+        var nextCursor = rows.Count > pageSize ? new UserDirectoryCursor(page[^1].SortKey, page[^1].User.Id) : null;
+        return new UserDirectoryPage(page.Select(row => row.User).ToArray(), nextCursor);
     }
 
 
