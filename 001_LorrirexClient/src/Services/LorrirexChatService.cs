@@ -16,11 +16,11 @@ namespace Lorrirex.Client.Services;
 /// </summary>
 public sealed partial class LorrirexChatService : IAsyncDisposable
 {
-  private LorrirexChatService.ClientSession BuildSession(LorrirexUser user, LorrirexDevice device, LorrirexSigningKey signingKey, SigningMessageProtector protector, long initialSequence)
+  private ClientSession BuildSession(LorrirexUser user, LorrirexDevice device, LorrirexSigningKey signingKey, SigningMessageProtector protector, long initialSequence)
   {
     WebSocketLorrirexMessageTransport webSocket = new WebSocketLorrirexMessageTransport(new WebSocketTransportOptions
     {
-      UriFactory = new Func<long, Uri>(sequence => _apiClient.CreateWebSocketUri(sequence)),
+      UriFactory = sequence => _apiClient.CreateWebSocketUri(sequence),
       BeforeConnectAsync = EnsureFreshSocketTokenAsync,
       StopOnAuthenticationFailure = false,
       SyncAsync = SyncWithServerAsync,
@@ -74,7 +74,7 @@ public sealed partial class LorrirexChatService : IAsyncDisposable
       MessageStore = _messageStore,
       EnableRetryService = true
     });
-    return new LorrirexChatService.ClientSession(client, protector, webSocket, lan, mesh);
+    return new ClientSession(client, protector, webSocket, lan, mesh);
   }
 
   private void PublishSession(ClientSession session)
@@ -259,7 +259,7 @@ public sealed partial class LorrirexChatService : IAsyncDisposable
         // cannot be resumed, but never fail a local logout while offline.
         await _apiClient.LogoutAsync(cancellationToken).ConfigureAwait(false);
       }
-      catch (Exception exception) when (exception is System.Net.Http.HttpRequestException or TaskCanceledException)
+      catch (Exception exception) when (exception is HttpRequestException or TaskCanceledException)
       {
         // Local sign-out still completes without server confirmation.
       }
@@ -602,7 +602,7 @@ public sealed partial class LorrirexChatService : IAsyncDisposable
   {
     try
     {
-      var stored = await (_messageStore ?? (IMessageStore)NullMessageStore.Instance).ListForConversationAsync(conversationId, beforeSequence: long.MaxValue, maxCount: count);
+      var stored = await (_messageStore ?? NullMessageStore.Instance).ListForConversationAsync(conversationId, beforeSequence: long.MaxValue, maxCount: count);
       AddStoredMessages(stored);
       await RefreshVisibleTimelineAsync(conversationId, CancellationToken.None);
 
