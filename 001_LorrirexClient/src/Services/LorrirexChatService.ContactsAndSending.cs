@@ -656,7 +656,7 @@ public sealed partial class LorrirexChatService : IAsyncDisposable
         _lastSentFix = null;
         _lastLocationSentAt = DateTimeOffset.MinValue;
 
-        lock (_meshLock)
+        lock (_timerLock)
         {
             // A due time of zero runs the first tick at once. Each tick's task is discarded, so
             // ticks can overlap if one runs longer than the interval.
@@ -687,7 +687,7 @@ public sealed partial class LorrirexChatService : IAsyncDisposable
 
     private void StopLocationSharingCore()
     {
-        lock (_meshLock)
+        lock (_timerLock)
         {
             _locationShareTimer?.Dispose();
             _locationShareTimer = null;

@@ -40,7 +40,7 @@ public sealed partial class LorrirexChatService : IAsyncDisposable
     private static readonly JsonSerializerOptions WebJsonOptions = new(JsonSerializerDefaults.Web);
 
     private readonly object _stateLock = new();
-    private readonly object _meshLock = new();
+    private readonly object _timerLock = new();
     private readonly object _catchUpLock = new();
     private readonly object _metadataRefreshLock = new();
     private readonly LorrirexApiClient _apiClient;
@@ -930,7 +930,7 @@ public sealed partial class LorrirexChatService : IAsyncDisposable
     /// <summary>The next recovery attempt runs after <paramref name="interval"/>, then on the usual period.</summary>
     private void AdoptRecoveryInterval(TimeSpan interval)
     {
-        lock (_meshLock)
+        lock (_timerLock)
         {
             _recoveryTimer?.Change(interval, RecoveryInterval);
         }

@@ -212,7 +212,7 @@ public sealed partial class LorrirexChatService : IAsyncDisposable
             return;
         }
 
-        lock (_meshLock)
+        lock (_timerLock)
         {
             // An armed timer is kept, so repeated disconnects do not push activation further back.
             if (_fallbackTimer is not null)
@@ -232,7 +232,7 @@ public sealed partial class LorrirexChatService : IAsyncDisposable
 
     private void CancelFallbackActivation()
     {
-        lock (_meshLock)
+        lock (_timerLock)
         {
             _fallbackTimer?.Dispose();
             _fallbackTimer = null;

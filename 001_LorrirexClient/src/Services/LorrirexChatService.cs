@@ -497,7 +497,7 @@ public sealed partial class LorrirexChatService : IAsyncDisposable
   /// <summary>Starts the periodic connectivity recovery once.</summary>
   private void EnsureRecoveryTimer()
   {
-    lock (_meshLock)
+    lock (_timerLock)
     {
       if (_recoveryTimer == null)
       {
@@ -509,7 +509,7 @@ public sealed partial class LorrirexChatService : IAsyncDisposable
   /// <summary>Stops offline recovery; called once the client has reconnected.</summary>
   private void StopRecoveryTimer()
   {
-    lock (_meshLock)
+    lock (_timerLock)
     {
       _recoveryTimer?.Dispose();
       _recoveryTimer = null;
