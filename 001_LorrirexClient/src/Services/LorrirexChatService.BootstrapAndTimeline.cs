@@ -190,7 +190,7 @@ public sealed partial class LorrirexChatService : IAsyncDisposable
             // and are discarded; for example, a change stamped 4 is dropped by ticket 5 but kept
             // for ticket 4.
             foreach (var conversationId in _liveConversationChanges
-                .Where(pair => ticket > pair.Value.Item1)
+                .Where(pair => ticket > pair.Value.Ticket)
                 .Select(pair => pair.Key)
                 .ToArray())
             {

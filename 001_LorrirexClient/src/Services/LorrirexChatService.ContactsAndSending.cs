@@ -71,7 +71,7 @@ public sealed partial class LorrirexChatService : IAsyncDisposable
             // that bootstrap already reflects them. With ticket 7, a change stamped 6 is removed
             // and one stamped 7 is kept.
             foreach (string userId in _liveContactChanges
-                .Where(pair => ticket > pair.Value.Item1)
+                .Where(pair => ticket > pair.Value.Ticket)
                 .Select(pair => pair.Key)
                 .ToArray())
             {
@@ -83,8 +83,8 @@ public sealed partial class LorrirexChatService : IAsyncDisposable
             Contacts = _liveContactChanges.Count == 0
                 ? contacts
                 : _liveContactChanges.Values
-                    .Where(change => change.Item2 is not null)
-                    .Select(change => change.Item2!)
+                    .Where(change => change.Entry is not null)
+                    .Select(change => change.Entry!)
                     .Concat(contacts.Where(contact => !_liveContactChanges.ContainsKey(contact.User.Id)))
                     .ToArray();
         }

@@ -70,8 +70,8 @@ public sealed partial class LorrirexChatService : IAsyncDisposable
     private readonly HashSet<string> _imageLoadsInFlight = new(StringComparer.Ordinal);
     private readonly Dictionary<string, DateTimeOffset> _imageLoadBackoff = new(StringComparer.Ordinal);
     private readonly List<string> _preClientQueue = [];
-    private readonly Dictionary<string, (long, LorrirexContactEntry?)> _liveContactChanges = new(StringComparer.Ordinal);
-    private readonly Dictionary<string, (long, Conversation?)> _liveConversationChanges = new(StringComparer.Ordinal);
+    private readonly Dictionary<string, (long Ticket, LorrirexContactEntry? Entry)> _liveContactChanges = new(StringComparer.Ordinal);
+    private readonly Dictionary<string, (long Ticket, Conversation? Conversation)> _liveConversationChanges = new(StringComparer.Ordinal);
     private readonly Dictionary<string, string> _avatarFetches = new(StringComparer.Ordinal);
     // The LAN transport's listen port (LORRIREX_LAN_PORT) and static peers (LORRIREX_LAN_PEERS,
     // "127.0.0.1:port,..."), read once: on this machine peers are found by these, not by broadcast.
