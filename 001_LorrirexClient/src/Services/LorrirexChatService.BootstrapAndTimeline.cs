@@ -67,13 +67,13 @@ public sealed partial class LorrirexChatService : IAsyncDisposable
         DiscoveryMode = bootstrap.DiscoveryMode;
         ApplyBootstrapContacts(bootstrap.Contacts, ticket);
         _activeConversationId = activeConversationId;
-        LorrirexUser[] sanitizedUsers;
+        LorrirexUser[] users;
         lock (_stateLock)
         {
-            sanitizedUsers = bootstrap.Users.Select(WithKnownAvatar).ToArray();
+            users = bootstrap.Users.Select(WithKnownAvatar).ToArray();
         }
 
-        Users = sanitizedUsers;
+        Users = users;
         Conversations = conversations;
         SeedSyncCursors(bootstrap, conversations);
         // The requested conversation may be missing from the new list; falling back to the first
@@ -85,7 +85,7 @@ public sealed partial class LorrirexChatService : IAsyncDisposable
 
         lock (_stateLock)
         {
-            foreach (var user in sanitizedUsers)
+            foreach (var user in users)
             {
                 // Users from the snapshot overwrite cached entries, while contacts only fill gaps,
                 // so a contact's copy never replaces the server's user record.
@@ -98,7 +98,7 @@ public sealed partial class LorrirexChatService : IAsyncDisposable
             }
         }
 
-        foreach (var user in sanitizedUsers)
+        foreach (var user in users)
         {
             await SaveUserThroughAsync(user, cancellationToken).ConfigureAwait(false);
         }
@@ -449,7 +449,7 @@ public sealed partial class LorrirexChatService : IAsyncDisposable
             replyPreview = parent.IsDeleted ? "Message deleted" : parent.Content;
         }
 
-        var message = new ChatMessageViewModel
+        return new ChatMessageViewModel
         {
             MessageId = envelope.MessageId,
             Sequence = sequence,
@@ -472,7 +472,6 @@ public sealed partial class LorrirexChatService : IAsyncDisposable
             Route = ClassifyRoute(sourceTransport),
             Reactions = isDeleted ? EmptyReactions : MessageReactions.Parse(envelope.Headers)
         };
-        return message;
     }
 
     /// <summary>
@@ -641,10 +640,10 @@ public sealed partial class LorrirexChatService : IAsyncDisposable
 
             // A connected transport that can reach the server is preferred; otherwise any
             // connected one is used, and with none the route is classified as websocket.
-            var connectedInternetRoute = transports.FirstOrDefault(transport => transport.Capabilities.CanReachServer
+            var connected = transports.FirstOrDefault(transport => transport.Capabilities.CanReachServer
                 && transport.State == TransportState.Started)
                 ?? transports.FirstOrDefault(transport => transport.State == TransportState.Started);
-            return ClassifyRoute(connectedInternetRoute?.Name ?? "websocket");
+            return ClassifyRoute(connected?.Name ?? "websocket");
         }
     }
 
@@ -825,19 +824,19 @@ public sealed partial class LorrirexChatService : IAsyncDisposable
         string version;
         lock (_stateLock)
         {
-            if (!_usersById.TryGetValue(userId, out var sanitized))
+            if (!_usersById.TryGetValue(userId, out var user))
             {
                 return null;
             }
 
-            if (sanitized.AvatarBase64 is { } inline)
+            if (user.AvatarBase64 is { } inline)
             {
                 return inline;
             }
 
             // A fetch is requested at most once per user and avatar version; a new version causes
             // one more request.
-            if (sanitized.AvatarVersion is not { } requestedVersion
+            if (user.AvatarVersion is not { } requestedVersion
                 || (_avatarFetches.TryGetValue(userId, out var fetchedVersion) && fetchedVersion == requestedVersion))
             {
                 return null;
