@@ -90,9 +90,9 @@ internal sealed class ImagePreviewCache
             var evicted = Evicted;
             if (evicted is not null)
             {
-                foreach (var key2 in dropped)
+                foreach (var droppedKey in dropped)
                 {
-                    evicted(key2);
+                    evicted(droppedKey);
                 }
             }
         }
