@@ -1,5 +1,3 @@
-using Lorrirex.Client.Services;
-
 namespace Lorrirex.Client.Services;
 
 /// <summary>
