@@ -1,3 +1,5 @@
+using Lorrirex.Client.Platforms.Windows;
+using Lorrirex.Client.Services;
 using Microsoft.Extensions.Logging;
 using Microsoft.Maui.LifecycleEvents;
 
@@ -29,15 +31,15 @@ public static class MauiProgram
 			{
 				windows.OnWindowCreated(window =>
 				{
-					Lorrirex.Client.Platforms.Windows.WindowsWindowChrome.ApplyFrameless(window);
-					Lorrirex.Client.Platforms.Windows.WindowsTrayIcon.Attach(window);
+					WindowsWindowChrome.ApplyFrameless(window);
+					WindowsTrayIcon.Attach(window);
 				});
 			});
 		});
 
 		// IWindowChrome — registered singleton so Blazor pages can call it
 		// without touching the Microsoft WinUI SDK directly.
-		builder.Services.AddSingleton<Lorrirex.Client.Services.IWindowChrome, Lorrirex.Client.Platforms.Windows.WindowsWindowChrome>();
+		builder.Services.AddSingleton<IWindowChrome, WindowsWindowChrome>();
 
 		builder.Services.AddMauiBlazorWebView();
 		builder.Services.AddSingleton(new LorrirexServerApiOptions
@@ -46,7 +48,7 @@ public static class MauiProgram
 		});
 		builder.Services.AddSingleton(_ =>
 		{
-			return new HttpClient(new Lorrirex.Client.Services.RequestTimeoutHandler(new HttpClientHandler()))
+			return new HttpClient(new RequestTimeoutHandler(new HttpClientHandler()))
 			{
 				Timeout = Timeout.InfiniteTimeSpan
 			};
@@ -55,23 +57,23 @@ public static class MauiProgram
 		{
 			BaseAddress = serviceProvider.GetRequiredService<LorrirexServerApiOptions>().BaseAddress
 		});
-		builder.Services.AddSingleton<Lorrirex.Client.Services.ISessionStorage, Lorrirex.Client.Services.SecureSessionStorage>();
+		builder.Services.AddSingleton<ISessionStorage, SecureSessionStorage>();
 		// BLE radio: null implementation until the Android/iOS platform ports
 		// land. Windows v1 uses the web Web Bluetooth API path, so a native
 		// radio impl is unused here — but the DI registration must exist for
 		// compile-time wiring.
-		builder.Services.AddSingleton<IBleMeshRadio, Lorrirex.Client.Services.NullBleMeshRadio>();
-		builder.Services.AddSingleton<Lorrirex.Client.Services.ISsoBrowserAuthenticator, Lorrirex.Client.Services.LoopbackSsoBrowserAuthenticator>();
-		builder.Services.AddSingleton<Lorrirex.Client.Services.LorrirexChatService>();
-		builder.Services.AddSingleton<Lorrirex.Client.Services.AdminApi>();
-		builder.Services.AddScoped<Lorrirex.Client.Services.CallInterop>();
-		builder.Services.AddSingleton<Lorrirex.Client.Services.NotificationSettings>();
-		builder.Services.AddSingleton<Lorrirex.Client.Services.INotificationService, Lorrirex.Client.Platforms.Windows.WindowsNotificationService>();
-		builder.Services.AddSingleton<Lorrirex.Client.Services.NotificationCoordinator>();
+		builder.Services.AddSingleton<IBleMeshRadio, NullBleMeshRadio>();
+		builder.Services.AddSingleton<ISsoBrowserAuthenticator, LoopbackSsoBrowserAuthenticator>();
+		builder.Services.AddSingleton<LorrirexChatService>();
+		builder.Services.AddSingleton<AdminApi>();
+		builder.Services.AddScoped<CallInterop>();
+		builder.Services.AddSingleton<NotificationSettings>();
+		builder.Services.AddSingleton<INotificationService, WindowsNotificationService>();
+		builder.Services.AddSingleton<NotificationCoordinator>();
 		// Server version probe: compares the server's version with this binary.
-		builder.Services.AddSingleton<Lorrirex.Client.Services.ServerVersionProbe>();
+		builder.Services.AddSingleton<ServerVersionProbe>();
 
-		builder.Services.AddSingleton<Lorrirex.Client.Services.IUpdateService, Lorrirex.Client.Platforms.Windows.VelopackUpdateService>();
+		builder.Services.AddSingleton<IUpdateService, VelopackUpdateService>();
 
 #if DEBUG
 		builder.Logging.AddDebug();
@@ -89,6 +91,6 @@ public static class MauiProgram
 			return configuredAddress;
 		}
 
-		return new Uri(Lorrirex.Client.Services.LorrirexClientDefaults.ServerUrl);
+		return new Uri(LorrirexClientDefaults.ServerUrl);
 	}
 }
