@@ -44,7 +44,7 @@ public class DataTable<TItem> : ComponentBase, IDisposable
                     __builder.OpenElement(7, "input");
                     __builder.AddAttribute(8, "placeholder", SearchPlaceholder);
                     __builder.AddAttribute(9, "value", _search);
-                    __builder.AddAttribute(10, "oninput", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.ChangeEventArgs>(this, OnSearchInput));
+                    __builder.AddAttribute(10, "oninput", EventCallback.Factory.Create<ChangeEventArgs>(this, OnSearchInput));
                     __builder.CloseElement();
                     __builder.CloseElement();
                 }
@@ -72,7 +72,7 @@ public class DataTable<TItem> : ComponentBase, IDisposable
                 __builder.AddAttribute(21, "aria-sort", sorted ? SortDescending ? "descending" : "ascending" : null);
                 // Every header gets a click handler, and SortByAsync ignores clicks on headers
                 // that cannot sort.
-                __builder.AddAttribute(22, "onclick", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => SortByAsync(column)));
+                __builder.AddAttribute(22, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => SortByAsync(column)));
                 __builder.AddContent(23, column.Title);
                 if (sorted)
                 {
@@ -129,7 +129,7 @@ public class DataTable<TItem> : ComponentBase, IDisposable
                     // The handler is attached even without a row-click listener; invoking an unset
                     // EventCallback does nothing, so the rows only look clickable through the
                     // is-clickable class.
-                    __builder.AddAttribute(46, "onclick", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => OnRowClick.InvokeAsync(row)));
+                    __builder.AddAttribute(46, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => OnRowClick.InvokeAsync(row)));
                     foreach (var column in Columns)
                     {
                         __builder.OpenElement(47, "td");
@@ -168,7 +168,7 @@ public class DataTable<TItem> : ComponentBase, IDisposable
                 __builder.OpenElement(57, "button");
                 __builder.AddAttribute(58, "disabled", Page <= 1);
                 __builder.AddAttribute(59, "aria-label", "Previous page");
-                __builder.AddAttribute(60, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => GoToAsync(Page - 1)));
+                __builder.AddAttribute(60, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => GoToAsync(Page - 1)));
                 __builder.AddMarkupContent(61, "‹");
                 __builder.CloseElement();
                 foreach (var number in PageNumbers(pages))
@@ -186,7 +186,7 @@ public class DataTable<TItem> : ComponentBase, IDisposable
 
                         __builder.OpenElement(63, "button");
                         __builder.AddAttribute(64, "class", target == Page ? "is-active" : null);
-                        __builder.AddAttribute(65, "onclick", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => GoToAsync(target)));
+                        __builder.AddAttribute(65, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => GoToAsync(target)));
                         __builder.AddContent(66, target);
                         __builder.CloseElement();
                     }
@@ -194,7 +194,7 @@ public class DataTable<TItem> : ComponentBase, IDisposable
                 __builder.OpenElement(67, "button");
                 __builder.AddAttribute(68, "disabled", Page >= pages);
                 __builder.AddAttribute(69, "aria-label", "Next page");
-                __builder.AddAttribute(70, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => GoToAsync(Page + 1)));
+                __builder.AddAttribute(70, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => GoToAsync(Page + 1)));
                 __builder.AddMarkupContent(71, "›");
                 __builder.CloseElement();
                 __builder.CloseElement();
@@ -203,7 +203,7 @@ public class DataTable<TItem> : ComponentBase, IDisposable
                     __builder.OpenElement(72, "select");
                     __builder.AddAttribute(73, "class", "lorrirex-input");
                     __builder.AddAttribute(74, "value", PageSize);
-                    __builder.AddAttribute(75, "onchange", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.ChangeEventArgs>(this, ChangePageSizeAsync));
+                    __builder.AddAttribute(75, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, ChangePageSizeAsync));
                     __builder.AddAttribute(76, "aria-label", "Rows per page");
                     foreach (var size in PageSizes)
                     {
@@ -226,7 +226,7 @@ public class DataTable<TItem> : ComponentBase, IDisposable
                 // The button is disabled while loading, so a double click cannot ask for the same
                 // batch twice.
                 __builder.AddAttribute(85, "disabled", Loading);
-                __builder.AddAttribute(86, "onclick", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => OnLoadMore.InvokeAsync()));
+                __builder.AddAttribute(86, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => OnLoadMore.InvokeAsync()));
                 __builder.AddContent(87, Loading ? "Loading…" : "Show more");
                 __builder.CloseElement();
                 __builder.CloseElement();
