@@ -1,4 +1,5 @@
 using System.Net.Http;
+using Lorrirex.Client.Services;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
@@ -79,7 +80,7 @@ public class AuditSection : ComponentBase
 
         builder.AddMarkupContent(8, "\r\n\r\n");
 
-        builder.OpenComponent<Components.Admin.DataTable<LorrirexAdminAuditEntry>>(9);
+        builder.OpenComponent<DataTable<LorrirexAdminAuditEntry>>(9);
         builder.AddComponentParameter(10, "Columns", _columns);
         builder.AddComponentParameter(11, "Items", _items);
         builder.AddComponentParameter(12, "Loading", _loading);
@@ -328,8 +329,8 @@ public class AuditSection : ComponentBase
             or "account-locked";
 
     [Inject]
-    private Lorrirex.Client.Services.LorrirexChatService Chat { get; set; } = null!;
+    private LorrirexChatService Chat { get; set; } = null!;
 
     [Inject]
-    private Lorrirex.Client.Services.AdminApi Admin { get; set; } = null!;
+    private AdminApi Admin { get; set; } = null!;
 }
