@@ -124,10 +124,10 @@ public class PeopleSection : ComponentBase
 
             builder.OpenElement(56, "div");
             builder.AddAttribute(57, "style", "display:flex;align-items:center;gap:12px");
-            builder.OpenComponent<Shared.UserAvatar>(58);
-            builder.AddComponentParameter(59, nameof(Shared.UserAvatar.UserId), user.Id);
-            builder.AddComponentParameter(60, nameof(Shared.UserAvatar.Name), user.DisplayName);
-            builder.AddComponentParameter(61, nameof(Shared.UserAvatar.Size), 44);
+            builder.OpenComponent<UserAvatar>(58);
+            builder.AddComponentParameter(59, nameof(UserAvatar.UserId), user.Id);
+            builder.AddComponentParameter(60, nameof(UserAvatar.Name), user.DisplayName);
+            builder.AddComponentParameter(61, nameof(UserAvatar.Size), 44);
             builder.CloseComponent();
             builder.AddMarkupContent(62, "\r\n                ");
             builder.OpenElement(63, "div");
@@ -389,10 +389,10 @@ public class PeopleSection : ComponentBase
             {
                 builder.OpenElement(212, "div");
                 builder.AddAttribute(213, "class", "lorrirex-cell-person");
-                builder.OpenComponent<Shared.UserAvatar>(214);
-                builder.AddComponentParameter(215, nameof(Shared.UserAvatar.UserId), account.User.Id);
-                builder.AddComponentParameter(216, nameof(Shared.UserAvatar.Name), account.User.DisplayName);
-                builder.AddComponentParameter(217, nameof(Shared.UserAvatar.Size), 30);
+                builder.OpenComponent<UserAvatar>(214);
+                builder.AddComponentParameter(215, nameof(UserAvatar.UserId), account.User.Id);
+                builder.AddComponentParameter(216, nameof(UserAvatar.Name), account.User.DisplayName);
+                builder.AddComponentParameter(217, nameof(UserAvatar.Size), 30);
                 builder.CloseComponent();
                 builder.AddMarkupContent(218, "\r\n                ");
                 builder.OpenElement(219, "div");
