@@ -6,7 +6,7 @@ namespace Lorrirex.Client.Components.Pages;
 /// <summary>
 /// Fallback page rendered inside the main layout at /not-found.
 /// </summary>
-[Layout(typeof(Lorrirex.Client.Components.Layout.MainLayout))]
+[Layout(typeof(Layout.MainLayout))]
 [Route("/not-found")]
 public class NotFound : ComponentBase
 {

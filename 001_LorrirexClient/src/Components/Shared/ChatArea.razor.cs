@@ -29,7 +29,7 @@ public class ChatArea : ComponentBase
     [Parameter] public bool IsSearchOpen { get; set; }
     [Parameter] public EventCallback OnToggleSearch { get; set; }
     [Parameter] public EventCallback OnCloseSearch { get; set; }
-    [Parameter] public IReadOnlyList<Services.ChatMessageViewModel> Messages { get; set; } = Array.Empty<Services.ChatMessageViewModel>();
+    [Parameter] public IReadOnlyList<ChatMessageViewModel> Messages { get; set; } = Array.Empty<ChatMessageViewModel>();
     /// <summary>
     /// There is no usable default. The parent must always set this, because the message list
     /// receives it unchanged to tell the user's own messages apart.
@@ -39,7 +39,7 @@ public class ChatArea : ComponentBase
     [Parameter] public string ServerBaseUrl { get; set; } = "";
 
     /// <summary>The message currently being replied to; passed to the composer.</summary>
-    [Parameter] public Services.ChatMessageViewModel? ReplyTarget { get; set; }
+    [Parameter] public ChatMessageViewModel? ReplyTarget { get; set; }
 
     /// <summary>Whether the logged-in user may place calls.</summary>
     [Parameter] public bool CanCall { get; set; }
@@ -92,7 +92,7 @@ public class ChatArea : ComponentBase
     [Parameter] public EventCallback OnDismissError { get; set; }
 
     /// <summary>Row actions forwarded from the message list.</summary>
-    [Parameter] public EventCallback<Services.ChatMessageViewModel> OnReply { get; set; }
+    [Parameter] public EventCallback<ChatMessageViewModel> OnReply { get; set; }
     /// <summary>
     /// Delete passes only the message id as a string, while edit passes a MessageEditViewModel.
     /// </summary>

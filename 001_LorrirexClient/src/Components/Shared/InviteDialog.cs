@@ -11,7 +11,7 @@ namespace Lorrirex.Client.Components.Shared;
 
 public class InviteDialog : ComponentBase, IDisposable
 {
-    private Lorrirex.Client.Services.PeopleSearch _people = null!;
+    private PeopleSearch _people = null!;
     private bool _wasOpen;
 
     [Inject]

@@ -37,7 +37,7 @@ namespace Lorrirex.Client.Components.Shared
         [Parameter]
         public EventCallback<string> OnSendMessage { get; set; }
         [Parameter]
-        public EventCallback<Microsoft.AspNetCore.Components.Forms.IBrowserFile> OnAttachFile { get; set; }
+        public EventCallback<IBrowserFile> OnAttachFile { get; set; }
         /// <summary>
         /// Signals local typing; raised on every input.
         /// </summary>
@@ -53,7 +53,7 @@ namespace Lorrirex.Client.Components.Shared
         [Parameter]
         public IReadOnlyList<LorrirexUser> MentionCandidates { get; set; } = Array.Empty<LorrirexUser>();
 
-        private async Task HandleFileSelectedAsync(Microsoft.AspNetCore.Components.Forms.InputFileChangeEventArgs args)
+        private async Task HandleFileSelectedAsync(InputFileChangeEventArgs args)
         {
             // Ignores a selection that has no file, or one made while an earlier attachment is
             // still being handed over, so only one attachment runs at a time.
