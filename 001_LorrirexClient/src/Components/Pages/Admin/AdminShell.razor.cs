@@ -141,7 +141,7 @@ public class AdminShell : ComponentBase, IDisposable
         Task<bool>? answer = null;
         // The check and creation run on the renderer's context, so two callers cannot both open a
         // dialog.
-        await InvokeAsync(delegate
+        await InvokeAsync(() =>
         {
             if (_confirmation is null)
             {
