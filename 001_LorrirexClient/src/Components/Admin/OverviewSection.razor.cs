@@ -170,7 +170,7 @@ public class OverviewSection : ComponentBase
             __builder.OpenElement(27, "span");
             // Integer percentage, capped at 100 so overuse cannot overflow the bar. For example,
             // 45 used of 60 gives 75%, and 90 used of 60 gives 100.
-            __builder.AddAttribute(28, "style", "width:" + Math.Min(100, used * 100 / max).ToString() + "%");
+            __builder.AddAttribute(28, "style", "width:" + Math.Min(100, used * 100 / max) + "%");
             __builder.CloseElement();
             __builder.CloseElement();
         }

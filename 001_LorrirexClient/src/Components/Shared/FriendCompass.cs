@@ -168,7 +168,7 @@ public class FriendCompass : ComponentBase, IDisposable
                 // points.
                 builder.AddAttribute(38, "y2", tick % 3 == 0 ? 26 : 20);
                 builder.AddAttribute(39, "class", "lorrirex-rose-tick");
-                builder.AddAttribute(40, "transform", "rotate(" + (tick * 30).ToString() + " 150 150)");
+                builder.AddAttribute(40, "transform", "rotate(" + tick * 30 + " 150 150)");
                 builder.CloseElement();
             }
 
