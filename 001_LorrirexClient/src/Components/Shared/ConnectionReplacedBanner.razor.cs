@@ -41,7 +41,7 @@ public class ConnectionReplacedBanner : ComponentBase, IDisposable
         builder.OpenElement(6, "button");
         builder.AddAttribute(7, "class", "lorrirex-update-btn");
         builder.AddAttribute(8, "disabled", _busy);
-        builder.AddAttribute<MouseEventArgs>(9, "onclick",
+        builder.AddAttribute(9, "onclick",
             EventCallback.Factory.Create<MouseEventArgs>(this, ReconnectAsync));
         builder.AddContent(10, _busy ? "Reconnecting…" : "Reconnect here");
         builder.CloseElement();
