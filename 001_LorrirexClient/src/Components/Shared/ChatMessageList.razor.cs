@@ -403,8 +403,8 @@ public class ChatMessageList : ComponentBase, IAsyncDisposable
         {
             // Pin to the bottom when a conversation first opens or a new message arrived at
             // the end — but yield to a pending jump, or the scroll races the highlight.
-            var wasAtBottom = firstRender || conversationChanged || (newestChanged && newest is { IsMine: true });
-            var stayedAtBottom = await JS.InvokeAsync<bool>("lorrirexUi.stickToBottom", _scrollRegion, wasAtBottom);
+            var forceToBottom = firstRender || conversationChanged || (newestChanged && newest is { IsMine: true });
+            var stayedAtBottom = await JS.InvokeAsync<bool>("lorrirexUi.stickToBottom", _scrollRegion, forceToBottom);
             // Once shown, the pill stays shown while the view is off the bottom, even on renders
             // with no new message. A conversation change never shows it.
             var reveal = !stayedAtBottom && !conversationChanged && (_showNewMessagesPill || (newestChanged && newest is not null));
