@@ -140,9 +140,9 @@ public class InviteDialog : ComponentBase, IDisposable
             {
                 foreach (var user in results)
                 {
-                    var presence = Chat.IsUserOnline(user.Id);
-                    var dotClass = presence ? "online" : "offline";
-                    var presenceLabel = presence ? "Online" : "Offline";
+                    var isOnline = Chat.IsUserOnline(user.Id);
+                    var dotClass = isOnline ? "online" : "offline";
+                    var presenceLabel = isOnline ? "Online" : "Offline";
 
                     builder.OpenElement(39, "div");
                     builder.AddAttribute(40, "class", "lorrirex-invite-row");
