@@ -426,12 +426,12 @@ public class Home : ComponentBase, IDisposable
         return conversationId is null ? Task.CompletedTask : Chat.RemoveParticipantAsync(conversationId, userId).AsTask();
     }
 
-    private Task ChangeRoleAsync(ParticipantRoleViewModel role)
+    private Task ChangeRoleAsync(ParticipantRoleViewModel change)
     {
         var conversationId = Chat.ActiveConversationId;
         return conversationId is null
             ? Task.CompletedTask
-            : Chat.UpdateParticipantRoleAsync(conversationId, role.UserId, role.Role).AsTask();
+            : Chat.UpdateParticipantRoleAsync(conversationId, change.UserId, change.Role).AsTask();
     }
 
     private Task LeaveConversationAsync()
