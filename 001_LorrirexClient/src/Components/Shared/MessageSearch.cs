@@ -204,9 +204,9 @@ public class MessageSearch : ComponentBase, IDisposable
         _debounce?.Cancel();
         // Kept in a local because a later keystroke may replace _debounce while this call waits.
         // The token waited on must stay this call's own.
-        var timer = _debounce = new CancellationTokenSource();
+        var debounce = _debounce = new CancellationTokenSource();
         // Cancellation throws here, and the cancelled call returns without searching.
-        try { await Task.Delay(300, timer.Token); }
+        try { await Task.Delay(300, debounce.Token); }
         catch (TaskCanceledException) { return; }
         await RunSearchAsync();
     }
