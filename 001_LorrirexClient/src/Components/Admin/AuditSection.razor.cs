@@ -94,63 +94,63 @@ public class AuditSection : ComponentBase
         builder.AddAttribute(
             17,
             "Toolbar",
-            (RenderFragment)((__builder2) =>
+            (RenderFragment)(toolbar =>
             {
-                __builder2.OpenElement(18, "select");
-                __builder2.AddAttribute(19, "class", "lorrirex-input");
-                __builder2.AddAttribute(20, "aria-label", "Action");
-                __builder2.AddAttribute(21, "value", _action);
-                __builder2.AddAttribute(22, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, FilterActionAsync));
+                toolbar.OpenElement(18, "select");
+                toolbar.AddAttribute(19, "class", "lorrirex-input");
+                toolbar.AddAttribute(20, "aria-label", "Action");
+                toolbar.AddAttribute(21, "value", _action);
+                toolbar.AddAttribute(22, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, FilterActionAsync));
 
-                __builder2.OpenElement(23, "option");
-                __builder2.AddAttribute(24, "value");
-                __builder2.AddContent(25, "Every action");
-                __builder2.CloseElement();
+                toolbar.OpenElement(23, "option");
+                toolbar.AddAttribute(24, "value");
+                toolbar.AddContent(25, "Every action");
+                toolbar.CloseElement();
 
                 // Options come from the fixed vocabulary, so an action the server logs but this
                 // list lacks can appear in rows yet cannot be filtered on.
                 foreach (var action in Actions)
                 {
-                    __builder2.OpenElement(26, "option");
-                    __builder2.AddAttribute(27, "value", action);
-                    __builder2.AddContent(28, action);
-                    __builder2.CloseElement();
+                    toolbar.OpenElement(26, "option");
+                    toolbar.AddAttribute(27, "value", action);
+                    toolbar.AddContent(28, action);
+                    toolbar.CloseElement();
                 }
-                __builder2.CloseElement();
+                toolbar.CloseElement();
 
-                __builder2.AddMarkupContent(
+                toolbar.AddMarkupContent(
                     29,
                     "\r\n        ");
 
-                __builder2.OpenElement(30, "label");
-                __builder2.AddAttribute(31, "class", "lorrirex-field");
-                __builder2.AddAttribute(32, "style", "flex:0 1 220px");
+                toolbar.OpenElement(30, "label");
+                toolbar.AddAttribute(31, "class", "lorrirex-field");
+                toolbar.AddAttribute(32, "style", "flex:0 1 220px");
 
-                __builder2.OpenElement(33, "input");
-                __builder2.AddAttribute(34, "placeholder", "By user id");
-                __builder2.AddAttribute(35, "value", _actor);
-                __builder2.AddAttribute(36, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, FilterActorAsync));
-                __builder2.AddAttribute(37, "aria-label", "By user id");
-                __builder2.CloseElement();
+                toolbar.OpenElement(33, "input");
+                toolbar.AddAttribute(34, "placeholder", "By user id");
+                toolbar.AddAttribute(35, "value", _actor);
+                toolbar.AddAttribute(36, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, FilterActorAsync));
+                toolbar.AddAttribute(37, "aria-label", "By user id");
+                toolbar.CloseElement();
 
-                __builder2.CloseElement();
+                toolbar.CloseElement();
 
-                __builder2.AddMarkupContent(
+                toolbar.AddMarkupContent(
                     38,
                     "\r\n        ");
 
-                __builder2.OpenElement(39, "label");
-                __builder2.AddAttribute(40, "class", "lorrirex-field");
-                __builder2.AddAttribute(41, "style", "flex:0 1 220px");
+                toolbar.OpenElement(39, "label");
+                toolbar.AddAttribute(40, "class", "lorrirex-field");
+                toolbar.AddAttribute(41, "style", "flex:0 1 220px");
 
-                __builder2.OpenElement(42, "input");
-                __builder2.AddAttribute(43, "placeholder", "Target");
-                __builder2.AddAttribute(44, "value", _target);
-                __builder2.AddAttribute(45, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, FilterTargetAsync));
-                __builder2.AddAttribute(46, "aria-label", "Target");
-                __builder2.CloseElement();
+                toolbar.OpenElement(42, "input");
+                toolbar.AddAttribute(43, "placeholder", "Target");
+                toolbar.AddAttribute(44, "value", _target);
+                toolbar.AddAttribute(45, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, FilterTargetAsync));
+                toolbar.AddAttribute(46, "aria-label", "Target");
+                toolbar.CloseElement();
 
-                __builder2.CloseElement();
+                toolbar.CloseElement();
             }
             ));
         builder.CloseComponent();
