@@ -6,8 +6,8 @@ using System.Threading.Tasks;
 namespace Lorrirex;
 
 /// <summary>
-/// Durable, append-only audit trail of security-relevant events (ARCHITECTURE.md
-/// §4 item 12, §15). One row per event; the connection string and secrets are
+/// Durable, append-only audit trail of security-relevant events.
+/// One row per event; the connection string and secrets are
 /// never stored in it.
 /// </summary>
 public interface IAuditLog
@@ -20,7 +20,7 @@ public interface IAuditLog
     ValueTask<IReadOnlyList<AuditEvent>> ListAsync(int limit, DateTimeOffset? before = null, CancellationToken cancellationToken = default);
 }
 
-/// <summary>Administrator audit search and export (ARCHITECTURE.md §15 item 72).</summary>
+/// <summary>Administrator audit search and export.</summary>
 public interface IAuditQuery
 {
     ValueTask<AuditPage> QueryAsync(AuditQuery query, CancellationToken cancellationToken = default);
@@ -37,7 +37,7 @@ public static class AuditActions
     public const string LoginFailed = "login-failed";
     public const string AccountLocked = "account-locked";
     public const string Register = "register";
-    /// <summary>First device registration for an account (ARCHITECTURE.md §30.3).</summary>
+    /// <summary>First device registration for an account.</summary>
     public const string DeviceRegistered = "device-registered";
     public const string TokenRefreshed = "token-refreshed";
     /// <summary>
@@ -46,7 +46,7 @@ public static class AuditActions
     /// </summary>
     public const string RefreshReuseDetected = "refresh-reuse-detected";
     // A replay that arrived during the grace window of a just-rotated token was
-    // refused without revoking the session (ARCHITECTURE.md §17 item 45).
+    // refused without revoking the session.
     public const string RefreshGraceRefused = "refresh-grace-refused";
     public const string SessionRevoked = "session-revoked";
     public const string PasswordChanged = "password-changed";

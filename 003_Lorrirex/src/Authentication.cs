@@ -20,7 +20,7 @@ public enum LorrirexRole
 
 /// <summary>
 /// Authentication and session service. Plain tokens are returned once, so a
-/// database leak reveals no usable credential (ARCHITECTURE.md §11, §15 item 30).
+/// database leak reveals no usable credential.
 /// </summary>
 public interface ILorrirexAuthService
 {
@@ -36,30 +36,30 @@ public interface ILorrirexAuthService
     ValueTask<LorrirexAuthResponse> LoginAsync(LorrirexLoginRequest request, CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// Login with the caller's network address recorded for session visibility
-    /// (ARCHITECTURE.md §15 item 33). The address is informational only.
+    /// Login with the caller's network address recorded for session visibility.
+    /// The address is informational only.
     /// </summary>
     ValueTask<LorrirexAuthResponse> LoginAsync(LorrirexLoginRequest request, string remoteAddress, CancellationToken cancellationToken = default);
 
     /// <summary>Resolves a valid access token to its principal; throws <see cref="LorrirexHubException"/> (Unauthorized) otherwise.</summary>
     ValueTask<AuthenticatedPrincipal> ValidateTokenAsync(string accessToken, CancellationToken cancellationToken = default);
 
-    /// <summary>Revokes the session behind an access token (explicit revocation, ARCHITECTURE.md §30.4).</summary>
+    /// <summary>Revokes the session behind an access token (explicit revocation).</summary>
     ValueTask LogoutAsync(string accessToken, CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// Exchanges a refresh token for a new access token (ARCHITECTURE.md §15
-    /// item 29). The presented refresh token is retired; replaying an already
+    /// Exchanges a refresh token for a new access token.
+    /// The presented refresh token is retired; replaying an already
     /// retired token is treated as theft and revokes the whole session.
     /// </summary>
     ValueTask<LorrirexAuthResponse> RefreshAsync(string refreshToken, string remoteAddress = null, CancellationToken cancellationToken = default);
 
-    /// <summary>Sessions of a user, for their own session list and administration (ARCHITECTURE.md §15 item 33).</summary>
+    /// <summary>Sessions of a user, for their own session list and administration.</summary>
     ValueTask<IReadOnlyList<LorrirexAuthSession>> ListSessionsAsync(string userId, CancellationToken cancellationToken = default);
 
     /// <summary>
     /// Revokes one session of a user. The actor must be the session's owner or an administrator.
-    /// Every live socket of the revoked session becomes stale (ARCHITECTURE.md §15 item 33).
+    /// Every live socket of the revoked session becomes stale.
     /// </summary>
     ValueTask<RevokedSessionInfo> RevokeSessionAsync(string sessionId, string actorUserId, CancellationToken cancellationToken = default);
 
@@ -68,7 +68,7 @@ public interface ILorrirexAuthService
 
     /// <summary>
     /// Changes the password and revokes every other session, forcing re-authentication
-    /// on all devices (ARCHITECTURE.md §15 item 33). The current session survives only
+    /// on all devices. The current session survives only
     /// when <paramref name="exceptSessionId"/> names it.
     /// </summary>
     ValueTask<IReadOnlyList<RevokedSessionInfo>> ChangePasswordAsync(string userId, string currentPassword, string newPassword, string exceptSessionId = null, CancellationToken cancellationToken = default);
@@ -77,21 +77,21 @@ public interface ILorrirexAuthService
     /// Administrator reset: sets a new password and revokes every session of the
     /// account. Unlike <see cref="ChangePasswordAsync"/>, no current password is
     /// required, so it must only be reachable through the administrator capability
-    /// and its server-side confirmation (ARCHITECTURE.md §32.4). Revoked sockets
+    /// and its server-side confirmation. Revoked sockets
     /// become stale, so subscriptions are refused afterwards.
     /// </summary>
     ValueTask<IReadOnlyList<RevokedSessionInfo>> AdminResetPasswordAsync(string userId, string newPassword, CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// Administrator unlock for a failed-login bucket that is still locked
-    /// (ARCHITECTURE.md §15 item 47). Idempotent. The attempt counter is cleared,
+    /// Administrator unlock for a failed-login bucket that is still locked.
+    /// Idempotent. The attempt counter is cleared,
     /// so the account cannot be re-locked by the same count of failures.
     /// </summary>
     ValueTask UnlockAsync(string userNameLower, string actorUserId, CancellationToken cancellationToken = default);
 
     /// <summary>
     /// Whether the principal's session has re-verified the password recently
-    /// enough to authorize the named operation (ARCHITECTURE.md §15 item 32).
+    /// enough to authorize the named operation.
     /// </summary>
     ValueTask<LorrirexElevation> GetElevationAsync(AuthenticatedPrincipal principal, TimeSpan window, CancellationToken cancellationToken = default);
 
@@ -105,8 +105,7 @@ public interface ILorrirexAuthService
 
     /// <summary>
     /// Whether a subscribed request subject's session is still active. Socket
-    /// subscriptions are enforced against this revocation state
-    /// (ARCHITECTURE.md §15 item 33).
+    /// subscriptions are enforced against this revocation state.
     /// <para>
     /// Compatibility shim: equivalent to calling
     /// <see cref="FindInactiveSessionsAsync"/> over a single-element collection
@@ -118,7 +117,7 @@ public interface ILorrirexAuthService
     ValueTask<bool> IsSessionActiveAsync(string userId, string sessionId, CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// Bulk revocation probe (ARCHITECTURE.md §20.13, §33.8 step 5).
+    /// Bulk revocation probe.
     /// Returns the subset of <paramref name="sessions"/> whose backing session is
     /// <em>not</em> active — the socket hub unions this across every dirty user
     /// in a flush window so the subscription sweep is one query per window, not
@@ -141,8 +140,8 @@ public interface ILorrirexAuthService
     ValueTask<bool> EnsureDefaultAdminAsync(string userName, string password, CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// Whether the account currently holds the administrator capability of record
-    /// (ARCHITECTURE.md §30.3). Synchronous so the HTTP and socket composition seams
+    /// Whether the account currently holds the administrator capability of record.
+    /// Synchronous so the HTTP and socket composition seams
     /// can use it; the value is a resolved, server-rendered permission, not a
     /// browser-supplied identity.
     /// </summary>
@@ -153,7 +152,7 @@ public interface ILorrirexAuthService
     ValueTask<bool> IsAdminAsync(string userId, CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// Authenticates through a configured external provider (ARCHITECTURE.md §39).
+    /// Authenticates through a configured external provider.
     /// Resolves the verified identity to a local account through the provider's own
     /// stable-link store — the external claim is never used as a key into Lorrirex tables.
     /// Linking an unknown or unverified identity is always refused.

@@ -45,8 +45,7 @@ public enum ConversationParticipantStatus
 
 /// <summary>
 /// Failure category of a conversation operation. The category is the retained
-/// presentation input: the result is an HTTP status, not a security mode
-/// (ARCHITECTURE.md §13.9, §33.3 C3).
+/// presentation input: the result is an HTTP status, not a security mode.
 /// </summary>
 public enum ConversationErrorKind
 {

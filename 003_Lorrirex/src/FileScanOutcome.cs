@@ -1,8 +1,8 @@
 namespace Lorrirex;
 
 /// <summary>
-/// Distinguishes infected, clean and <em>unavailable</em> scan outcomes
-/// (ARCHITECTURE.md §11, §18). Unavailable <em>never</em> fails open: the bytes
+/// Distinguishes infected, clean and <em>unavailable</em> scan outcomes.
+/// Unavailable <em>never</em> fails open: the bytes
 /// are deleted and the client is told the upload is refused, never that the file
 /// is clean.
 /// </summary>

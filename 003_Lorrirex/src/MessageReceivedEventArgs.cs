@@ -25,7 +25,7 @@ public sealed class MessageReceivedEventArgs : EventArgs
     public long Sequence { get; init; }
 
     /// <summary>
-    /// The relayed message's revision (editing stage 2). A brand-new message arrives at revision zero
+    /// The relayed message's revision. A brand-new message arrives at revision zero
     /// with <see cref="IsUpdate"/> <c>false</c>; an edit or tombstone arrives with its own >= 1 revision
     /// and <see cref="IsUpdate"/> <c>true</c>, applied only if its revision advances the stored head.
     /// </summary>

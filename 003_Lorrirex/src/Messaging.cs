@@ -15,7 +15,7 @@ public enum EndpointKind
 }
 
 /// <summary>
-/// Delivery lifecycle of an outbox entry (ARCHITECTURE.md §13.5).
+/// Delivery lifecycle of an outbox entry.
 /// </summary>
 public enum DeliveryStatus
 {
@@ -24,19 +24,19 @@ public enum DeliveryStatus
     /// <summary>
     /// The entry needs a <c>phys://</c> route and none can be resolved yet. The
     /// retry sweep leaves it pending rather than counting a failure against the
-    /// transport, so delivery completes once a routing table appears (§30.6).
+    /// transport, so delivery completes once a routing table appears.
     /// </summary>
     WaitingForTransport,
     Submitted,
 
     /// <summary>
-    /// The relay accepted the envelope into its queue (ARCHITECTURE.md §14.6, §15
-    /// item 36). This says nothing about the recipient: a queue accepts envelopes
+    /// The relay accepted the envelope into its queue.
+    /// This says nothing about the recipient: a queue accepts envelopes
     /// its recipient may never fetch before they expire.
     /// </summary>
     Received,
 
-    /// <summary>The relay reports that the recipient fetched the envelope (§14.6).</summary>
+    /// <summary>The relay reports that the recipient fetched the envelope.</summary>
     Delivered,
     Rejected,
     Expired,
