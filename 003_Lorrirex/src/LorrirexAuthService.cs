@@ -161,8 +161,8 @@ public sealed partial class LorrirexAuthService : ILorrirexAuthService
         await _userStore.SaveDeviceAsync(device, cancellationToken).ConfigureAwait(false);
 
         _logger.LogInformation("Registered user {UserId} with device {DeviceId}.", user.Id, device.Id);
-        await AuditAsync("register", user.Id, user.Id, null, null, cancellationToken).ConfigureAwait(false);
-        await AuditAsync("device-registered", user.Id, device.Id, null, null, cancellationToken).ConfigureAwait(false);
+        await AuditAsync(AuditActions.Register, user.Id, user.Id, null, null, cancellationToken).ConfigureAwait(false);
+        await AuditAsync(AuditActions.DeviceRegistered, user.Id, device.Id, null, null, cancellationToken).ConfigureAwait(false);
         return await IssueTokenAsync(user, device, cancellationToken).ConfigureAwait(false);
     }
 
@@ -192,7 +192,7 @@ public sealed partial class LorrirexAuthService : ILorrirexAuthService
         // PBKDF2 work and gets no credential check.
         if (_loginThrottle is { } throttle && throttle.GetLockout(userNameLower, remoteAddress) is { } lockout)
         {
-            await AuditAsync("account-locked", actorUserId: null, userNameLower, "lockout-active", remoteAddress, cancellationToken).ConfigureAwait(false);
+            await AuditAsync(AuditActions.AccountLocked, actorUserId: null, userNameLower, "lockout-active", remoteAddress, cancellationToken).ConfigureAwait(false);
             throw new LorrirexAuthException(FormatLockedOutMessage(lockout));
         }
 
@@ -206,7 +206,7 @@ public sealed partial class LorrirexAuthService : ILorrirexAuthService
             // account is indistinguishable from a wrong password by timing.
             HashPassword(request.Password, DummySalt, Pbkdf2Iterations);
             _loginThrottle?.RecordFailure(userNameLower, remoteAddress);
-            await AuditAsync("login-failed", user?.Id, userNameLower, "unknown-or-inactive", remoteAddress, cancellationToken).ConfigureAwait(false);
+            await AuditAsync(AuditActions.LoginFailed, user?.Id, userNameLower, "unknown-or-inactive", remoteAddress, cancellationToken).ConfigureAwait(false);
             throw new LorrirexAuthException(InvalidCredentialsMessage);
         }
 
@@ -215,7 +215,7 @@ public sealed partial class LorrirexAuthService : ILorrirexAuthService
         {
             HashPassword(request.Password, DummySalt, Pbkdf2Iterations);
             _loginThrottle?.RecordFailure(userNameLower, remoteAddress);
-            await AuditAsync("login-failed", user.Id, userNameLower, "no-credential", remoteAddress, cancellationToken).ConfigureAwait(false);
+            await AuditAsync(AuditActions.LoginFailed, user.Id, userNameLower, "no-credential", remoteAddress, cancellationToken).ConfigureAwait(false);
             throw new LorrirexAuthException(InvalidCredentialsMessage);
         }
 
@@ -223,7 +223,7 @@ public sealed partial class LorrirexAuthService : ILorrirexAuthService
         {
             _logger.LogWarning("Failed login attempt for user {UserId}.", user.Id);
             _loginThrottle?.RecordFailure(userNameLower, remoteAddress);
-            await AuditAsync("login-failed", user.Id, userNameLower, "bad-password", remoteAddress, cancellationToken).ConfigureAwait(false);
+            await AuditAsync(AuditActions.LoginFailed, user.Id, userNameLower, "bad-password", remoteAddress, cancellationToken).ConfigureAwait(false);
             throw new LorrirexAuthException(InvalidCredentialsMessage);
         }
 
@@ -232,7 +232,7 @@ public sealed partial class LorrirexAuthService : ILorrirexAuthService
         _loginThrottle?.RecordSuccess(userNameLower);
         var device = await ResolveDeviceAsync(user, request, cancellationToken).ConfigureAwait(false);
         _logger.LogInformation("User {UserId} logged in with device {DeviceId}.", user.Id, device.Id);
-        await AuditAsync("login-succeeded", user.Id, user.Id, null, remoteAddress, cancellationToken).ConfigureAwait(false);
+        await AuditAsync(AuditActions.LoginSucceeded, user.Id, user.Id, null, remoteAddress, cancellationToken).ConfigureAwait(false);
         LorrirexMetrics.AuthLogins.Add(1, new KeyValuePair<string, object?>("method", "password"));
         return await IssueTokenAsync(user, device, cancellationToken).ConfigureAwait(false);
     }
@@ -429,7 +429,7 @@ public sealed partial class LorrirexAuthService : ILorrirexAuthService
                 if (session is not null && !session.IsRevoked)
                 {
                     await RevokeSessionInternalAsync(session, "logout", cancellationToken).ConfigureAwait(false);
-                    await AuditAsync("session-revoked", session.UserId, session.SessionId, "logout", null, cancellationToken).ConfigureAwait(false);
+                    await AuditAsync(AuditActions.SessionRevoked, session.UserId, session.SessionId, "logout", null, cancellationToken).ConfigureAwait(false);
                     return;
                 }
             }
@@ -510,12 +510,12 @@ public sealed partial class LorrirexAuthService : ILorrirexAuthService
             // the session. A negative setting counts as 0.
             if (session.SupersededAt is { } supersededAt && now - supersededAt <= TimeSpan.FromSeconds(Math.Max(0, _options.RefreshGraceSeconds)))
             {
-                await AuditAsync("refresh-grace-refused", user.Id, session.SessionId, "grace-window-refused", remoteAddress, cancellationToken).ConfigureAwait(false);
+                await AuditAsync(AuditActions.RefreshGraceRefused, user.Id, session.SessionId, "grace-window-refused", remoteAddress, cancellationToken).ConfigureAwait(false);
                 throw new LorrirexAuthException(InvalidRefreshTokenMessage);
             }
 
             await RevokeSessionInternalAsync(session, "refresh-reuse", cancellationToken).ConfigureAwait(false);
-            await AuditAsync("refresh-reuse-detected", user.Id, session.SessionId, null, remoteAddress, cancellationToken).ConfigureAwait(false);
+            await AuditAsync(AuditActions.RefreshReuseDetected, user.Id, session.SessionId, null, remoteAddress, cancellationToken).ConfigureAwait(false);
             throw new LorrirexAuthException("Refresh token reuse detected.");
         }
 
@@ -566,7 +566,7 @@ public sealed partial class LorrirexAuthService : ILorrirexAuthService
             if (current is not null && !current.IsRevoked)
             {
                 await RevokeSessionInternalAsync(current, "revoked", cancellationToken).ConfigureAwait(false);
-                await AuditAsync("session-revoked", actorUserId, sessionId, null, null, cancellationToken).ConfigureAwait(false);
+                await AuditAsync(AuditActions.SessionRevoked, actorUserId, sessionId, null, null, cancellationToken).ConfigureAwait(false);
             }
         }
 
@@ -610,7 +610,7 @@ public sealed partial class LorrirexAuthService : ILorrirexAuthService
                 await RevokeSessionInternalAsync(current, "revoked", cancellationToken).ConfigureAwait(false);
             }
 
-            await AuditAsync("session-revoked", userId, session.SessionId, null, null, cancellationToken).ConfigureAwait(false);
+            await AuditAsync(AuditActions.SessionRevoked, userId, session.SessionId, null, null, cancellationToken).ConfigureAwait(false);
             revoked.Add(new RevokedSessionInfo(session.SessionId, session.UserId, session.DeviceId, session.DeviceName));
         }
 
@@ -642,7 +642,7 @@ public sealed partial class LorrirexAuthService : ILorrirexAuthService
         if (!VerifyPassword(credential, currentPassword ?? string.Empty))
         {
             _loginThrottle?.RecordFailure(throttleKey, throttleUser);
-            await AuditAsync("login-failed", userId, userId, "password-change-bad-current", null, cancellationToken).ConfigureAwait(false);
+            await AuditAsync(AuditActions.LoginFailed, userId, userId, "password-change-bad-current", null, cancellationToken).ConfigureAwait(false);
             throw new LorrirexAuthException("Current password is incorrect.");
         }
 
@@ -651,7 +651,7 @@ public sealed partial class LorrirexAuthService : ILorrirexAuthService
         // password never reveals policy rules.
         ValidatePasswordPolicy(user.UserName ?? user.Id, newPassword);
         await SavePasswordAsync(userId, newPassword, cancellationToken).ConfigureAwait(false);
-        await AuditAsync("password-changed", userId, userId, null, null, cancellationToken).ConfigureAwait(false);
+        await AuditAsync(AuditActions.PasswordChanged, userId, userId, null, null, cancellationToken).ConfigureAwait(false);
         // Every other session is revoked after the change. The caller may keep its own session
         // through exceptSessionId.
         return await RevokeAllSessionsAsync(userId, exceptSessionId, cancellationToken).ConfigureAwait(false);
@@ -666,7 +666,7 @@ public sealed partial class LorrirexAuthService : ILorrirexAuthService
             ?? throw new LorrirexAuthException("User not found.");
         ValidatePasswordPolicy(user.UserName ?? user.Id, newPassword);
         await SavePasswordAsync(userId, newPassword, cancellationToken).ConfigureAwait(false);
-        await AuditAsync("password-changed", userId, userId, "admin-reset", null, cancellationToken).ConfigureAwait(false);
+        await AuditAsync(AuditActions.PasswordChanged, userId, userId, "admin-reset", null, cancellationToken).ConfigureAwait(false);
         return await RevokeAllSessionsAsync(userId, exceptSessionId: null, cancellationToken).ConfigureAwait(false);
     }
 
@@ -678,7 +678,7 @@ public sealed partial class LorrirexAuthService : ILorrirexAuthService
         }
 
         _loginThrottle.Unlock(userNameLower);
-        return AuditAsync("admin-action", actorUserId, userNameLower, "unlock", null, cancellationToken);
+        return AuditAsync(AuditActions.AdminAction, actorUserId, userNameLower, "unlock", null, cancellationToken);
     }
 
     public async ValueTask<LorrirexElevation> ElevateAsync(
@@ -704,7 +704,7 @@ public sealed partial class LorrirexAuthService : ILorrirexAuthService
         if (string.IsNullOrEmpty(password) || !VerifyPassword(credential, password))
         {
             _loginThrottle?.RecordFailure(userNameLower, remoteAddress);
-            await AuditAsync("admin-elevation-failed", principal.User.Id, principal.User.Id, null, remoteAddress, cancellationToken).ConfigureAwait(false);
+            await AuditAsync(AuditActions.AdminElevationFailed, principal.User.Id, principal.User.Id, null, remoteAddress, cancellationToken).ConfigureAwait(false);
             throw new LorrirexAuthException(InvalidCredentialsMessage);
         }
 
@@ -721,7 +721,7 @@ public sealed partial class LorrirexAuthService : ILorrirexAuthService
             }
         }
 
-        await AuditAsync("admin-elevated", principal.User.Id, principal.User.Id, null, remoteAddress, cancellationToken).ConfigureAwait(false);
+        await AuditAsync(AuditActions.AdminElevated, principal.User.Id, principal.User.Id, null, remoteAddress, cancellationToken).ConfigureAwait(false);
         return await GetElevationAsync(principal, window, cancellationToken).ConfigureAwait(false);
     }
 
@@ -756,7 +756,7 @@ public sealed partial class LorrirexAuthService : ILorrirexAuthService
             var admin = LorrirexUser.Create(userName, userName, null, userId);
             await _userStore.SaveUserAsync(admin, cancellationToken).ConfigureAwait(false);
             _logger.LogInformation("Provisioned reserved admin account {UserId}.", admin.Id);
-            await AuditAsync("admin-action", null, admin.Id, "admin-provisioned", null, cancellationToken).ConfigureAwait(false);
+            await AuditAsync(AuditActions.AdminAction, null, admin.Id, "admin-provisioned", null, cancellationToken).ConfigureAwait(false);
             ids.Add(admin.Id);
         }
 
@@ -821,7 +821,7 @@ public sealed partial class LorrirexAuthService : ILorrirexAuthService
 
         await SavePasswordAsync(existing.Id, password, cancellationToken).ConfigureAwait(false);
         _logger.LogWarning("Seeded default admin '{UserName}' with the configured bootstrap password. Change it after first sign-in.", name);
-        await AuditAsync("admin-action", null, existing.Id, "default-admin-seeded", null, cancellationToken).ConfigureAwait(false);
+        await AuditAsync(AuditActions.AdminAction, null, existing.Id, "default-admin-seeded", null, cancellationToken).ConfigureAwait(false);
         return true;
     }
 
@@ -870,7 +870,7 @@ public sealed partial class LorrirexAuthService : ILorrirexAuthService
         if (provisioned && !_options.AllowExternalAccountProvisioning)
         {
             await AuditAsync(
-                "login-failed", null, request.Issuer + "|" + request.Subject, "oidc-provisioning-disabled",
+                AuditActions.LoginFailed, null, request.Issuer + "|" + request.Subject, "oidc-provisioning-disabled",
                 remoteAddress, cancellationToken).ConfigureAwait(false);
             throw new LorrirexAuthException("This server does not create accounts on first sign-in. Ask an administrator for access.");
         }
@@ -878,7 +878,7 @@ public sealed partial class LorrirexAuthService : ILorrirexAuthService
         user ??= await ProvisionExternalUserAsync(request, cancellationToken).ConfigureAwait(false);
         if (user.Status != UserStatus.Active)
         {
-            await AuditAsync("login-failed", user.Id, user.Id, "oidc-inactive", remoteAddress, cancellationToken).ConfigureAwait(false);
+            await AuditAsync(AuditActions.LoginFailed, user.Id, user.Id, "oidc-inactive", remoteAddress, cancellationToken).ConfigureAwait(false);
             throw new LorrirexAuthException("Account is not active.");
         }
 
@@ -890,14 +890,14 @@ public sealed partial class LorrirexAuthService : ILorrirexAuthService
             user = user with { Role = isAdminClaim ? LorrirexRole.Admin : LorrirexRole.Member, UpdatedAt = DateTimeOffset.UtcNow };
             await _userStore.SaveUserAsync(user, cancellationToken).ConfigureAwait(false);
             await AuditAsync(
-                "role-changed", user.Id, user.Id, "oidc-claim:" + user.Role,
+                AuditActions.RoleChanged, user.Id, user.Id, "oidc-claim:" + user.Role,
                 remoteAddress, cancellationToken).ConfigureAwait(false);
         }
 
         var device = await ResolveDeviceAsync(user, request.DeviceId, request.DeviceName, request.DevicePublicKey, cancellationToken)
             .ConfigureAwait(false);
         _logger.LogInformation("User {UserId} logged in via external identity {Issuer} with device {DeviceId}.", user.Id, request.Issuer, device.Id);
-        await AuditAsync(provisioned ? "register" : "login-succeeded", user.Id, user.Id, "oidc", remoteAddress, cancellationToken).ConfigureAwait(false);
+        await AuditAsync(provisioned ? AuditActions.Register : AuditActions.LoginSucceeded, user.Id, user.Id, "oidc", remoteAddress, cancellationToken).ConfigureAwait(false);
         LorrirexMetrics.AuthLogins.Add(1, new KeyValuePair<string, object?>("method", "sso"));
         return await IssueTokenAsync(user, device, cancellationToken).ConfigureAwait(false);
     }
@@ -1026,7 +1026,7 @@ public sealed partial class LorrirexAuthService : ILorrirexAuthService
         await _userStore.SaveDeviceAsync(device, cancellationToken).ConfigureAwait(false);
         if (isNewDevice)
         {
-            await AuditAsync("device-registered", user.Id, device.Id, null, null, cancellationToken).ConfigureAwait(false);
+            await AuditAsync(AuditActions.DeviceRegistered, user.Id, device.Id, null, null, cancellationToken).ConfigureAwait(false);
         }
 
         return device;
@@ -1102,7 +1102,7 @@ public sealed partial class LorrirexAuthService : ILorrirexAuthService
 
         await _sessionStore!.SaveAsync(rotated, cancellationToken).ConfigureAwait(false);
         await _tokenStore.SaveAsync(new LorrirexTokenRecord(accessTokenHash, user.Id, device.Id, now, expiresAt), cancellationToken).ConfigureAwait(false);
-        await AuditAsync("token-refreshed", user.Id, session.SessionId, null, remoteAddress, cancellationToken).ConfigureAwait(false);
+        await AuditAsync(AuditActions.TokenRefreshed, user.Id, session.SessionId, null, remoteAddress, cancellationToken).ConfigureAwait(false);
         LorrirexMetrics.AuthRefreshes.Add(1);
 
         return new LorrirexAuthResponse(accessToken, expiresAt, user, device)
