@@ -37,7 +37,7 @@ internal static class EnvelopeCanonicalizer
         ArgumentNullException.ThrowIfNull(envelope);
         // The header is compared ordinally and must equal AlgorithmV2 exactly; any other value, or
         // none, falls back to v1.
-        return envelope.Headers.TryGetValue("lorrirex.signature.alg", out string? alg)
+        return envelope.Headers.TryGetValue(LorrirexHeaders.SignatureAlg, out string? alg)
                && string.Equals(alg, AlgorithmV2, StringComparison.Ordinal)
             ? BuildV2(envelope)
             : BuildV1(envelope);

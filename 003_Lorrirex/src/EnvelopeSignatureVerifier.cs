@@ -52,7 +52,7 @@ public sealed class EnvelopeSignatureVerifier
         {
             // The header lookup is only a fallback; a non-empty override means the header is never
             // read.
-            _ = envelope.Headers.TryGetValue("lorrirex.sender.device-id", out deviceId);
+            _ = envelope.Headers.TryGetValue(LorrirexHeaders.SenderDeviceId, out deviceId);
         }
 
         try

@@ -514,7 +514,7 @@ public sealed class InMemoryMessageStore : ISyncableMessageStore, IMessageStore,
     private static bool IsTombstoned(MessageEnvelope envelope)
     {
         // Only the header value "true" marks a tombstone, compared case-insensitively.
-        return envelope.Headers.TryGetValue("lorrirex.message.deleted", out var value)
+        return envelope.Headers.TryGetValue(LorrirexHeaders.Deleted, out var value)
             && string.Equals(value, "true", StringComparison.OrdinalIgnoreCase);
     }
 

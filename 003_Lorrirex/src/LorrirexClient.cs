@@ -223,7 +223,7 @@ public sealed class LorrirexClient : IAsyncDisposable
 
         return SendPayloadAsync(
             conversationId,
-            "text/plain",
+            LorrirexPayloadTypes.Text,
             Encoding.UTF8.GetBytes(text),
             PayloadEncoding.Utf8Text,
             "text",
@@ -244,7 +244,7 @@ public sealed class LorrirexClient : IAsyncDisposable
 
         return SendJsonPayloadAsync(
             conversationId,
-            "application/vnd.lorrirex.delete+json",
+            LorrirexPayloadTypes.Delete,
             new MessageDeleteRequest(targetMessageId),
             "delete",
             cancellationToken: cancellationToken);
@@ -271,7 +271,7 @@ public sealed class LorrirexClient : IAsyncDisposable
 
         return SendJsonPayloadAsync(
             conversationId,
-            "application/vnd.lorrirex.reaction+json",
+            LorrirexPayloadTypes.Reaction,
             new MessageReactionRequest(targetMessageId, emoji, remove),
             "reaction",
             cancellationToken: cancellationToken);
@@ -295,7 +295,7 @@ public sealed class LorrirexClient : IAsyncDisposable
 
         return SendJsonPayloadAsync(
             conversationId,
-            "application/vnd.lorrirex.edit+json",
+            LorrirexPayloadTypes.Edit,
             new MessageEditRequest(targetMessageId, newText),
             "edit",
             cancellationToken: cancellationToken);
@@ -313,7 +313,7 @@ public sealed class LorrirexClient : IAsyncDisposable
 
         await SendJsonPayloadAsync(
             notice.ConversationId,
-            "application/vnd.lorrirex.location+json",
+            LorrirexPayloadTypes.Location,
             notice,
             "location",
             MessagePriority.Low,
@@ -328,7 +328,7 @@ public sealed class LorrirexClient : IAsyncDisposable
     {
         await SendJsonPayloadAsync(
             conversationId,
-            "application/vnd.lorrirex.typing+json",
+            LorrirexPayloadTypes.Typing,
             new TypingNotice(conversationId, CurrentUser.Id, DateTimeOffset.UtcNow),
             "typing",
             MessagePriority.Low,
@@ -362,13 +362,13 @@ public sealed class LorrirexClient : IAsyncDisposable
         // Ordinal keys keep header names case-sensitive.
         var headers = new Dictionary<string, string>(StringComparer.Ordinal)
         {
-            ["lorrirex.conversation.kind"] = conversation.Kind.ToString(),
-            ["lorrirex.sender.user-id"] = CurrentUser.Id,
+            [LorrirexHeaders.ConversationKind] = conversation.Kind.ToString(),
+            [LorrirexHeaders.SenderUserId] = CurrentUser.Id,
         };
 
         if (CurrentDevice is not null)
         {
-            headers["lorrirex.sender.device-id"] = CurrentDevice.Id;
+            headers[LorrirexHeaders.SenderDeviceId] = CurrentDevice.Id;
         }
 
         // Caller headers are copied last, so they overwrite the built-in conversation-kind and
@@ -433,12 +433,12 @@ public sealed class LorrirexClient : IAsyncDisposable
     {
         var headers = new Dictionary<string, string>(StringComparer.Ordinal)
         {
-            ["lorrirex.client.message-type"] = clientMessageType,
+            [LorrirexHeaders.ClientMessageType] = clientMessageType,
         };
         // The header is present only for ephemeral sends, never as "false".
         if (ephemeral)
         {
-            headers["lorrirex.ephemeral"] = "true";
+            headers[LorrirexHeaders.Ephemeral] = "true";
         }
 
         var envelope = await CreateEnvelopeAsync(

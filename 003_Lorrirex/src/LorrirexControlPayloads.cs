@@ -8,14 +8,14 @@ namespace Lorrirex;
 /// </summary>
 public static class LorrirexControlPayloads
 {
-    public static bool IsEphemeral(string payloadType) => payloadType is "application/vnd.lorrirex.rtc.signal+json" or "application/vnd.lorrirex.receipt+json" or "application/vnd.lorrirex.presence+json" or "application/vnd.lorrirex.location+json" or "application/vnd.lorrirex.typing+json" or "application/vnd.lorrirex.read+json" or "application/vnd.lorrirex.send-failure+json" or "application/vnd.lorrirex.conversation+json" or "application/vnd.lorrirex.contact+json";
+    public static bool IsEphemeral(string payloadType) => payloadType is LorrirexPayloadTypes.RtcSignal or LorrirexPayloadTypes.Receipt or LorrirexPayloadTypes.Presence or LorrirexPayloadTypes.Location or LorrirexPayloadTypes.Typing or LorrirexPayloadTypes.Read or LorrirexPayloadTypes.SendFailure or LorrirexPayloadTypes.ConversationChanged or LorrirexPayloadTypes.ContactChanged;
     /// <summary>
     /// Every server-authority type is also ephemeral, but rtc.signal, location and typing are not
     /// server-authority.
     /// </summary>
-    public static bool IsServerAuthority(string payloadType) => payloadType is "application/vnd.lorrirex.receipt+json" or "application/vnd.lorrirex.read+json" or "application/vnd.lorrirex.send-failure+json" or "application/vnd.lorrirex.presence+json" or "application/vnd.lorrirex.conversation+json";
+    public static bool IsServerAuthority(string payloadType) => payloadType is LorrirexPayloadTypes.Receipt or LorrirexPayloadTypes.Read or LorrirexPayloadTypes.SendFailure or LorrirexPayloadTypes.Presence or LorrirexPayloadTypes.ConversationChanged;
     /// <summary>
     /// Delete, edit and reaction count as control but not ephemeral.
     /// </summary>
-    public static bool IsControl(string payloadType) => IsEphemeral(payloadType) || payloadType is "application/vnd.lorrirex.delete+json" or "application/vnd.lorrirex.edit+json" or "application/vnd.lorrirex.reaction+json";
+    public static bool IsControl(string payloadType) => IsEphemeral(payloadType) || payloadType is LorrirexPayloadTypes.Delete or LorrirexPayloadTypes.Edit or LorrirexPayloadTypes.Reaction;
 }

@@ -45,13 +45,13 @@ public static class LorrirexFileNames
     public static string? TryGetReferencedFileId(MessageEnvelope envelope)
     {
         ArgumentNullException.ThrowIfNull(envelope);
-        if (!string.Equals(envelope.PayloadType, "application/vnd.lorrirex.file+json", StringComparison.Ordinal)
+        if (!string.Equals(envelope.PayloadType, LorrirexPayloadTypes.File, StringComparison.Ordinal)
             || envelope.Payload is not { Length: > 0 } payload)
         {
             return null;
         }
         // The deleted header is compared without regard to case, so "TRUE" also counts as deleted.
-        if (envelope.Headers.TryGetValue("lorrirex.message.deleted", out var deleted)
+        if (envelope.Headers.TryGetValue(LorrirexHeaders.Deleted, out var deleted)
             && string.Equals(deleted, "true", StringComparison.OrdinalIgnoreCase))
         {
             return null;

@@ -59,9 +59,9 @@ public sealed class MessageRtcSignalingClient : IRtcSignalingClient, IDisposable
             PayloadEncoding.Utf8Json,
             new Dictionary<string, string>(StringComparer.Ordinal)
             {
-                ["lorrirex.client.message-type"] = "rtc-signal",
-                ["lorrirex.call.session-id"] = signal.SessionId,
-                ["lorrirex.rtc.signal-type"] = signal.Type.ToString(),
+                [LorrirexHeaders.ClientMessageType] = "rtc-signal",
+                [LorrirexHeaders.CallSessionId] = signal.SessionId,
+                [LorrirexHeaders.RtcSignalType] = signal.Type.ToString(),
             });
 
         // The send result is discarded; the only failures the caller sees are exceptions from

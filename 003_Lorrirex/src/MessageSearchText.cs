@@ -21,7 +21,7 @@ public static class MessageSearchText
         ArgumentNullException.ThrowIfNull(envelope);
 
         // Only the exact ordinal "text/plain" type is indexed; "Text/Plain" is not.
-        if (!string.Equals(envelope.PayloadType, "text/plain", StringComparison.Ordinal)
+        if (!string.Equals(envelope.PayloadType, LorrirexPayloadTypes.Text, StringComparison.Ordinal)
             || envelope.Payload.Length == 0)
         {
             return null;

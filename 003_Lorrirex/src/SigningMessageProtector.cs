@@ -240,8 +240,8 @@ public sealed class SigningMessageProtector : IMessageProtector
 
         // These two headers are added after signing, so they are not covered by the signature over
         // the canonical form.
-        headers["lorrirex.sender.device-id"] = _deviceId;
-        headers["lorrirex.signature.alg"] = useLegacy ? "ES256" : "ES256;canon=2";
+        headers[LorrirexHeaders.SenderDeviceId] = _deviceId;
+        headers[LorrirexHeaders.SignatureAlg] = useLegacy ? EnvelopeCanonicalizer.AlgorithmV1 : EnvelopeCanonicalizer.AlgorithmV2;
 
         // The with expression returns a copy; the caller's envelope keeps its original signature
         // and headers.
