@@ -684,11 +684,11 @@ public sealed class LorrirexApiClient
             throw new LorrirexUnauthorizedException(message);
         }
 
-        if (response.StatusCode == HttpStatusCode.Forbidden && message == "reauth-required")
+        if (response.StatusCode == HttpStatusCode.Forbidden && message == LorrirexReauthRequiredException.ErrorCode)
         {
             // Error is non-null here because message only matches when error was parsed. A missing
             // Method falls back to "password" as the re-authentication kind.
-            throw new LorrirexReauthRequiredException(error!.Method ?? "password");
+            throw new LorrirexReauthRequiredException(error!.Method ?? LorrirexElevation.PasswordMethod);
         }
 
         throw new HttpRequestException(message ?? $"Lorrirex server returned {(int)response.StatusCode}.");
