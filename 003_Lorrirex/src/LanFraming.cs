@@ -204,13 +204,13 @@ public static class LanFraming
         {
             // ReadAsync can return fewer bytes than asked, so reading loops until the buffer
             // fills; 0 means end of stream.
-            int n = await stream.ReadAsync(buffer[read..], cancellationToken).ConfigureAwait(false);
-            if (n == 0)
+            int bytesRead = await stream.ReadAsync(buffer[read..], cancellationToken).ConfigureAwait(false);
+            if (bytesRead == 0)
             {
                 return false;
             }
 
-            read += n;
+            read += bytesRead;
         }
 
         return true;

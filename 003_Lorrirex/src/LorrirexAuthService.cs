@@ -789,10 +789,10 @@ public sealed partial class LorrirexAuthService : ILorrirexAuthService
 
         if (existing is not null)
         {
-            var hasCredential = await _credentialStore.GetAsync(existing.Id, cancellationToken).ConfigureAwait(false);
+            var credential = await _credentialStore.GetAsync(existing.Id, cancellationToken).ConfigureAwait(false);
             // An account that already has a password is never overwritten, so a configured
             // bootstrap password cannot take over an existing login.
-            if (hasCredential is not null)
+            if (credential is not null)
             {
                 // The in-memory check depends on EnsureAdminAccountsAsync having run first. Before
                 // that it always reports false.

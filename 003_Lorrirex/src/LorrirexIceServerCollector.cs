@@ -17,10 +17,10 @@ public static class LorrirexIceServers
         // Relay entry, when produced, always comes after the static servers.
         if (options.Turn is { } turn)
         {
-            var desired = TurnCredentialFactory.Create(turn, userId, now);
-            if (desired is not null)
+            var turnServer = TurnCredentialFactory.Create(turn, userId, now);
+            if (turnServer is not null)
             {
-                servers.Add(desired);
+                servers.Add(turnServer);
             }
         }
 

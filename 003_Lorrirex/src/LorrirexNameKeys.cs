@@ -30,7 +30,7 @@ public static class LorrirexNameKeys
         }
 
         string normalized = name.Normalize(NormalizationForm.FormD);
-        StringBuilder b = new StringBuilder(normalized.Length);
+        StringBuilder builder = new StringBuilder(normalized.Length);
 
         foreach (char ch in normalized)
         {
@@ -38,11 +38,11 @@ public static class LorrirexNameKeys
             // enclosing marks stay.
             if (CharUnicodeInfo.GetUnicodeCategory(ch) != UnicodeCategory.NonSpacingMark)
             {
-                b.Append(ch);
+                builder.Append(ch);
             }
         }
 
-        return b.ToString().Normalize(NormalizationForm.FormC).ToUpperInvariant();
+        return builder.ToString().Normalize(NormalizationForm.FormC).ToUpperInvariant();
     }
 
     /// <summary>

@@ -102,11 +102,11 @@ public static class LorrirexSqlMigrations
                     page.Add((reader.GetInt64(0), reader.GetString(1)));
             }
 
-            foreach (var (id, json) in page)
+            foreach (var (sequence, json) in page)
             {
                 // The cursor advances even for skipped rows; otherwise an unparseable row at the
                 // page end would be selected again forever.
-                lastSequence = id;
+                lastSequence = sequence;
                 object? value;
                 try
                 {
@@ -127,7 +127,7 @@ public static class LorrirexSqlMigrations
                 update.Transaction = transaction;
                 update.CommandText = updateSql;
                 AddParameter(update, "@value", value);
-                AddParameter(update, "@sequence", id);
+                AddParameter(update, "@sequence", sequence);
                 await update.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
             }
 
