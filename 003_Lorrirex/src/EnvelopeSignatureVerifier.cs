@@ -106,7 +106,7 @@ public sealed class EnvelopeSignatureVerifier
 
     // Any matching key proves the identity signed it; no keys is an unknown key, keys none of which match is invalid.
     private static SignatureVerdict Check(
-        System.Collections.Generic.IReadOnlyList<string> keys,
+        IReadOnlyList<string> keys,
         byte[] canonical,
         byte[] signature)
     {

@@ -19,10 +19,9 @@ public sealed class InMemoryAuditLog : IAuditLog, IAuditQuery
         cancellationToken.ThrowIfCancellationRequested();
         var id = Interlocked.Increment(ref _lastId);
         _events.Enqueue(new AuditRecord(id, auditEvent));
-        AuditRecord discard;
         // Trims from the oldest end until the queue is back at capacity. Count and dequeue are not
         // atomic, so concurrent appends can briefly leave it over or trim more than one.
-        while (_events.Count > _capacity && _events.TryDequeue(out discard!)) { }
+        while (_events.Count > _capacity && _events.TryDequeue(out _)) { }
         return ValueTask.CompletedTask;
     }
 

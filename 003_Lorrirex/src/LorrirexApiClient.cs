@@ -118,7 +118,7 @@ public sealed class LorrirexApiClient
     /// <summary>One-step partial settings change — no fetch-then-PUT dance.</summary>
     public ValueTask<LorrirexGlobalSettings> PatchGlobalSettingsAsync(
         LorrirexGlobalSettingsPatch patch, CancellationToken cancellationToken = default) =>
-        this.SendJsonAsync<LorrirexGlobalSettingsPatch, LorrirexGlobalSettings>(HttpMethod.Patch, "api/v1/admin/settings", patch, cancellationToken);
+        SendJsonAsync<LorrirexGlobalSettingsPatch, LorrirexGlobalSettings>(HttpMethod.Patch, "api/v1/admin/settings", patch, cancellationToken);
 
     public ValueTask<LorrirexAdminOverview> GetAdminOverviewAsync(CancellationToken cancellationToken = default) =>
         GetAsync<LorrirexAdminOverview>("api/v1/admin/overview", cancellationToken);

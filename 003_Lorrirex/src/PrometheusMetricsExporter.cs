@@ -32,9 +32,7 @@ public sealed class PrometheusMetricsExporter : IDisposable
             },
         };
         _listener.SetMeasurementEventCallback<long>(OnMeasurement);
-        // Int measurements go through a lambda so the generic handler is instantiated for int as
-        // well as long and double.
-        _listener.SetMeasurementEventCallback<int>((instrument, value, tags, state) => OnMeasurement(instrument, value, tags, state));
+        _listener.SetMeasurementEventCallback<int>(OnMeasurement);
         _listener.SetMeasurementEventCallback<double>(OnMeasurement);
         _listener.Start();
     }
