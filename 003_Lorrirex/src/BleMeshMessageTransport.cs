@@ -283,7 +283,6 @@ public sealed class BleMeshMessageTransport : MessageTransportBase
 
         // Count the message as seen before transmitting so an echo racing back over the radio
         // is not repackaged as a second logical message.
-        IReadOnlyList<string> peers;
         lock (_receiveLock)
         {
             foreach (var packet in packets)
@@ -297,7 +296,7 @@ public sealed class BleMeshMessageTransport : MessageTransportBase
             }
         }
 
-        peers = _radio.ConnectedPeers;
+        var peers = _radio.ConnectedPeers;
         if (peers.Count == 0)
         {
             throw new NoTransportAvailableException(envelope.MessageId);

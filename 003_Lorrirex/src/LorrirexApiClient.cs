@@ -15,7 +15,7 @@ public sealed class LorrirexApiClient
     /// Blank or whitespace values are left out entirely, so the server's default applies instead of
     /// an empty filter. Values are trimmed and then escaped.
     /// </summary>
-    private static void AddStringFilter(string name, string? value, ref List<string> query)
+    private static void AddStringFilter(string name, string? value, List<string> query)
     {
         if (!string.IsNullOrWhiteSpace(value))
         {
@@ -194,8 +194,8 @@ public sealed class LorrirexApiClient
     {
         // The limit is always sent. An absent or blank cursor requests the first page.
         var query = new List<string> { $"limit={limit.ToString(CultureInfo.InvariantCulture)}" };
-        AddStringFilter("action", action, ref query); AddStringFilter("actor", actorUserId, ref query);
-        AddStringFilter("target", target, ref query); AddStringFilter("cursor", cursor, ref query);
+        AddStringFilter("action", action, query); AddStringFilter("actor", actorUserId, query);
+        AddStringFilter("target", target, query); AddStringFilter("cursor", cursor, query);
         return GetAsync<LorrirexAdminAuditPage>($"api/v1/admin/audit?{string.Join('&', query)}", cancellationToken);
     }
 
