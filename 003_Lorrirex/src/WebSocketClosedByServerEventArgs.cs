@@ -1,9 +1,11 @@
+using System.Net.WebSockets;
+
 namespace Lorrirex;
 
 public sealed class WebSocketClosedByServerEventArgs : EventArgs
 {
     public WebSocketClosedByServerEventArgs(
-        global::System.Net.WebSockets.WebSocketCloseStatus closeStatus,
+        WebSocketCloseStatus closeStatus,
         string description,
         bool reconnect)
     {
@@ -12,7 +14,7 @@ public sealed class WebSocketClosedByServerEventArgs : EventArgs
         Reconnect = reconnect;
     }
 
-    public global::System.Net.WebSockets.WebSocketCloseStatus CloseStatus { get; }
+    public WebSocketCloseStatus CloseStatus { get; }
 
     public string Description { get; }
 

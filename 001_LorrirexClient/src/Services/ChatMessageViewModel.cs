@@ -41,5 +41,5 @@ public sealed class ChatMessageViewModel
     /// separate. The default is an empty map, never null.
     /// </summary>
     public IReadOnlyDictionary<string, IReadOnlyList<string>> Reactions { get; set; } =
-        new Dictionary<string, IReadOnlyList<string>>(System.StringComparer.Ordinal);
+        new Dictionary<string, IReadOnlyList<string>>(StringComparer.Ordinal);
 }
